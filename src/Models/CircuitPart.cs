@@ -1,8 +1,5 @@
 namespace SpeakerBoxDesigner.Models;
 
-/// <summary>The kind of a two-terminal passive part.</summary>
-public enum PartKind { Resistor, Inductor, Capacitor }
-
 public class CircuitPart
 {
     /// <summary>

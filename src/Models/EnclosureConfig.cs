@@ -49,8 +49,8 @@ public class EnclosureConfig
     public double PassiveRadiatorAddedMassGrams { get; set; }
     public int PassiveRadiatorCount { get; set; } = 1;
 
-    /// <summary>Whether the enclosure has a port: Ported, Bandpass and Bandpass6.</summary>
-    [JsonIgnore] public bool HasPort => Type is EnclosureType.Ported or EnclosureType.Bandpass ||
+    /// <summary>Whether the enclosure has a port: Vented, Bandpass and Bandpass6.</summary>
+    [JsonIgnore] public bool HasPort => Type is EnclosureType.Vented or EnclosureType.Bandpass ||
         Type == EnclosureType.Bandpass6;
 
     /// <summary>Band-pass family: Bandpass or Bandpass6.</summary>
