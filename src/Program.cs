@@ -30,6 +30,39 @@ app.UseAntiforgery();
 app.MapRazorComponents<App>().AddInteractiveServerRenderMode();
 if (desktop) DesktopApp.MapEndpoints(app, mode);
 
+// A session file read by the browser, or the resume snapshot of a lost connection: stored as a
+// resume snapshot; the page's script then opens /?s=<id>&file (or &resumed).
+const int MaxSessionBytes = 10 * 1024 * 1024;
+app.MapPost("/api/session", async (HttpRequest request, SharedLinkService links) =>
+{
+    if (request.ContentLength > MaxSessionBytes) return Results.StatusCode(StatusCodes.Status413PayloadTooLarge);
+    string json = await new StreamReader(request.Body).ReadToEndAsync();
+    if (json.Length > MaxSessionBytes) return Results.StatusCode(StatusCodes.Status413PayloadTooLarge);
+    try
+    {
+        using var doc = System.Text.Json.JsonDocument.Parse(json);
+        if (doc.RootElement.ValueKind != System.Text.Json.JsonValueKind.Object ||
+            !(doc.RootElement.TryGetProperty("StateVersion", out _) || doc.RootElement.TryGetProperty("Projects", out _)))
+            return Results.BadRequest();
+    }
+    catch (System.Text.Json.JsonException) { return Results.BadRequest(); }
+    return Results.Text(links.SaveResumeSnapshot(json));
+});
+
+// Usage statistics, for loopback callers or callers holding the UsageStatsKey setting's key.
+app.MapGet("/api/usage-stats", (HttpContext context, string? key, UsageStatsService stats, IConfiguration configuration) =>
+{
+    if (!UsageStatsAccess.IsAllowed(configuration[UsageStatsAccess.ConfigurationKey], context.Connection.RemoteIpAddress, key))
+        return Results.StatusCode(StatusCodes.Status403Forbidden);
+    return Results.Json(new
+    {
+        Total = stats.GetTotalSessionCount(),
+        ActiveNow = stats.GetActiveSessionCount(),
+        PerIp = stats.GetSessionsPerIp(),
+        OverTime = stats.GetSessionsOverTime(TimeZoneInfo.Utc, UsageStatsService.BucketSize.Day),
+    });
+});
+
 if (!desktop)
 {
     app.Run();
