@@ -9,8 +9,6 @@ public partial class AcousticsEngine
     /// </summary>
     private readonly record struct ImpulseResponsePlan(double SampleRateHz, int FftLength, int[] BinIndex, double[] BinFraction, double DelayOffsetS);
 
-    internal readonly record struct RoomImageGeometry(double PosXM, double PosYM, double PosZM, int NX0, int NXL, int NY0, int NYL, int NZ0, int NZL);
-
     /// <summary>
     /// default(RoomImage) has DirectivityBoxShape 0; the default of 1 applies only through the
     /// constructor.
@@ -26,6 +24,6 @@ public partial class AcousticsEngine
     /// </summary>
     internal readonly record struct PolygonRoomGeometry(
         List<Polygon2DImageGeometry> Candidates2D,
-        List<(double DistanceM, int DepthFloor, int DepthCeiling)> ZImages,
+        List<(double ZMirrorM, int Ord0, int OrdL)> ZImages,
         int MaxDepth);
 }

@@ -50,30 +50,4 @@ public partial class AcousticsEngine
         double DirectivityAngleSteps = 0.0,
         double DirectivityVerticalShare = 0.0,
         ulong TreatedHits = 0u);
-
-    internal readonly partial struct PolygonRoomGeometry : IEquatable<PolygonRoomGeometry>
-    {
-        /// <summary>
-        /// Lists are compared by reference, since List&lt;T&gt; does not override Equals, so two
-        /// geometries with equal contents but separate list instances are unequal.
-        /// </summary>
-        public bool Equals(PolygonRoomGeometry other) =>
-            EqualityComparer<List<Polygon2DImageGeometry>>.Default.Equals(bsn, other.bsn)
-            && EqualityComparer<List<(double ZCm, int Nz0, int NzL)>>.Default.Equals(bso, other.bso)
-            && EqualityComparer<int>.Default.Equals(bsp, other.bsp);
-
-        /// <summary>
-        /// Enables positional deconstruction; the lists handed out are the same instances this
-        /// struct holds.
-        /// </summary>
-        public void Deconstruct(
-            out List<Polygon2DImageGeometry> Candidates2D,
-            out List<(double ZCm, int Nz0, int NzL)> ZImages,
-            out int MaxDepth)
-        {
-            Candidates2D = this.Candidates2D;
-            ZImages = this.ZImages;
-            MaxDepth = this.MaxDepth;
-        }
-    }
 }

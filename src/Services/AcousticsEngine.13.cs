@@ -16,15 +16,20 @@ public partial class AcousticsEngine
 
 	/// <summary>
 	/// A readonly record struct, so two nodes are equal only when every field matches, including
-	/// the aperture coordinates and TreatedHits.
+	/// the apex and entry coordinates and TreatedHits.
 	/// </summary>
-	private readonly record struct PolygonBeamNode(int ParentIndex, int Edge, int SelfIndex, double PosXM, double PosYM, double WallAmplitude, bool HasAperture, double A0X, double A0Y, double A1X, double A1Y, ulong TreatedHits = 0uL) : IEquatable<PolygonBeamNode>
+	private readonly record struct PolygonBeamNode(int ParentIndex, int Edge, int Depth, double PosXM, double PosYM, double WallAmplitude, bool Dead, double ApexXM, double ApexYM, double EntryXM, double EntryYM, ulong TreatedHits = 0uL) : IEquatable<PolygonBeamNode>
 	{
 		public int ParentIndex { get; init; } = ParentIndex;
 
 		public int Edge { get; init; } = Edge;
 
-		public int SelfIndex { get; init; } = SelfIndex;
+		public int Depth { get; init; } = Depth;
+
+		/// <summary>
+		/// Position in the candidate list; zero until the node is stored.
+		/// </summary>
+		public int SelfIndex { get; init; }
 
 		public double PosXM { get; init; } = PosXM;
 
@@ -32,15 +37,15 @@ public partial class AcousticsEngine
 
 		public double WallAmplitude { get; init; } = WallAmplitude;
 
-		public bool HasAperture { get; init; } = HasAperture;
+		public bool Dead { get; init; } = Dead;
 
-		public double A0X { get; init; } = A0X;
+		public double ApexXM { get; init; } = ApexXM;
 
-		public double A0Y { get; init; } = A0Y;
+		public double ApexYM { get; init; } = ApexYM;
 
-		public double A1X { get; init; } = A1X;
+		public double EntryXM { get; init; } = EntryXM;
 
-		public double A1Y { get; init; } = A1Y;
+		public double EntryYM { get; init; } = EntryYM;
 
 		/// <summary>
 		/// Zero when the constructor call leaves it out.

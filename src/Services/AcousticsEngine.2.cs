@@ -168,15 +168,15 @@ public partial class AcousticsEngine
         var worst = BandpassPortChamber.Front;
         foreach (var centre in centresFromBaffleCm)
         {
-            // A site is Rear only when the bore's near edge clears the divider. It is Middle when
+            // A site is Rear only when the bore's near edge clears the divider. It is AcrossDivider when
             // the far edge passes the front chamber depth. Example: front 20, divider 1.8,
-            // diameter 10: centre 27 is Rear (22 ≥ 21.8), centre 17 is Middle (22 > 20), and
+            // diameter 10: centre 27 is Rear (22 ≥ 21.8), centre 17 is AcrossDivider (22 > 20), and
             // centre 15 is Front (20 is not > 20).
             var chamber = centre - portRadiusCm >= frontChamberDepthCm + dividerCm
                 ? BandpassPortChamber.Rear
-                : (centre + portRadiusCm > frontChamberDepthCm ? BandpassPortChamber.Middle : BandpassPortChamber.Front);
+                : (centre + portRadiusCm > frontChamberDepthCm ? BandpassPortChamber.AcrossDivider : BandpassPortChamber.Front);
             // Picking the deepest chamber compares the enum's underlying values, so this depends
-            // on Front < Middle < Rear. With no sites at all the result stays Front.
+            // on Front < AcrossDivider < Rear. With no sites at all the result stays Front.
             if (chamber > worst) worst = chamber;
         }
         return worst;

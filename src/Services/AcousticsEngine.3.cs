@@ -208,8 +208,8 @@ public partial class AcousticsEngine
             ? SpeedOfSound / (2.0 * Math.PI * diffractiveRadiusMeters)
             : 0.0;
         res.DirectivityTransitionHz = directivityTransition;
-        // Directivity applies only when the speaker is not aimed on-axis.
-        DirectivityProfile? directivity = advancedPlacement == null || advancedPlacement.Aiming == SpeakerAiming.OnAxis
+        // Directivity applies only when the speaker has a direction of its own.
+        DirectivityProfile? directivity = advancedPlacement == null || advancedPlacement.Aiming == SpeakerAiming.Omnidirectional
             ? (DirectivityProfile?)null
             : directivityProfile ?? new DirectivityProfile
             {

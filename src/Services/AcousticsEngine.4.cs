@@ -311,7 +311,7 @@ public partial class AcousticsEngine
             // Sensitivity and the Fs high-pass model apply only without it.
             double levelDb = tweeter.MeasuredResponse is { } measured
                 ? MeasuredLevelDb(measured, frequency) + druveAdj
-                : absoluteSensitivity + ButterworthFilterGainDb(frequency, tweeter.Fs, 2, highPass: true);
+                : absoluteSensitivity + ButterworthFilterGainDb(frequency, tweeter.Fs, 2, highpass: true);
             double totalDb = twoWay.Enabled ? druve(frequency) : 0.0;
             result.Add(levelDb + totalDb);
         }

@@ -152,6 +152,18 @@ namespace SpeakerBoxDesigner.Services
             }
         }
 
+        // One part in the series path.
+        private static CircuitElement Series(CircuitPart part) =>
+            new() { Position = ElementPosition.Series, Parts = { part } };
+
+        // A shunt branch across the driver; its parts are in series with one another.
+        private static CircuitElement Shunt(params CircuitPart[] parts) =>
+            new() { Position = ElementPosition.Shunt, Parts = parts.ToList() };
+
+        // Parts in parallel with one another at the given position (a parallel trap or an L‖R).
+        private static CircuitElement Element(ElementPosition position, params CircuitPart[] parts) =>
+            new() { Position = position, Parts = parts.ToList(), PartsInParallel = true };
+
         // Summarises a simple ladder - one optional series element closest to the source, one
         // optional shunt element hanging off the driver, and an optional L-pad - as the
         // equivalent explicit list-and-position PassiveNetwork. The UI still models new designs as
@@ -542,7 +554,7 @@ namespace SpeakerBoxDesigner.Services
         }
 
         public static bool ScatteringApplies(RoomAdvancedPlacementConfig advanced) =>
-            advanced.Scattering != SurfaceScattering.None;
+            advanced.Scattering != SurfaceScattering.Off;
 
         // Scattering coefficient using the configured surface roughness.
         public static double ScatteringCoefficientAt(

@@ -323,9 +323,9 @@ public partial class AcousticsEngine
     {
         double directRm = DirectDistanceM(advanced.SpeakerXCm, advanced.SpeakerYCm, advanced.SpeakerZCm,
             listenerXCm, listenerYCm, listenerZCm);
-        // Directivity is used only when aiming is not Front. The aim direction uses the
+        // Directivity is used only when aiming is not Omnidirectional. The aim direction uses the
         // placement's own listener, so it does not follow the listener point being evaluated.
-        bool applyDirectivity = directivity != null && advanced.Aiming != SpeakerAimingMode.Front;
+        bool applyDirectivity = directivity != null && advanced.Aiming != SpeakerAiming.Omnidirectional;
         DirectivityProfile? dir = applyDirectivity ? directivity : null;
         var (aimDx, aimDy, aimDz) = applyDirectivity
             ? SpeakerAimUnitVector(advanced, advanced.ListenerXCm, advanced.ListenerYCm, advanced.ListenerZCm)
@@ -412,7 +412,7 @@ public partial class AcousticsEngine
             listenerXCm,
             listenerYCm,
             listenerZCm);
-        bool applyDirectivity = directivity != null && advanced.Aiming != SpeakerAimingMode.Front;
+        bool applyDirectivity = directivity != null && advanced.Aiming != SpeakerAiming.Omnidirectional;
         var (aimDx, aimDy, aimDz) = applyDirectivity
             ? SpeakerAimUnitVector(advanced, advanced.ListenerXCm, advanced.ListenerYCm, advanced.ListenerZCm)
             : (0.0, 0.0, 0.0);
@@ -520,7 +520,7 @@ public partial class AcousticsEngine
 
         var p0 = placements[0];
         // Directivity, aiming and absorption settings are all taken from the first placement.
-        DirectivityProfile? dir = directivity != null && p0.Aiming != SpeakerAimingMode.Front ? directivity : null;
+        DirectivityProfile? dir = directivity != null && p0.Aiming != SpeakerAiming.Omnidirectional ? directivity : null;
         double[] raw;
         if (combinedPoly == null)
         {

@@ -648,6 +648,13 @@ public partial class AcousticsEngine
    }
 
    /// <summary>
+   /// Area factor of taper segment <paramref name="segmentIndex"/>, throat first, spaced as in
+   /// <see cref="TaperedLineLengthM"/>.
+   /// </summary>
+   public static double LineSegmentFraction(int segmentIndex, double taper) =>
+      TaperAreaFactor(taper, segmentIndex / (double)(LineTaperSegments - 1));
+
+   /// <summary>
    /// Cascades one two-port line section per entry of <paramref name="z"/>, each with the
    /// same propagation term <paramref name="gammaPiece"/>, and returns the B and D
    /// entries of the resulting chain matrix.

@@ -279,11 +279,11 @@ public partial class AcousticsEngine
             threeWay.TweeterLPadShuntOhmsOverride, tweeterImpedanceOhms);
 
     /// <summary>
-    /// Outside Active mode a negative level is clamped to 0, as a resistive pad can only attenuate;
-    /// Active mode keeps negative values.
+    /// Outside Electronic mode a negative level is clamped to 0, as a resistive pad can only attenuate;
+    /// Electronic mode keeps negative values.
     /// </summary>
     public static double PadLevelDb(CrossoverMode mode, double attenuationDb)
-        => mode != CrossoverMode.Active ? Math.Max(attenuationDb, 0) : attenuationDb;
+        => mode != CrossoverMode.Electronic ? Math.Max(attenuationDb, 0) : attenuationDb;
 
     private static double ThreeWayPadAttenuationDb(ThreeWayCrossoverConfig threeWay, double levelDb,
         bool include, double? seriesOhms, double? shuntOhms, double impedanceOhms)

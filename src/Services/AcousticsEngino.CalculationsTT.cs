@@ -131,7 +131,7 @@ public partial class AcousticsEngine
             // The flat fraction already reaches the amplitude through the edge reflectivity, so
             // only the ratio to it is applied here. It is capped at 1 and falls back to 1 when
             // flat is 0. For example, flat 0.9 and At 0.45 give 0.5, so two hits give 0.25.
-            double reflectivity = flat > 0.0 ? Math.Min(classes[index].At(f, useMaterials: true) / flat, 1.0) : 1.0;
+            double reflectivity = flat > 0.0 ? Math.Min(classes[index].At(f, useFrequencyDependentAbsorption: true) / flat, 1.0) : 1.0;
             tables[index] = BuildPowTable(reflectivity, size);
         }
         return tables;
@@ -362,6 +362,52 @@ public partial class AcousticsEngine
         }
         for (int i = 0, j = length - 1; i < j; i++, j--) (buffer[i], buffer[j]) = (buffer[j], buffer[i]);
         return length;
+    }
+
+    // polygon vertex in metres
+    private static (double X, double Y) Polygon2DVertex(List<PolygonVertexCm> polygon, int index) =>
+        (polygon[index].XCm / 100.0, polygon[index].YCm / 100.0);
+
+    // amplitude after one more wall bounce
+    private static double Polygon2DWallAmplitude(double parentAmplitude, double edgeReflectivity) =>
+        parentAmplitude * edgeReflectivity;
+
+    // adds one hit to the 6-bit count of a treated class in packed TreatedHits; the count stops at 63
+    private static void PackedHitAdd(ref ulong packedHits, int edgeClass)
+    {
+        int shift = edgeClass * TreatedHitBits;
+        ulong full = (1UL << TreatedHitBits) - 1;
+        if (((packedHits >> shift) & full) < full) packedHits += 1UL << shift;
+    }
+
+    // candidate seen from the listener: null if its bounce chain fails validation; with directivity
+    // the aim is mirrored across every wall of the chain like the image itself
+    private static Polygon2DImageValid? EvaluatePolygonBounceChain(
+        List<Polygon2DImageGeometry> candidates,
+        int index,
+        int[] seq,
+        (double X, double Y)[] positions,
+        List<PolygonVertexCm> vertices,
+        double sourceXM,
+        double sourceYM,
+        double lxM,
+        double lyM,
+        double aimXM,
+        double aimYM,
+        bool useDirectivity)
+    {
+        int length = BuildSequenceFromParents(candidates, index, seq);
+        var distance = EvaluatePolygonCandidateAtListener(vertices, sourceXM, sourceYM, lxM, lyM, seq, length, positions, out double posXM, out double posYM);
+        if (distance == null) return null;
+        double aimX = aimXM, aimY = aimYM;
+        for (int k = 0; useDirectivity && k < length; k++)
+        {
+            var a = Polygon2DVertex(vertices, seq[k]);
+            var b = Polygon2DVertex(vertices, (seq[k] + 1) % vertices.Count);
+            (aimX, aimY) = MirrorPointAcrossLine((aimX, aimY), (0.0, 0.0), (b.X - a.X, b.Y - a.Y));
+        }
+        var candidate = candidates[index];
+        return new Polygon2DImageValid(posXM, posYM, candidate.WallAmplitude, length, aimX, aimY, candidate.TreatedHits);
     }
 
     // clips segment C0-C1 to the wedge spanned from the apex through A0 and A1; false if nothing remains

@@ -57,7 +57,7 @@ public static class CrossoverAdvanced
 
         // The driver transform counts only for a closed enclosure with no network running.
         bool linkwitz =
-            (design.Enclosure.Type == EnclosureType.Closed && !networkActive
+            (design.Enclosure.Type == EnclosureType.Sealed && !networkActive
                 && tone.LinkwitzTransform.Enabled)
             || (three.Enabled && three.Mode == CrossoverMode.Electronic
                 && three.MidLinkwitzTransform.Enabled);

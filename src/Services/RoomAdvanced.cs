@@ -29,7 +29,7 @@ public static class RoomAdvanced
         // and heights not taken from the loudspeaker.
         bool wayHeights = room.RoomGain.Enabled
                           && (design.TwoWayCrossover.Enabled || design.ThreeWayCrossover.Enabled)
-                          && placement.DriverHeightMode != WayHeightMode.HeightOnLoudspeaker;
+                          && placement.DriverHeightMode != DriverHeightMode.FromEnclosure;
 
         // A single modelled speaker never counts a delay, even a non-zero one. Speakers are
         // numbered 1..ModelledSpeakerCount.

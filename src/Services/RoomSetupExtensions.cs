@@ -78,7 +78,7 @@ public static class RoomSetupExtensions
     /// reaches above HighResolutionSlowSweepFMaxHz.</summary>
     public static bool HighResolutionSweepIsSlow(this RoomSetup room, double sweepFMaxHz)
         => room.RoomGain.Enabled && room.RoomGain.HighResolutionSweep
-           && (room.Placement.Aiming != RoomAimingMode.OnAxis
+           && (room.Placement.Aiming != SpeakerAiming.Omnidirectional
                || room.Placement.UseFrequencyDependentAbsorption
                || AcousticsEngine.ScatteringApplies(room.Placement))
            && sweepFMaxHz > HighResolutionSlowSweepFMaxHz;
