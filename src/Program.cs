@@ -21,6 +21,8 @@ builder.Services.AddHttpContextAccessor();
 builder.Services.AddSingleton(mode);
 builder.Services.AddSingleton<SharedLinkService>();
 builder.Services.AddSingleton<UsageStatsService>();
+builder.Services.AddSingleton<AcousticsEngine>();
+builder.Services.AddSingleton<TsSolver>();
 builder.Services.AddScoped<CircuitHandler, UsageStatsCircuitHandler>();
 
 var app = builder.Build();

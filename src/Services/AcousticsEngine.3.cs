@@ -256,8 +256,9 @@ public partial class AcousticsEngine
                         advancedPlacement.SpeakerXCm - originX, advancedPlacement.SpeakerYCm - originY, advancedPlacement.SpeakerZCm,
                         wallE.FlatFraction, wallS.FlatFraction, wallW.FlatFraction, wallN.FlatFraction,
                         floorReflect, ceilingReflect, maxOrder, cancellationToken);
-                    images = TimeListenerEval(() => rectGeometry.ListenerImagesFor(
-                        advancedPlacement.ListenerXCm - originX, advancedPlacement.ListenerYCm - originY, advancedPlacement.ListenerZCm));
+                    images = TimeListenerEval(() => EvaluateImagesAtListener(rectGeometry,
+                        advancedPlacement.ListenerXCm - originX, advancedPlacement.ListenerYCm - originY, advancedPlacement.ListenerZCm,
+                        roomAim.X, roomAim.Y, roomAim.Z, roomDirectivity));
                     rectFromPoly = new RectangleFromPolygonInfo(originX, originY, wallE, wallS, wallW, wallN);
                 }
                 else
@@ -271,8 +272,10 @@ public partial class AcousticsEngine
                     // A polygon that yields no geometry contributes no images.
                     polyImages = !polyGeometry.HasValue
                         ? []
-                        : TimeListenerEval(() => polyGeometry.Value.ListenerImagesFor(
-                            advancedPlacement.ListenerXCm, advancedPlacement.ListenerYCm, advancedPlacement.ListenerZCm));
+                        : TimeListenerEval(() => EvaluatePolygonImagesAtListener(polyGeometry.Value, roomGain.Polygon,
+                            advancedPlacement.ListenerXCm, advancedPlacement.ListenerYCm, advancedPlacement.ListenerZCm,
+                            advancedPlacement.FloorReflectivityPercent, advancedPlacement.CeilingReflectivityPercent,
+                            advancedPlacement.UseFrequencyDependentAbsorption, roomAim.X, roomAim.Y, roomAim.Z, roomDirectivity));
                 }
             }
             else
@@ -289,8 +292,9 @@ public partial class AcousticsEngine
                     advancedPlacement.SpeakerXCm, advancedPlacement.SpeakerYCm, advancedPlacement.SpeakerZCm,
                     leftReflect, rightReflect, frontReflect, backReflect,
                     floorReflect, ceilingReflect, maxOrder, cancellationToken);
-                images = TimeListenerEval(() => roomImageGeometry.ListenerImagesFor(
-                    advancedPlacement.ListenerXCm, advancedPlacement.ListenerYCm, advancedPlacement.ListenerZCm));
+                images = TimeListenerEval(() => EvaluateImagesAtListener(roomImageGeometry,
+                    advancedPlacement.ListenerXCm, advancedPlacement.ListenerYCm, advancedPlacement.ListenerZCm,
+                    roomAim.X, roomAim.Y, roomAim.Z, roomDirectivity));
             }
             directDistance = DirectDistanceM(
                 advancedPlacement.SpeakerXCm, advancedPlacement.SpeakerYCm, advancedPlacement.SpeakerZCm,
@@ -335,8 +339,9 @@ public partial class AcousticsEngine
                             placed.SpeakerXCm - originXN, placed.SpeakerYCm - originYN, placed.SpeakerZCm,
                             wallEN.FlatFraction, wallSN.FlatFraction, wallWN.FlatFraction, wallNN.FlatFraction,
                             floorReflect, ceilingReflect, maxOrder, cancellationToken);
-                        secondImageSets.Add(TimeListenerEval(() => rectGeometryN.ListenerImagesFor(
-                            placed.ListenerXCm - originXN, placed.ListenerYCm - originYN, placed.ListenerZCm)));
+                        secondImageSets.Add(TimeListenerEval(() => EvaluateImagesAtListener(rectGeometryN,
+                            placed.ListenerXCm - originXN, placed.ListenerYCm - originYN, placed.ListenerZCm,
+                            roomAimN.Item1, roomAimN.Item2, roomAimN.Item3, roomDirectivity)));
                     }
                     else
                     {
@@ -346,8 +351,10 @@ public partial class AcousticsEngine
                             floorReflect, ceilingReflect, maxOrderPoly, placed.UseFrequencyDependentAbsorption, cancellationToken);
                         secondPolyImageSets.Add(!polyGeometryN.HasValue
                             ? []
-                            : TimeListenerEval(() => polyGeometryN.Value.ListenerImagesFor(
-                                placed.ListenerXCm, placed.ListenerYCm, placed.ListenerZCm)));
+                            : TimeListenerEval(() => EvaluatePolygonImagesAtListener(polyGeometryN.Value, roomGain.Polygon,
+                                placed.ListenerXCm, placed.ListenerYCm, placed.ListenerZCm,
+                                placed.FloorReflectivityPercent, placed.CeilingReflectivityPercent,
+                                placed.UseFrequencyDependentAbsorption, roomAimN.Item1, roomAimN.Item2, roomAimN.Item3, roomDirectivity)));
                     }
                 }
                 else
@@ -363,8 +370,9 @@ public partial class AcousticsEngine
                         placed.SpeakerXCm, placed.SpeakerYCm, placed.SpeakerZCm,
                         leftReflectN, rightReflectN, frontReflectN, backReflectN,
                         floorReflectN, ceilingReflectN, maxOrder, cancellationToken);
-                    secondImageSets.Add(TimeListenerEval(() => roomImageGeometryN.ListenerImagesFor(
-                        placed.ListenerXCm, placed.ListenerYCm, placed.ListenerZCm)));
+                    secondImageSets.Add(TimeListenerEval(() => EvaluateImagesAtListener(roomImageGeometryN,
+                        placed.ListenerXCm, placed.ListenerYCm, placed.ListenerZCm,
+                        roomAimN.Item1, roomAimN.Item2, roomAimN.Item3, roomDirectivity)));
                 }
             }
         }

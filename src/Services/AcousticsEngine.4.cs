@@ -518,7 +518,7 @@ public partial class AcousticsEngine
     /// branch and the whole system as the amplifier sees it, or null when
     /// the crossover mode has no electrical network to evaluate.
     /// </summary>
-    public static (List<double>, List<double>, List<double>)? SystemImpedanceOhms(
+    public static (List<double> WooferOhms, List<double> TweeterOhms, List<double> Ohms)? SystemImpedanceOhms(
         SimulationResult result,
         TweeterConfig tweeter,
         TwoWayCrossoverConfig twoWay,

@@ -10,7 +10,7 @@ using SpeakerBoxDesigner.Models;
 public partial class AcousticsEngine
 {
     // Branch and system impedance of a 3-way crossover; null when the mode has no network or no passive parts are available.
-    public static (List<double> WooferOhms, List<double> MidOhms, List<double> TweeterOhms, List<double> SystemOhms)? SystemImpedanceOhmsThreeWay(
+    public static (List<double> WooferOhms, List<double> MidOhms, List<double> TweeterOhms, List<double> Ohms)? SystemImpedanceOhmsThreeWay(
         SimulationResult result,
         MidrangeConfig midrange,
         TweeterConfig tweeter,

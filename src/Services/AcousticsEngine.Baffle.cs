@@ -154,7 +154,7 @@ public partial class AcousticsEngine
     /// <summary>Complex sum of all ways in dB, including the path delay from each way's offset.</summary>
     public static List<double> CombineWaysSpl(
         IReadOnlyList<double> frequencyHz,
-        IReadOnlyList<(double OffsetCm, IReadOnlyList<double> SplDb, IReadOnlyList<double>? PhaseRad)> ways)
+        params IReadOnlyList<(double OffsetCm, IReadOnlyList<double> SplDb, IReadOnlyList<double>? PhaseRad)> ways)
     {
         var result = new List<double>(frequencyHz.Count);
         for (var i = 0; i < frequencyHz.Count; i++)
@@ -178,7 +178,7 @@ public partial class AcousticsEngine
     /// <summary>Phase of the complex sum of all ways, including the path delay from each way's offset.</summary>
     public static List<double> CombineWaysPhaseRad(
         IReadOnlyList<double> frequencyHz,
-        IReadOnlyList<(double OffsetCm, IReadOnlyList<double> SplDb, IReadOnlyList<double>? PhaseRad)> ways)
+        params IReadOnlyList<(double OffsetCm, IReadOnlyList<double> SplDb, IReadOnlyList<double>? PhaseRad)> ways)
     {
         var result = new List<double>(frequencyHz.Count);
         for (var i = 0; i < frequencyHz.Count; i++)

@@ -684,7 +684,7 @@ public partial class AcousticsEngine
         return Math.Max(0.5 * portDiameterCm, 1.0);
     }
 
-    public static (bool, double) PortDepthFit(double internalDepthCm, double portDiameterCm, double portLengthCm)
+    public static (bool Fits, double Shortage) PortDepthFit(double internalDepthCm, double portDiameterCm, double portLengthCm)
     {
         double clearanceCm = PortClearanceCm(portDiameterCm);
         double neededCm = portLengthCm + clearanceCm;
@@ -717,6 +717,13 @@ public partial class AcousticsEngine
 
         return centers;
     }
+
+    /// <summary>Whether two openings on one face, given by cutout diameter, centre and flange
+    /// diameter, come closer than the baffle margin; the first one has the given faceplate shape.</summary>
+    public static bool OpeningsCollide(double diameterCm, double xCm, double yCm, double otherXCm, double otherYCm,
+        double otherDiameterCm, double flangeDiameterCm, double otherFlangeDiameterCm, string faceplate) =>
+        FaceplateGapCm(new BaffleOpening("", diameterCm, flangeDiameterCm, xCm, yCm, faceplate),
+            new BaffleOpening("", otherDiameterCm, otherFlangeDiameterCm, otherXCm, otherYCm)) < 1.4999;
 
     /// <summary>Checks every driver and port opening: whether its cutout fits inside the internal panel and its
     /// faceplate on the external face, and whether it comes closer than the margin to another opening.</summary>
@@ -752,22 +759,26 @@ public partial class AcousticsEngine
                 && Math.Abs(opening.OffsetYCm) + radiusCm + BoxBuildBaffleMarginCm <= internalHeightCm / 2.0;
             bool fitsFront = Math.Abs(opening.OffsetXCm + faceShiftXCm) + frontHalfWidthCm + BoxBuildBaffleMarginCm <= externalWidthCm / 2.0
                 && Math.Abs(opening.OffsetYCm + faceShiftYCm) + frontHalfHeightCm + BoxBuildBaffleMarginCm <= externalHeightCm / 2.0;
-            bool overlaps = false;
+            var collidingWith = new List<string>();
             for (int j = 0; j < openings.Count; j++)
             {
                 // The threshold is just under BoxBuildBaffleMarginCm, so a gap equal to the margin
                 // passes despite rounding.
                 if (i != j && FaceplateGapCm(opening, openings[j]) < 1.4999)
                 {
-                    overlaps = true;
-                    break;
+                    collidingWith.Add(openings[j].Kind);
                 }
             }
+            bool overlaps = collidingWith.Count > 0;
 
             // Both openings of a close pair are flagged, since each is checked against every
             // other.
             results.Add(new BafflePlacementResult(opening.Kind, opening.OffsetXCm, opening.OffsetYCm, opening.DiameterCm,
-                opening.FlangeDiameterCm, fitsInside && fitsFront, overlaps, opening.Faceplate, opening.FlatsCm));
+                opening.FlangeDiameterCm, fitsInside && fitsFront, overlaps, opening.Faceplate, opening.FlatsCm)
+            {
+                CollidingWith = collidingWith,
+                OffsetChamberDepthCm = faceShiftXCm != 0.0 ? opening.OffsetXCm : opening.OffsetYCm
+            });
         }
 
         return results;

@@ -22,6 +22,15 @@ public sealed class CalculationProgress
     /// several entries.</summary>
     public sealed record Step(string Key, string Label);
 
+    /// <summary>A run id as <see cref="Start"/> returns it; it converts to and from the plain
+    /// int id, so callers may keep either.</summary>
+    public readonly record struct Run(int Id)
+    {
+        public static implicit operator Run(int id) => new(id);
+
+        public static implicit operator int(Run run) => run.Id;
+    }
+
     /// <summary>
     /// Injectable clock; every timestamp comes from it, so tests can control elapsed times.
     /// </summary>

@@ -17,13 +17,13 @@ public static class RoomSetupExtensions
     /// L or U shape is described by its footprint.
     /// </summary>
     public static double WidthCmSafe(this RoomSetup room)
-        => Math.Max(room.RoomGain.Polygon.BoundingBoxCm().WidthCm, 1.0);
+        => Math.Max(room.RoomGain.Polygon.BoundingBoxCm() is var b ? b.MaxX - b.MinX : 0, 1.0);
 
     /// <summary>
     /// Same 1 cm floor as the width: a degenerate footprint gives 1, never 0.
     /// </summary>
     public static double LengthCmSafe(this RoomSetup room)
-        => Math.Max(room.RoomGain.Polygon.BoundingBoxCm().LengthCm, 1.0);
+        => Math.Max(room.RoomGain.Polygon.BoundingBoxCm() is var b ? b.MaxY - b.MinY : 0, 1.0);
 
     /// <summary>
     /// An unset height (0) also floors to 1 cm. DimensionsValid is what tells whether the height
