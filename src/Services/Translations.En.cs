@@ -11,6 +11,7 @@ public static partial class Translations
     static Translations()
     {
         foreach (var (k, v) in En) All["en"][k] = v;
+        foreach (var (k, v) in ManualEn) All["en"][k] = v;
     }
 
     private static readonly Dictionary<string, string> En = new()
@@ -22,11 +23,11 @@ public static partial class Translations
         ["advplace_arrival_time"] = "Match arrival times at the listener",
         ["advplace_arrival_time_help"] = "Delays the nearer speakers so that every speaker's sound reaches the listener at the same time.",
         ["advplace_diagram_side"] = "Side view",
-        ["advplace_diagram_side_axes"] = "X: length, Z: height",
+        ["advplace_diagram_side_axes"] = "Y: front–back, Z: height",
         ["advplace_diagram_top"] = "Top view",
-        ["advplace_diagram_top_axes"] = "X: length, Y: width",
+        ["advplace_diagram_top_axes"] = "X: left–right, Y: front–back",
         ["advplace_driverheight_exact"] = "Exact height per driver",
-        ["advplace_driverheight_exact_warn"] = "Per-driver heights make the calculation slower.",
+        ["advplace_driverheight_exact_warn"] = "Per-driver heights run a separate room calculation for each driver, which takes longer.",
         ["advplace_driverheight_fromenclosure"] = "From the enclosure's driver positions",
         ["advplace_driverheight_label"] = "Driver heights",
         ["advplace_driverheight_mid"] = "Midrange height",
@@ -40,7 +41,7 @@ public static partial class Translations
         ["advplace_scattering_low"] = "Low",
         ["advplace_scattering_medium"] = "Medium",
         ["advplace_scattering_off"] = "Off",
-        ["advplace_scattering_values"] = "Scattering: {0} at 1 kHz, {1} at 8 kHz; the mirror reflection drops by {3} dB at 1 kHz and {4} dB at 8 kHz (reflection order {2}).",
+        ["advplace_scattering_values"] = "Scattered: {0}% at 1 kHz, {1}% at 8 kHz. After {2} reflections {3}% (1 kHz) and {4}% (8 kHz) of the energy is still mirror-like.",
         ["advplace_speakerN_heading"] = "Speaker {0}",
         ["advplace_speaker_count"] = "Number of speakers",
         ["advplace_speaker_count_flat_help"] = "{0} speakers are modelled; their responses are summed at the listener.",
@@ -57,8 +58,8 @@ public static partial class Translations
         ["advplace_speaker_xo_lp_slope"] = "Low-pass slope",
         ["advplace_speaker_xo_slope_option"] = "{0} dB/oct",
         ["advplace_speaker_xo_toggle"] = "Speaker crossover",
-        ["advplace_x_label"] = "X (along length)",
-        ["advplace_y_label"] = "Y (along width)",
+        ["advplace_x_label"] = "X (left–right)",
+        ["advplace_y_label"] = "Y (front–back)",
         ["advplace_z_label"] = "Z (height)",
         ["app_title"] = "Speaker Box Designer",
         ["bafflestep_apply"] = "Include baffle step in the response",
@@ -71,9 +72,9 @@ public static partial class Translations
         ["bafflestep_correction_freq_reset"] = "Reset to automatic",
         ["bafflestep_correction_frequency"] = "Correction frequency",
         ["bafflestep_correction_help"] = "A parallel resistor and inductor in series with the woofer that lowers the treble to make up for the baffle step.",
-        ["bafflestep_from_box"] = "Baffle size comes from the box builder.",
+        ["bafflestep_from_box"] = "The baffle size and edge chamfers come from the box builder.",
         ["bafflestep_group"] = "Baffle step",
-        ["bafflestep_taper"] = "Driver size taper",
+        ["bafflestep_taper"] = "Include the driver's own size",
         ["boxbuild_chamfer_cuts_opening"] = "The chamfer cuts into: {0}.",
         ["boxbuild_chamfer_help"] = "Depth of the chamfer on the front edges; it softens the baffle step.",
         ["boxbuild_chamfer_needs_backing"] = "A {0} cm chamfer needs panels at least {1} cm thick behind it.",
@@ -395,7 +396,7 @@ public static partial class Translations
         ["measure_import_offset_auto"] = "Match to prediction",
         ["measure_import_offset_zero"] = "Zero",
         ["measure_import_ok"] = "Loaded {0} ({1} points).",
-        ["measure_import_points"] = "Show",
+        ["measure_import_points"] = "points",
         ["measure_import_predicted_label"] = "{0} (predicted)",
         ["measure_import_predicted_needs_room"] = "The predicted curve for a room measurement needs room modelling turned on.",
         ["measure_import_remove"] = "Remove",
@@ -600,7 +601,7 @@ public static partial class Translations
         ["results_smoothing_label"] = "Smoothing",
         ["results_smoothing_off"] = "Off",
         ["results_smoothing_psychoacoustic"] = "Psychoacoustic",
-        ["results_smoothing_too_fine"] = "(finer than the calculation)",
+        ["results_smoothing_too_fine"] = "finer than the calculation",
         ["results_stat_f3_freefield"] = "F3 (free field)",
         ["results_stat_f3_listener"] = "F3 (at listener)",
         ["results_stat_f3_room"] = "F3 (in room)",
