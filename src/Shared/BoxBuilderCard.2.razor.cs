@@ -40,7 +40,7 @@ public partial class BoxBuilderCard
         AcousticsEngine.LayoutPortGroup(
             BoxGeometryConfig.OpeningsPerWall(RearPortWall, RearPortCount),
             Enclosure.RearPortDiameterCm,
-            Geometry.RearPortOffsetXCm, Geometry.RearPortOffsetYCm, atBottomLeft: true);
+            Geometry.RearPortOffsetXCm, Geometry.RearPortOffsetYCm, horizontal: true);
 
     // Switching walls on a linked card carries the rear port's position back
     // to centered along the wall (the neutral reference through the divider).
@@ -211,7 +211,7 @@ public partial class BoxBuilderCard
         }
         else if (IsRadiator)
             AdoptRadiatorCutouts();
-        else if (Enclosure.Type is EnclosureType.ClosedBox)
+        else if (Enclosure.Type is EnclosureType.Sealed)
         {
             Geometry.PortDiameterCm = 0;
             Geometry.NumberOfPorts = 0;
@@ -316,7 +316,7 @@ public partial class BoxBuilderCard
     /// Only these types carry a tuning frequency that the card follows.
     /// </summary>
     private bool LinkedTuning =>
-        IsLinked && Enclosure.Type is EnclosureType.Reflex or EnclosureType.Passive4 or EnclosureType.Opposed4 or EnclosureType.Bandpass6;
+        IsLinked && Enclosure.Type is EnclosureType.Vented or EnclosureType.Bandpass or EnclosureType.Bandpass6;
 
     private bool IsRadiator => IsLinked ? Enclosure.IsPassiveRadiator : Geometry.PortIsRadiator;
     private bool IsBandpassBox => IsLinked && Enclosure.IsBandpass;
@@ -366,7 +366,7 @@ public partial class BoxBuilderCard
         Geometry.PortIsRadiator = true;
         if (Geometry.PortDiameterCm <= 0 || sdChanged || wasRadiator)
         {
-            Geometry.PortDiameterCm = EstimateCutoutDiameterCm(Enclosure.PassiveRadiatorSd);
+            Geometry.PortDiameterCm = EstimateCutoutDiameterCm(Enclosure.PassiveRadiatorSd, null);
             // Default radiator depth is a third of the opening, e.g. 21 cm gives 7.0 cm.
             Geometry.PortLengthCm = Math.Round(Geometry.PortDiameterCm / 3.0, 1);
             Geometry.PortFlangeDiameterCm =

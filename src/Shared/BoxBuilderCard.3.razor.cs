@@ -34,7 +34,7 @@ public partial class BoxBuilderCard : ComponentBase, IAsyncDisposable
     }
 
     // This cabinet's port group, laid out by the engine against its wall.
-    private List<(double Item1, double Item2)> PortGroupOpenings() =>
+    private List<(double OffsetX, double OffsetY)> PortGroupOpenings() =>
         AcousticsEngine.LayoutPortGroup(Geometry.PortsPerWall, PortAlongCm(Geometry.PortsHorizontal),
             Geometry.PortOffsetXCm, Geometry.PortOffsetYCm, Geometry.PortsHorizontal);
 
@@ -83,7 +83,7 @@ public partial class BoxBuilderCard : ComponentBase, IAsyncDisposable
         rows.Add(Array.Empty<string>());
         rows.Add(new[] { "cutout", "diameter_cm", "offset_x_cm", "offset_y_cm", "panel", "depth_cm" });
 
-        foreach (var (visual, d, x, y, _, flangeDiameter) in GetBoxBuildDriverItems(withAirflowPathway: false))
+        foreach (var (visual, d, x, y, _, flangeDiameter) in GetBoxBuildDriverItems(reachFromFace: false))
         {
             // With a divider, the driver cutouts belong on the "divider"
             // panel; otherwise they are front cutouts.
@@ -221,7 +221,7 @@ public partial class BoxBuilderCard : ComponentBase, IAsyncDisposable
         var dividerHoles = new List<CabinetHole>();
 
         // Drivers, and with a divider, their cutouts go on the divider.
-        foreach (var (visual, d, x, y, _, flangeDiameter) in GetBoxBuildDriverItems(withAirflowPathway: false))
+        foreach (var (visual, d, x, y, _, flangeDiameter) in GetBoxBuildDriverItems(reachFromFace: false))
         {
             var hole = new CabinetHole(T("tools_boxbuild_row_" + visual), d, x, y);
             (bb.DividerCm > 0 && visual == "driver" ? dividerHoles : frontHoles).Add(hole);
@@ -320,7 +320,7 @@ public partial class BoxBuilderCard : ComponentBase, IAsyncDisposable
             new(T(LineBackPanelKey(lineEnd)), bb.FrontBackWCm, lineBackH, Geometry.BackWallCm, 1, backHoles),
             new(T("tools_boxbuild_panel_left"), bb.LeftRightWCm, bb.LeftRightHCm, Geometry.SideWallCm, 1, sideHoles),
             new(T("tools_boxbuild_panel_right"), bb.LeftRightWCm, bb.LeftRightHCm, Geometry.SideWallCm, 1, sideHolesMirrored),
-            new(T(lineTop < bb.TopBottomHCm ? "tools_boxbuild_panel_top_line" : "tools_boxbuild_panel_top"), bb.TopBottomWCm, lineTop, Geometry.TopBottomWallCm, 1),
+            new(T(lineTop < bb.TopBottomHCm ? "tools_boxbuild_panel_top_line" : "tools_boxbuild_panel_top"), bb.TopBottomWCm, lineTop, Geometry.TopBottomWallCm, 1, []),
             new(T(lineBot < bb.TopBottomHCm ? "tools_boxbuild_panel_bottom_line" : "tools_boxbuild_panel_bottom"), bb.TopBottomWCm, lineBot, Geometry.TopBottomWallCm, 1, bottomHoles),
         };
 
@@ -339,7 +339,7 @@ public partial class BoxBuilderCard : ComponentBase, IAsyncDisposable
                 // Shelves use the main thickness, not a per-panel one.
                 panels.Add(new CabinetPanel(
                     T("tools_boxbuild_panel_line_divider"),
-                    bb.FrontBackWCm, length, Geometry.ThicknessCm, count));
+                    bb.FrontBackWCm, length, Geometry.ThicknessCm, count, []));
             }
         }
 
@@ -434,7 +434,7 @@ public partial class BoxBuilderCard : ComponentBase, IAsyncDisposable
             (T("tools_boxbuild_result_volume"), bb.InternalVolumeLiters.ToString("0.00", CultureInfo.InvariantCulture) + " L"),
         };
         // These are the plain panel rows for the table, with no holes attached.
-        var panels = CutListPanels(bb).Select(p => new CabinetPanel(p.Item1, p.Item2, p.Item3, p.Item4, p.Item5)).ToList();
+        var panels = CutListPanels(bb).Select(p => new CabinetPanel(p.Item1, p.Item2, p.Item3, p.Item4, p.Item5, [])).ToList();
         // Only the panels which have holes are drawn.
         var drawn = PanelsWithHoles(bb).Where(p => p.Holes.Count > 0).ToList();
         var tableHeadings = new[] { "pdf_panel", "pdf_size", "pdf_thickness", "pdf_quantity", "pdf_hole", "pdf_diameter", "pdf_position", "pdf_deep" }

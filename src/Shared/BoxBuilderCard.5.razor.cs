@@ -148,9 +148,9 @@ public partial class BoxBuilderCard : ComponentBase, IAsyncDisposable
         Geometry.Specified = true;
         // The calculator runs first so the retune reads the volume for the new dimensions. It runs
         // again so the outputs reflect the new port length.
-        RunBoxBuildCalculator(runSolver: true);
+        RunBoxBuildCalculator(allowGeometryWrites: true);
         RetunePortLength();
-        RunBoxBuildCalculator(runSolver: true);
+        RunBoxBuildCalculator(allowGeometryWrites: true);
         if (LinkedPort)
             await OnEnclosurePortChanged.InvokeAsync();
         else
@@ -160,30 +160,30 @@ public partial class BoxBuilderCard : ComponentBase, IAsyncDisposable
     private async Task RunBoxBuildCalculatorAndRetunePort()
     {
         Geometry.Specified = true;
-        RunBoxBuildCalculator(runSolver: true);
+        RunBoxBuildCalculator(allowGeometryWrites: true);
         RetunePortLength();
-        RunBoxBuildCalculator(runSolver: true);
+        RunBoxBuildCalculator(allowGeometryWrites: true);
         await OnGeometryChanged.InvokeAsync();
     }
 
     private async Task RefreshDerivedOutputAndRetunePort()
     {
-        RunBoxBuildCalculator(runSolver: true);
+        RunBoxBuildCalculator(allowGeometryWrites: true);
         RetunePortLength();
-        RunBoxBuildCalculator(runSolver: true);
+        RunBoxBuildCalculator(allowGeometryWrites: true);
         await OnGeometryChanged.InvokeAsync();
     }
 
     private async Task RefreshDerivedOutputOnly()
     {
-        RunBoxBuildCalculator(runSolver: true);
+        RunBoxBuildCalculator(allowGeometryWrites: true);
         await OnGeometryChanged.InvokeAsync();
     }
 
     private async Task RunBoxBuildCalculatorIfCalculated()
     {
         Geometry.Specified = true;
-        RunBoxBuildCalculator(runSolver: true);
+        RunBoxBuildCalculator(allowGeometryWrites: true);
         await OnGeometryChanged.InvokeAsync();
     }
 
@@ -191,7 +191,7 @@ public partial class BoxBuilderCard : ComponentBase, IAsyncDisposable
     {
         Geometry.Specified = true;
         AutoArrangeBoxBuildPlacement();
-        RunBoxBuildCalculator(runSolver: true);
+        RunBoxBuildCalculator(allowGeometryWrites: true);
         await OnGeometryChanged.InvokeAsync();
     }
 }

@@ -203,13 +203,16 @@ public partial class BoxBuilderCard
             // Items of kind "driver" sit in the front chamber; every other kind is measured
             // against the rear chamber.
             BoxBuildDriverDepthFits = driverItems
-                .Select(d => AcousticsEngine.DriverDepthFit(chamber: d.Kind == "driver" ? frontChamberDepth : rearChamberDepth,
-                    ringDiameter: d.RingDiameter, magnetDiameter: d.MagnetDiameter, magnetDepth: d.MagnetDepth))
+                .Select(d =>
+                {
+                    var (fits, spare) = AcousticsEngine.DriverDepthFit(d.Kind == "driver" ? frontChamberDepth : rearChamberDepth, d.DepthCm);
+                    return (d.Kind, fits, spare);
+                })
                 .ToList();
 
             var driverHoles = driverItems.Select(d => new AcousticsEngine.BaffleOpening(
-                d.Kind, d.BaffleDiameter, d.Item6, d.Item3, d.Item4,
-                FaceplateOf(d.Kind).Shape, FaceplateOf(d.Kind).LengthCm)).ToList();
+                d.Kind, d.CutoutDiameterCm, d.Item6, d.Item3, d.Item4,
+                FaceplateOf(d.Kind).Shape, FaceplateOf(d.Kind).FlatsCm)).ToList();
 
             // Port group span on the wall it is cut into.
             var faceExtent = Geometry.PortWall switch
@@ -225,7 +228,7 @@ public partial class BoxBuilderCard
                     Geometry.ExternalWidthCm, Geometry.ExternalHeightCm, driverHoles,
                     hasPort ? Geometry.PortDiameterCm : 0.0, hasPort ? Geometry.PortFlangeDiameterCm : 0.0,
                     hasPort ? Geometry.NumberOfPorts : 0, Geometry.PortOffsetXCm, Geometry.PortOffsetYCm, Geometry.PortsHorizontal,
-                    0.0, 0.0, FaceplateOf("port").Shape, FaceplateOf("port").LengthCm);
+                    0.0, 0.0, FaceplateOf("port").Shape, FaceplateOf("port").FlatsCm);
             }
             else
             {
@@ -239,7 +242,7 @@ public partial class BoxBuilderCard
                     Geometry.PortsPerWall, Geometry.PortOffsetXCm, Geometry.PortOffsetYCm, Geometry.PortsHorizontal,
                     Geometry.PortWall is "side" or "sides" ? DepthFaceShiftCm : 0.0,
                     Geometry.PortWall == "bottom" ? DepthFaceShiftCm : 0.0,
-                    FaceplateOf("port").Shape, FaceplateOf("port").LengthCm)
+                    FaceplateOf("port").Shape, FaceplateOf("port").FlatsCm)
                 : [];
                 // Driver results and port results go into one list, so both show up in the
                 // placement display.
@@ -284,7 +287,7 @@ public partial class BoxBuilderCard
                     "sides" => wInt / 2.0,
                     _ => rearChamberDepth
                 };
-                var fitsRear = AcousticsEngine.PortDepthFit(rearPortChamber, rearBore, rearInside);
+                (bool Fits, double Shortage) fitsRear = AcousticsEngine.PortDepthFit(rearPortChamber, rearBore, rearInside);
                 if (!fitsRear.Fits)
                 {
                     RearPortProblems.Add(T("tools_boxbuild_rearport_too_long", (-fitsRear.Shortage).ToString("0.0")));
@@ -334,7 +337,7 @@ public partial class BoxBuilderCard
             // and each colliding kind is listed once.
             BoxBuildDriverPortCollisions = hasPort && !IsBandpassBox
                 ? driverItems.Where(d => portOpenings.Any(p => AcousticsEngine.OpeningsCollide(
-                    d.BaffleDiameter, Geometry.DriverOffsetXCm, Geometry.DriverOffsetYCm,
+                    d.CutoutDiameterCm, Geometry.DriverOffsetXCm, Geometry.DriverOffsetYCm,
                     p.OffsetX, p.OffsetY, divider, frontWall, frontWall, FaceplateOf(d.Kind).Shape)))
                     .Select(item => item.Kind).Distinct().ToList()
                 : [];

@@ -10,7 +10,7 @@ using Microsoft.AspNetCore.Components;
 using Microsoft.JSInterop;
 using SpeakerBoxDesigner.Models;
 using SpeakerBoxDesigner.Services;
-using SpeakerBoxDesigner.Services.AcousticsEngine;
+using static SpeakerBoxDesigner.Services.AcousticsEngine;
 
 namespace SpeakerBoxDesigner.Shared;
 
@@ -53,9 +53,9 @@ public partial class BoxBuilderCard : ComponentBase, IAsyncDisposable
     private BoxBuildCutList BoxBuildResult;
 
     // The cut list's baffle fit: whether the chosen driver fits, and the baffle depth.
-    private (bool Fits, double BaffleCm)? BoxBuildDepthFit;
+    private (bool Fits, double SpareCm)? BoxBuildDepthFit;
 
-    private List<(string Key, bool Fits, double NeedCm)> BoxBuildDriverDepthFits;
+    private List<(string Kind, bool Fits, double SpareCm)> BoxBuildDriverDepthFits;
 
     private List<BafflePlacementResult> BoxBuildPlacement; // driver placement fit across the baffle
 
@@ -354,6 +354,18 @@ public partial class BoxBuilderCard : ComponentBase, IAsyncDisposable
     }
 
     private static string Mm(double v) => v.ToString("0.#", CultureInfo.InvariantCulture);
+
+    /// <summary>A length in a CSV cell, e.g. 45.25.</summary>
+    private static string Xi(double v, CultureInfo culture) => v.ToString("0.##", culture);
+
+    /// <summary>A length in the PDF summary, one decimal as in the results table.</summary>
+    private static string Xj(double v) => v.ToString("0.0", CultureInfo.InvariantCulture);
+
+    /// <summary>A length on a 3-D board label, e.g. 45.3.</summary>
+    private static string uo(double cm) => cm.ToString("0.#", CultureInfo.InvariantCulture);
+
+    /// <summary>A way still parked on the (0,0) default is not placed.</summary>
+    private static bool IsDefaultPlacement(double offsetXCm, double offsetYCm) => offsetXCm == 0 && offsetYCm == 0;
 
     /// <summary>
     /// Use is printed as a whole percentage, so 0.734 reads 73.

@@ -2,7 +2,6 @@ using Microsoft.AspNetCore.Components;
 using Microsoft.JSInterop;
 using SpeakerBoxDesigner.Models;
 using SpeakerBoxDesigner.Services;
-using BoxSim = SpeakerBoxDesigner.Services.BoxSimulationContext;
 
 namespace SpeakerBoxDesigner.Shared;
 

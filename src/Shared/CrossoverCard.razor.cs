@@ -4,7 +4,7 @@ using System.Globalization;
 using System.Threading.Tasks;
 using Microsoft.AspNetCore.Components;
 using Microsoft.JSInterop;
-using SpeakerBoxDesigner.Model;
+using SpeakerBoxDesigner.Models;
 using SpeakerBoxDesigner.Services;
 
 namespace SpeakerBoxDesigner.Shared;

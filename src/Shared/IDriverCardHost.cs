@@ -1,6 +1,6 @@
 using Microsoft.AspNetCore.Components;
 using SpeakerBoxDesigner.Models;
-using SpeakerBoxDesigner.Services.TsSolver;
+using static SpeakerBoxDesigner.Services.TsSolver;
 
 namespace SpeakerBoxDesigner.Shared;
 

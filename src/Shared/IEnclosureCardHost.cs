@@ -1,5 +1,4 @@
 using SpeakerBoxDesigner.Models;
-using SpeakerBoxDesigner.Services.BoxCalculator;
 
 namespace SpeakerBoxDesigner.Shared;
 

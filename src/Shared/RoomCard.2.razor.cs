@@ -742,7 +742,7 @@ public partial class RoomCard : CardBase<IRoomCardHost>
         __builder.CloseElement();__builder.AddMarkupContent(548, "\n            ");__builder.OpenElement(549, "select");
         // The selected value comes from SpeakerDesignSelectValue and is set one way. Changes go
         // through OnSpeakerDesignChanged instead of a two-way binding.
-        __builder.AddAttribute(550, "value", SpeakerDesignSelectValue(speakerIndex: 1));
+        __builder.AddAttribute(550, "value", SpeakerDesignSelectValue(oneBasedIndex: 1));
         __builder.AddAttribute(551, "onchange", global::Microsoft.AspNetCore.Components.EventCallback.Factory.Create<global::Microsoft.AspNetCore.Components.ChangeEventArgs>(this, e => OnSpeakerDesignChanged(1, e)));
                 for (var pi = 0; pi < Workspace.Projects.Count; pi++)
                 {
@@ -800,13 +800,13 @@ public partial class RoomCard : CardBase<IRoomCardHost>
         // Frequencies are limited to 0..20000 Hz by the input attributes only. Parsing and storing
         // happen in OnSpeakerCrossoverFrequencyChanged.
         __builder.AddAttribute(588, "value", Room.Placement.SpeakerCrossoverFor(1).HighPassHz);
-        __builder.AddAttribute(589, "onchange", global::Microsoft.AspNetCore.Components.EventCallback.Factory.Create<global::Microsoft.AspNetCore.Components.ChangeEventArgs>(this, e => OnSpeakerCrossoverFrequencyChanged(1, isHighPass: true, e)));
+        __builder.AddAttribute(589, "onchange", global::Microsoft.AspNetCore.Components.EventCallback.Factory.Create<global::Microsoft.AspNetCore.Components.ChangeEventArgs>(this, e => OnSpeakerCrossoverFrequencyChanged(1, highPass: true, e)));
         __builder.CloseElement();        __builder.CloseElement();__builder.AddMarkupContent(590, "\n            ");__builder.OpenElement(591, "div");
         __builder.AddAttribute(592, "class", "field");__builder.OpenElement(593, "label");
         __builder.AddContent(594, T("advplace_speaker_xo_hp_slope"));
         __builder.CloseElement();__builder.AddMarkupContent(595, "\n                ");__builder.OpenElement(596, "select");
         __builder.AddAttribute(597, "value", Room.Placement.SpeakerCrossoverFor(1).HighPassSlopeDbPerOctave);
-        __builder.AddAttribute(598, "onchange", global::Microsoft.AspNetCore.Components.EventCallback.Factory.Create<global::Microsoft.AspNetCore.Components.ChangeEventArgs>(this, e => OnSpeakerCrossoverSlopeChanged(1, isHighPass: true, e)));
+        __builder.AddAttribute(598, "onchange", global::Microsoft.AspNetCore.Components.EventCallback.Factory.Create<global::Microsoft.AspNetCore.Components.ChangeEventArgs>(this, e => OnSpeakerCrossoverSlopeChanged(1, highPass: true, e)));
                     // Both slope selects offer exactly RoomSetupExtensions.CrossoverSlopeOptions.
                     // A stored slope outside that list has no matching option to show.
                     foreach (var s in RoomSetupExtensions.CrossoverSlopeOptions)
@@ -824,13 +824,13 @@ public partial class RoomCard : CardBase<IRoomCardHost>
         __builder.AddAttribute(611, "min", "0");
         __builder.AddAttribute(612, "max", "20000");
         __builder.AddAttribute(613, "value", Room.Placement.SpeakerCrossoverFor(1).LowPassHz);
-        __builder.AddAttribute(614, "onchange", global::Microsoft.AspNetCore.Components.EventCallback.Factory.Create<global::Microsoft.AspNetCore.Components.ChangeEventArgs>(this, e => OnSpeakerCrossoverFrequencyChanged(1, isHighPass: false, e)));
+        __builder.AddAttribute(614, "onchange", global::Microsoft.AspNetCore.Components.EventCallback.Factory.Create<global::Microsoft.AspNetCore.Components.ChangeEventArgs>(this, e => OnSpeakerCrossoverFrequencyChanged(1, highPass: false, e)));
         __builder.CloseElement();        __builder.CloseElement();__builder.AddMarkupContent(615, "\n            ");__builder.OpenElement(616, "div");
         __builder.AddAttribute(617, "class", "field");__builder.OpenElement(618, "label");
         __builder.AddContent(619, T("advplace_speaker_xo_lp_slope"));
         __builder.CloseElement();__builder.AddMarkupContent(620, "\n                ");__builder.OpenElement(621, "select");
         __builder.AddAttribute(622, "value", Room.Placement.SpeakerCrossoverFor(1).LowPassSlopeDbPerOctave);
-        __builder.AddAttribute(623, "onchange", global::Microsoft.AspNetCore.Components.EventCallback.Factory.Create<global::Microsoft.AspNetCore.Components.ChangeEventArgs>(this, e => OnSpeakerCrossoverSlopeChanged(1, isHighPass: false, e)));
+        __builder.AddAttribute(623, "onchange", global::Microsoft.AspNetCore.Components.EventCallback.Factory.Create<global::Microsoft.AspNetCore.Components.ChangeEventArgs>(this, e => OnSpeakerCrossoverSlopeChanged(1, highPass: false, e)));
                     foreach (var s in RoomSetupExtensions.CrossoverSlopeOptions)
                     {__builder.OpenElement(624, "option");
         __builder.AddAttribute(625, "value", s);
@@ -992,13 +992,13 @@ public partial class RoomCard : CardBase<IRoomCardHost>
         __builder.AddAttribute(755, "min", "0");
         __builder.AddAttribute(756, "max", "20000");
         __builder.AddAttribute(757, "value", Room.Placement.SpeakerCrossoverFor(spkIdx).HighPassHz);
-        __builder.AddAttribute(758, "onchange", global::Microsoft.AspNetCore.Components.EventCallback.Factory.Create<global::Microsoft.AspNetCore.Components.ChangeEventArgs>(this, e => OnSpeakerCrossoverFrequencyChanged(spkIdx, isHighPass: true, e)));
+        __builder.AddAttribute(758, "onchange", global::Microsoft.AspNetCore.Components.EventCallback.Factory.Create<global::Microsoft.AspNetCore.Components.ChangeEventArgs>(this, e => OnSpeakerCrossoverFrequencyChanged(spkIdx, highPass: true, e)));
         __builder.CloseElement();        __builder.CloseElement();__builder.AddMarkupContent(759, "\n            ");__builder.OpenElement(760, "div");
         __builder.AddAttribute(761, "class", "field");__builder.OpenElement(762, "label");
         __builder.AddContent(763, T("advplace_speaker_xo_hp_slope"));
         __builder.CloseElement();__builder.AddMarkupContent(764, "\n                ");__builder.OpenElement(765, "select");
         __builder.AddAttribute(766, "value", Room.Placement.SpeakerCrossoverFor(spkIdx).HighPassSlopeDbPerOctave);
-        __builder.AddAttribute(767, "onchange", global::Microsoft.AspNetCore.Components.EventCallback.Factory.Create<global::Microsoft.AspNetCore.Components.ChangeEventArgs>(this, e => OnSpeakerCrossoverSlopeChanged(spkIdx, isHighPass: true, e)));
+        __builder.AddAttribute(767, "onchange", global::Microsoft.AspNetCore.Components.EventCallback.Factory.Create<global::Microsoft.AspNetCore.Components.ChangeEventArgs>(this, e => OnSpeakerCrossoverSlopeChanged(spkIdx, highPass: true, e)));
                     foreach (var s in RoomSetupExtensions.CrossoverSlopeOptions)
                     {__builder.OpenElement(768, "option");
         __builder.AddAttribute(769, "value", s);
@@ -1014,13 +1014,13 @@ public partial class RoomCard : CardBase<IRoomCardHost>
         __builder.AddAttribute(780, "min", "0");
         __builder.AddAttribute(781, "max", "20000");
         __builder.AddAttribute(782, "value", Room.Placement.SpeakerCrossoverFor(spkIdx).LowPassHz);
-        __builder.AddAttribute(783, "onchange", global::Microsoft.AspNetCore.Components.EventCallback.Factory.Create<global::Microsoft.AspNetCore.Components.ChangeEventArgs>(this, e => OnSpeakerCrossoverFrequencyChanged(spkIdx, isHighPass: false, e)));
+        __builder.AddAttribute(783, "onchange", global::Microsoft.AspNetCore.Components.EventCallback.Factory.Create<global::Microsoft.AspNetCore.Components.ChangeEventArgs>(this, e => OnSpeakerCrossoverFrequencyChanged(spkIdx, highPass: false, e)));
         __builder.CloseElement();        __builder.CloseElement();__builder.AddMarkupContent(784, "\n            ");__builder.OpenElement(785, "div");
         __builder.AddAttribute(786, "class", "field");__builder.OpenElement(787, "label");
         __builder.AddContent(788, T("advplace_speaker_xo_lp_slope"));
         __builder.CloseElement();__builder.AddMarkupContent(789, "\n                ");__builder.OpenElement(790, "select");
         __builder.AddAttribute(791, "value", Room.Placement.SpeakerCrossoverFor(spkIdx).LowPassSlopeDbPerOctave);
-        __builder.AddAttribute(792, "onchange", global::Microsoft.AspNetCore.Components.EventCallback.Factory.Create<global::Microsoft.AspNetCore.Components.ChangeEventArgs>(this, e => OnSpeakerCrossoverSlopeChanged(spkIdx, isHighPass: false, e)));
+        __builder.AddAttribute(792, "onchange", global::Microsoft.AspNetCore.Components.EventCallback.Factory.Create<global::Microsoft.AspNetCore.Components.ChangeEventArgs>(this, e => OnSpeakerCrossoverSlopeChanged(spkIdx, highPass: false, e)));
                     foreach (var s in RoomSetupExtensions.CrossoverSlopeOptions)
                     {__builder.OpenElement(793, "option");
         __builder.AddAttribute(794, "value", s);

@@ -1,5 +1,4 @@
 using Microsoft.AspNetCore.Components;
-using SpeakerBoxDesigner.Shared.Helpers;
 
 namespace SpeakerBoxDesigner.Shared
 {

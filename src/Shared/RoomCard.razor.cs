@@ -387,7 +387,7 @@ public partial class RoomCard : CardBase<IRoomCardHost>
 
     /// <summary>The calculation mode shown; a switched-off room stays "simple" while that was the user's choice for it.</summary>
     private RoomCalculationMode Mode =>
-        RoomSetupExtensions.CalculationMode(Room) == RoomCalculationMode.Off && ReferenceEquals(_simpleChosenFor, Room.RoomGain)
+        RoomSetupExtensions.CalculationMode(Room) == RoomCalculationMode.None && ReferenceEquals(_simpleChosenFor, Room.RoomGain)
             ? RoomCalculationMode.Simple
             : RoomSetupExtensions.CalculationMode(Room);
 

@@ -8,15 +8,6 @@ using System.Text;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 using Microsoft.AspNetCore.StaticFiles;
-using SpeakerBoxDesigner.BuildInfo;
-using SpeakerBoxDesigner.Controllers;
-using SpeakerBoxDesigner.Shared.Dsp;
-using SpeakerBoxDesigner.Shared.Dsp.Contracts;
-using SpeakerBoxDesigner.Shared.Enclosure;
-using SpeakerBoxDesigner.Shared.Enclosure.Contracts;
-using SpeakerBoxDesigner.Shared.Helpers;
-using SpeakerBoxDesigner.Shared.Models;
-using TsMeasurement = SpeakerBoxDesigner.Shared.Models.MeasurementType;
 
 namespace SpeakerBoxDesigner.Shared;
 
@@ -125,7 +116,7 @@ internal static class SchematicSvg
     internal static void AppendSchemElement(
         StringBuilder sb, string kind, string label,
         double x0, double y0, double x1, double y1,
-        bool isShunt, string strokeAttrs, string labelAttrs)
+        bool isShunt = false, string strokeAttrs = "class=\"schematic-wire\"", string labelAttrs = "class=\"schematic-label\"")
     {
         // Any kind other than L, C or Wire is drawn as a resistor.
         switch (kind)
