@@ -20,6 +20,7 @@ builder.Services.AddRazorComponents().AddInteractiveServerComponents();
 builder.Services.AddHttpContextAccessor();
 builder.Services.AddSingleton(mode);
 builder.Services.AddSingleton<SharedLinkService>();
+builder.Services.AddSingleton<PresetService>();
 builder.Services.AddSingleton<UsageStatsService>();
 builder.Services.AddScoped<CircuitHandler, UsageStatsCircuitHandler>();
 
