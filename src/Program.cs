@@ -21,6 +21,7 @@ builder.Services.AddHttpContextAccessor();
 builder.Services.AddSingleton(mode);
 builder.Services.AddSingleton<SharedLinkService>();
 builder.Services.AddSingleton<PresetService>();
+builder.Services.AddScoped<DesignWorkspace>();
 builder.Services.AddSingleton<UsageStatsService>();
 builder.Services.AddSingleton<AcousticsEngine>();
 builder.Services.AddSingleton<TsSolver>();

@@ -1,0 +1,118 @@
+using System.Globalization;
+using System.Numerics;
+using System.Text;
+using AngleSharp.Dom;
+using Bunit;
+using Microsoft.AspNetCore.Components;
+using Microsoft.AspNetCore.Components.Forms;
+using Microsoft.Extensions.DependencyInjection;
+using SpeakerBoxDesigner.Models;
+using SpeakerBoxDesigner.Services;
+using SpeakerBoxDesigner.Shared;
+
+namespace SpeakerBoxDesigner.Tests;
+
+/// <summary>The cards rendered with bunit on the services as Program.cs registers them.</summary>
+public class CardTests : IClassFixture<AppFactory>
+{
+    private readonly AppFactory _factory;
+    public CardTests(AppFactory factory) => _factory = factory;
+
+    /// <summary>One circuit: the program's services in a scope of their own, JS calls recorded.</summary>
+    private BunitContext Circuit()
+    {
+        var ctx = new BunitContext();
+        ctx.JSInterop.Mode = JSRuntimeMode.Loose;
+        ctx.Services.AddFallbackServiceProvider(_factory.Services.CreateScope().ServiceProvider);
+        return ctx;
+    }
+
+    private static IRenderedComponent<ToolsCard> RenderTools(BunitContext ctx) =>
+        ctx.Render<ToolsCard>(p => p
+            .Add(c => c.Design, new SpeakerProject())
+            .Add(c => c.DesignName, "Design 1")
+            .Add(c => c.IsSectionCollapsed, (Func<string, bool>)(_ => false)));
+
+    private static IElement Button<T>(IRenderedComponent<T> cut, string key) where T : IComponent =>
+        cut.FindAll("button").First(b => b.TextContent.Trim() == Translations.Get("en", key));
+
+    [Fact]
+    public void ToolsCalculatorsAnswerForTheInput()
+    {
+        using var ctx = Circuit();
+        var cut = RenderTools(ctx);
+        var tools = ctx.Services.GetRequiredService<DesignWorkspace>().Tools;
+
+        // Lobing: the chart follows the driver spacing.
+        string Lobing() => cut.Find(".lobing-chart-wrap").InnerHtml;
+        string before = Lobing();
+        cut.Find("#tool-lobing + .subgroup-body input").Change("30");
+        Assert.Equal(30.0, tools.LobingSpacingCm);
+        Assert.NotEqual(before, Lobing());
+
+        // Slot port: 40 L tuned to 30 Hz through one 5 × 20 cm slot. The Helmholtz length
+        // c²A/(4π²fb²V) is 83 cm before the end correction shortens it.
+        Button(cut, "tools_slotport_calculate_btn").Click();
+        var slot = Assert.NotNull(tools.SlotPortCalcResult);
+        Assert.InRange(slot.lengthCm, 55, 83);
+        Assert.Contains(slot.lengthCm.ToString("0.0") + " cm", cut.Find("#tool-slotport + .subgroup-body").TextContent);
+
+        // Baffle step on a 30 cm baffle: a shelf in the hundreds of hertz, an inductor and a
+        // resistor, drawn as a schematic.
+        Button(cut, "tools_bsc_calculate_btn").Click();
+        var bsc = Assert.NotNull(tools.BaffleStepCalcResult);
+        Assert.InRange(bsc.Item1, 150, 700);
+        Assert.True(bsc.Item2 > 0 && bsc.Item3 > 0);
+        Assert.Contains("mH", cut.Find("#tool-bsc + .subgroup-body .schematic-wrap svg").TextContent);
+    }
+
+    [Fact]
+    public void BoxBuilderGivesACutListAndItsExports()
+    {
+        using var ctx = Circuit();
+        var cut = RenderTools(ctx);
+
+        Assert.Contains(cut.FindAll("tr"), r => r.TextContent.Contains(Translations.Get("en", "tools_boxbuild_panel_front")));
+
+        Button(cut, "boxbuild_export_cutlist").Click();
+        Button(cut, "boxbuild_export_dxf").Click();
+        Button(cut, "boxbuild_export_pdf").Click();
+
+        var texts = ctx.JSInterop.Invocations["downloadInterop.saveText"];
+        var csv = texts.Single(i => ((string)i.Arguments[0]!).EndsWith(".csv"));
+        Assert.StartsWith("part,width_cm,height_cm,thickness_cm,quantity", (string)csv.Arguments[1]!);
+        Assert.Contains("net_volume_l", (string)csv.Arguments[1]!);
+        var dxf = texts.Single(i => ((string)i.Arguments[0]!).EndsWith(".dxf"));
+        Assert.Contains("ENTITIES", (string)dxf.Arguments[1]!);
+        var pdf = ctx.JSInterop.Invocations["downloadInterop.saveBase64"].Single();
+        Assert.StartsWith("%PDF", Encoding.ASCII.GetString(Convert.FromBase64String((string)pdf.Arguments[1]!)));
+    }
+
+    [Fact]
+    public void TsParametersFromAnImpedanceFileAreSavedAsAPreset()
+    {
+        // The impedance of a driver with Re 6 Ω, fs 40 Hz, Qms 4 and Qes 0.4.
+        var zma = new StringBuilder();
+        for (double f = 10; f <= 1000; f *= 1.02)
+        {
+            double x = 4 * (f / 40 - 40 / f);
+            var z = 6 + 60 / new Complex(1, x);
+            zma.AppendLine(string.Create(CultureInfo.InvariantCulture,
+                $"{f:0.###} {z.Magnitude:0.####} {z.Phase * 180 / Math.PI:0.###}"));
+        }
+
+        using var ctx = Circuit();
+        var cut = ctx.Render<TsFromImpedanceTool>();
+        cut.FindComponents<InputFile>()[0].UploadFiles(InputFileContent.CreateFromText(zma.ToString(), "fitted woofer.zma"));
+        // Re as read off the data sheet.
+        cut.Find("input[type=number]").Change("6");
+        Button(cut, "tsimp_save_btn").Click();
+
+        var driver = ctx.Services.GetRequiredService<PresetService>().Load("fitted woofer")?.Driver;
+        Assert.NotNull(driver);
+        Assert.InRange(driver.Fs, 39, 41);
+        Assert.InRange(driver.Qts, 0.34, 0.39);
+        Assert.Contains(ctx.Services.GetRequiredService<DesignWorkspace>().DriverCard.PresetSummaries,
+            s => s.Name == "fitted woofer");
+    }
+}
