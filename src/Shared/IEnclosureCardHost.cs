@@ -17,8 +17,8 @@ public interface IEnclosureCardHost : ICardHost
     void RunBoxCalculator();
     void ApplyBoxCalculatorToEnclosure();
     void ToggleVentedSuggestions();
-    (double VbLiters, double FbHz, double RvCm)? VentKeele { get; }
-    (double VbLiters, double FbHz, double VentLengthCm)? VentMargolis { get; }
+    (double VbLiters, double FbHz, double F3Hz)? VentKeele { get; }
+    (double VbLiters, double FbHz, double F3Hz)? VentMargolis { get; }
     (double VbLiters, double FbHz)? VentOhman { get; }
     void ApplyVentedSuggestion(double vbLiters, double fbHz);
     double MaxDesignBaffleStepChamferCm { get; }
@@ -30,7 +30,7 @@ public interface IEnclosureCardHost : ICardHost
 
     /// <summary>The baffle-step correction for a design, or null when none applies. Used by the
     /// crossover cards.</summary>
-    (double BaffleStepHz, double LossDb, double ReferenceHz, Func<double, double> RollOff)? DesignBaffleStepCorrection(SpeakerProject design);
+    (double TargetFrequencyHz, double ResistorOhms, double InductorMh, Func<double, double> CorrectionResponse)? DesignBaffleStepCorrection(SpeakerProject design);
     /// <summary>
     /// Target and raw baffle-step frequencies are separate members, so the target can differ from
     /// the raw value.

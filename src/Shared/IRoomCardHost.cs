@@ -33,7 +33,7 @@ public interface IRoomCardHost : ICardHost
     double RoomRectangleLengthCm { get; set; }
     int PolygonEdgeLengthFixups { get; }
 
-    (double? LowerCm, double? UpperCm) DerivedWayHeightsCm(SpeakerProject design, RoomSetup? room = null);
+    (double? MidZCm, double? TweeterZCm) DerivedWayHeightsCm(SpeakerProject design, RoomSetup? room = null);
 
     void OnRoomFootprintEdited();
 }
