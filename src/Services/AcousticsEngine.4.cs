@@ -311,7 +311,7 @@ public partial class AcousticsEngine
             // Sensitivity and the Fs high-pass model apply only without it.
             double levelDb = tweeter.MeasuredResponse is { } measured
                 ? MeasuredLevelDb(measured, frequency) + druveAdj
-                : absoluteSensitivity + ButterworthFilterGainDb(frequency, tweeter.Fs, 2, highPass: true);
+                : absoluteSensitivity + ButterworthFilterGainDb(frequency, tweeter.Fs, 2, highpass: true);
             double totalDb = twoWay.Enabled ? druve(frequency) : 0.0;
             result.Add(levelDb + totalDb);
         }
@@ -518,7 +518,7 @@ public partial class AcousticsEngine
     /// branch and the whole system as the amplifier sees it, or null when
     /// the crossover mode has no electrical network to evaluate.
     /// </summary>
-    public static (List<double>, List<double>, List<double>)? SystemImpedanceOhms(
+    public static (List<double> WooferOhms, List<double> TweeterOhms, List<double> Ohms)? SystemImpedanceOhms(
         SimulationResult result,
         TweeterConfig tweeter,
         TwoWayCrossoverConfig twoWay,

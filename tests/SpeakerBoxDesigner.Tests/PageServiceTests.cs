@@ -63,4 +63,19 @@ public class PageServiceTests : IClassFixture<AppFactory>
         Assert.Equal("SB17 [8 ohm]", PresetNaming.DisplayName("SB17 [8 ohm]"));
         Assert.Empty(PresetNaming.MissingFields("SB17 [8 ohm]"));
     }
+
+    [Fact]
+    public void SpeakerSlotFollowsTheCurrentDesignUntilAnExistingOneIsChosen()
+    {
+        using var scope = _factory.Services.CreateScope();
+        var workspace = scope.ServiceProvider.GetRequiredService<DesignWorkspace>();
+        workspace.Projects.Add(new SpeakerProject());
+        workspace.CurrentProjectIndex = 1;
+        Assert.Equal(1, workspace.ResolvedDesignIndexForSpeakerSlot(2));
+
+        workspace.CurrentRoom.Placement.SetSpeakerDesignIndex(2, 0);
+        Assert.Equal(0, workspace.ResolvedDesignIndexForSpeakerSlot(2));
+        workspace.CurrentRoom.Placement.SetSpeakerDesignIndex(2, 5);
+        Assert.Equal(1, workspace.ResolvedDesignIndexForSpeakerSlot(2));
+    }
 }
