@@ -33,8 +33,8 @@ public class CardTests : IClassFixture<AppFactory>
             .Add(c => c.DesignName, "Design 1")
             .Add(c => c.IsSectionCollapsed, (Func<string, bool>)(_ => false)));
 
-    private static IElement Button<T>(IRenderedComponent<T> cut, string key) where T : IComponent =>
-        cut.FindAll("button").First(b => b.TextContent.Trim() == Translations.Get("en", key));
+    private static IElement Button<T>(IRenderedComponent<T> cut, string key, string scope = "") where T : IComponent =>
+        cut.FindAll(scope + " button").First(b => b.TextContent.Trim() == Translations.Get("en", key));
 
     [Fact]
     public void ToolsCalculatorsAnswerForTheInput()
@@ -52,14 +52,14 @@ public class CardTests : IClassFixture<AppFactory>
 
         // Slot port: 40 L tuned to 30 Hz through one 5 × 20 cm slot. The Helmholtz length
         // c²A/(4π²fb²V) is 83 cm before the end correction shortens it.
-        Button(cut, "tools_slotport_calculate_btn").Click();
+        Button(cut, "tools_slotport_calculate_btn", "#tool-slotport + .subgroup-body").Click();
         var slot = Assert.NotNull(tools.SlotPortCalcResult);
         Assert.InRange(slot.lengthCm, 55, 83);
         Assert.Contains(slot.lengthCm.ToString("0.0") + " cm", cut.Find("#tool-slotport + .subgroup-body").TextContent);
 
         // Baffle step on a 30 cm baffle: a shelf in the hundreds of hertz, an inductor and a
         // resistor, drawn as a schematic.
-        Button(cut, "tools_bsc_calculate_btn").Click();
+        Button(cut, "tools_bsc_calculate_btn", "#tool-bsc + .subgroup-body").Click();
         var bsc = Assert.NotNull(tools.BaffleStepCalcResult);
         Assert.InRange(bsc.Item1, 150, 700);
         Assert.True(bsc.Item2 > 0 && bsc.Item3 > 0);
