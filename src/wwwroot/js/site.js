@@ -85,7 +85,8 @@
             store('sbd-theme', theme);
             applyTheme(theme);
             // Chart text and grid colours follow the theme.
-            Object.values(charts).forEach(c => { themeChart(c.options); c.update('none'); });
+            Object.values(charts).forEach(c => { themeChart(c.config.options); c.update('none'); });
+            Object.values(rooms).forEach(st => { if (st.editor) st.editor.draw(st); });
         }
     };
 
@@ -202,17 +203,28 @@
             },
             {
                 // Y bounds: ceilingDb fixes the top, maxRangeDb caps the visible span (0 = not set).
-                // A range the user set in the axis dialog wins.
+                // A range the user set in the axis dialog wins. The bounds are kept exact after
+                // Chart.js rounds its ticks.
                 id: 's11YBounds',
                 afterDataLimits(chart, args, opts) {
                     const scale = args.scale;
+                    scale.sbdBounds = null;
                     if (scale.axis !== 'y' || !opts || axisOverrides[chart.canvas.id]) return;
                     const ceiling = Number(opts.ceilingDb) || 0;
                     const range = Number(opts.maxRangeDb) || 0;
-                    if (ceiling > 0) scale.max = ceiling;
-                    if (range > 0 && isFinite(scale.max) && scale.max - scale.min > range) {
-                        scale.min = scale.max - range;
-                    }
+                    if (!(ceiling > 0) && !(range > 0 && scale.max - scale.min > range)) return;
+                    const max = ceiling > 0 ? ceiling : Math.ceil(scale.max / 5) * 5;
+                    const min = range > 0 && max - scale.min > range ? max - range : null;
+                    scale.sbdBounds = { min: min, max: max };
+                    if (min !== null) scale.min = min;
+                    scale.max = max;
+                },
+                afterBuildTicks(chart, args) {
+                    const scale = args.scale, b = scale.sbdBounds;
+                    if (!b) return;
+                    if (b.min !== null) scale.min = b.min;
+                    scale.max = b.max;
+                    scale.ticks = scale.ticks.filter(t => t.value >= scale.min && t.value <= b.max);
                 }
             },
             {
@@ -298,7 +310,7 @@
         const chart = charts[canvasId];
         if (!chart) return;
         // The picture carries its legend and an opaque background.
-        const legend = chart.options.plugins.legend;
+        const legend = chart.config.options.plugins.legend;
         const wasShown = legend.display;
         if (chart.sbdLegendWanted) { legend.display = true; chart.update('none'); }
         const out = document.createElement('canvas');
@@ -359,7 +371,7 @@
                 else axisOverrides[canvasId] = { min: min, max: max };
             }
             const c = charts[canvasId];
-            if (c) { applyOverride(canvasId, c.options); c.update('none'); }
+            if (c) { applyOverride(canvasId, c.config.options); c.update('none'); }
         });
         dlg.addEventListener('close', () => dlg.remove());
         document.body.appendChild(dlg);
@@ -368,7 +380,7 @@
 
     function resetAllAxes() {
         for (const id of Object.keys(axisOverrides)) delete axisOverrides[id];
-        for (const [id, c] of Object.entries(charts)) { applyOverride(id, c.options); c.update('none'); }
+        for (const [id, c] of Object.entries(charts)) { applyOverride(id, c.config.options); c.update('none'); }
     }
 
     // An SVG drawing saved with the styles the page gives it, so the file stands alone.
@@ -435,6 +447,7 @@
 
     // Wires pointer handling to a canvas once; hit/drag/drop come from the editor.
     function wireCanvas(st, canvas, editor) {
+        st.editor = editor;
         if (st.canvas === canvas) return;
         st.canvas = canvas;
         canvas.style.touchAction = 'none';
@@ -745,7 +758,7 @@
         ctx.fillText(text, 12, 34);
         const tex = new THREE.CanvasTexture(c);
         tex.colorSpace = THREE.SRGBColorSpace;
-        const sprite = new THREE.Sprite(new THREE.SpriteMaterial({ map: tex, depthTest: false, transparent: true }));
+        const sprite = new THREE.Sprite(new THREE.SpriteMaterial({ map: tex, depthTest: false, transparent: true, alphaTest: 0.05 }));
         sprite.scale.set(heightCm * c.width / c.height, heightCm, 1);
         sprite.renderOrder = 10;
         return sprite;
@@ -789,12 +802,10 @@
         const group = new THREE.Group();
         group.add(new THREE.Mesh(geo, materials.panel));
         group.add(new THREE.LineSegments(new THREE.EdgesGeometry(geo, 30), materials.edge));
-        // Blind pockets are drawn as a darker face on the side they are cut from.
+        // Blind pockets are outlined on the face they are cut from.
         for (const p of pockets) {
-            const pocketShape = new THREE.Shape(holePath(THREE, p).getPoints(48));
-            const m = new THREE.Mesh(new THREE.ShapeGeometry(pocketShape, 48), materials.pocket);
-            m.position.z = (p.fromPlus ? 1 : -1) * (t / 2 + 0.02);
-            group.add(m);
+            const pts = holePath(THREE, p).getPoints(48).map(q => new THREE.Vector3(q.x, q.y, (p.fromPlus ? 1 : -1) * (t / 2 + 0.02)));
+            group.add(new THREE.LineLoop(new THREE.BufferGeometry().setFromPoints(pts), materials.edge));
         }
         if (panel.axis === 0) group.rotation.y = Math.PI / 2;
         else if (panel.axis === 1) group.rotation.x = -Math.PI / 2;
@@ -830,8 +841,8 @@
             }
             const flange = new THREE.Mesh(geo, part.warn ? materials.warn : materials.flange);
             flange.quaternion.setFromUnitVectors(new THREE.Vector3(0, 1, 0), axis.clone().negate());
-            // A rebated flange sits in its pocket, flush with the face; otherwise it lies on it.
-            flange.position.copy(front).addScaledVector(axis, Math.max(part.recess, 0) - 0.25);
+            // A rebated flange sits in its pocket, just proud of the face; otherwise it lies on it.
+            flange.position.copy(front).addScaledVector(axis, Math.max(part.recess, 0) - 0.3);
             group.add(flange);
         }
         return group;
@@ -919,8 +930,7 @@
             materials: {
                 panel: new THREE.MeshStandardMaterial({ color: 0xc8a273, roughness: 0.8, side: THREE.DoubleSide }),
                 edge: new THREE.LineBasicMaterial({ color: 0x3b2a17 }),
-                pocket: new THREE.MeshStandardMaterial({ color: 0x8a6a45, roughness: 0.9, side: THREE.DoubleSide, polygonOffset: true, polygonOffsetFactor: -1 }),
-                driver: new THREE.MeshStandardMaterial({ color: 0x30343a, roughness: 0.6, metalness: 0.2 }),
+                driver: new THREE.MeshStandardMaterial({ color: 0x5a616b, roughness: 0.6, metalness: 0.2 }),
                 flange: new THREE.MeshStandardMaterial({ color: 0x202327, roughness: 0.5 }),
                 port: new THREE.MeshStandardMaterial({ color: 0x1c1c1c, roughness: 0.7, side: THREE.DoubleSide }),
                 warn: new THREE.MeshStandardMaterial({ color: 0xe74c3c, roughness: 0.6 }),
