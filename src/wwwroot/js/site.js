@@ -118,13 +118,11 @@
             const handle = document.getElementById(handleId);
             const dock = document.getElementById(dockId);
             if (!handle || !dock) return;
-            const clamp = w => Math.max(minPx, Math.min(maxPx, w));
-            const saved = parseFloat(load(storageKey));
-            if (!handle.dataset.sbdResizer) {
-                if (saved > 0) dock.style.width = clamp(saved) + 'px';
-            }
             if (handle.dataset.sbdResizer) return;
             handle.dataset.sbdResizer = '1';
+            const clamp = w => Math.max(minPx, Math.min(maxPx, w));
+            const saved = parseFloat(load(storageKey));
+            if (saved > 0) dock.style.width = clamp(saved) + 'px';
             handle.addEventListener('pointerdown', e => {
                 const target = document.getElementById(dockId);
                 if (!target) return;
