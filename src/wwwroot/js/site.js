@@ -907,6 +907,7 @@
 
     function createView(el, THREE, OrbitControls) {
         el.innerHTML = '';
+        el.classList.remove('cabinet3d-nowebgl');
         const renderer = new THREE.WebGLRenderer({ antialias: true, alpha: true, preserveDrawingBuffer: true });
         renderer.localClippingEnabled = true;
         renderer.setPixelRatio(window.devicePixelRatio || 1);
