@@ -8,6 +8,8 @@ bool desktop = args.Contains("--desktop");
 var builder = WebApplication.CreateBuilder(args.Where(a => a != "--desktop").ToArray());
 // SharedLinkService's comment names this file for local overrides such as SharedLinksPath.
 builder.Configuration.AddJsonFile("appsettings.Local.json", optional: true, reloadOnChange: false);
+// blazor.web.js and the build's static files are served in every environment, not only Development.
+builder.WebHost.UseStaticWebAssets();
 
 var mode = new DesktopMode
 {
