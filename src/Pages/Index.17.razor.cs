@@ -10,11 +10,8 @@ using SpeakerBoxDesigner.Shared;
 
 namespace SpeakerBoxDesigner.Pages;
 
-[Route("/")]
 public partial class Index : ComponentBase, IDriverCardHost, ICardHost, IEnclosureCardHost, ICrossoverCardHost, IRoomCardHost, IResultsCardHost, IDisposable
 {
-
-    private sealed record RoomSideViewModelDto(double depthMinCm, double depthMaxCm, double heightCm, Dictionary<string, RoomSideViewMarkerDto> markers);
 
     private class SharedSessionState
     {

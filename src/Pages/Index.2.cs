@@ -8,7 +8,6 @@ using static SpeakerBoxDesigner.Pages.Index;
 
 namespace SpeakerBoxDesigner.Pages;
 
-[Route("/")]
 public partial class Index : ComponentBase, IDriverCardHost, ICardHost, IEnclosureCardHost, ICrossoverCardHost, IRoomCardHost, IResultsCardHost, IDisposable
 {
     /// <summary>

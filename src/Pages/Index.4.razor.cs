@@ -5,35 +5,16 @@ using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Http;
 using Microsoft.JSInterop;
 using SpeakerBoxDesigner.Services;
-using SpeakerBoxDesigner.Services.Agent;
-using SpeakerBoxDesigner.Services.Tools;
 using SpeakerBoxDesigner.Shared;
 
 namespace SpeakerBoxDesigner.Pages;
 
-[Route("/")]
 public partial class Index : ComponentBase, IDriverCardHost, ICardHost, IEnclosureCardHost, ICrossoverCardHost, IRoomCardHost, IResultsCardHost, IDisposable
 {
+    // The active (unsaved) room-sensitivity sweep for the open design's current room.
     private (List<double> freqs,
         List<double> listenerSplAvg,
         List<(string Key, List<double> Spl)> orientationOffsets)? RoomSensitivityRawResult;
-
-    /// <summary>
-    /// Lissage fractionnaire par octave appliqué uniformément à toutes les courbes du
-    /// tracé résultat de l'outil. <c>0</c> (par défaut) rend le snapshot à l'identique
-    /// de l'algorithme de sommation FR ; <c>1/n</c> applique un lissage glissant
-    /// <c>2^(±1/(2n))</c>.
-    /// </summary>
-    private double SplSmoothingFractionOfOctave { get; set; }
-
-    /// <summary>
-    /// Mode d'affichage du tracé résultat. <c>false</c> (par défaut, "absolute") garde
-    /// la sémantique antérieure du tool (tracés SPL bruts calés à <c>TargetSpl</c> au
-    /// tweeter). <c>true</c> ("relative") soustrait la sensibilité on-axis tweeter à
-    /// toutes les courbes : SPL verticaux remplacés par l'<b>offset d'orientation</b>
-    /// (en dB) et baseline = ligne à 0.
-    /// </summary>
-    private bool RoomSensitivityShowRelative { get; set; }
 
     /// <summary>
     /// Construit la structure <c>{Title, Frequencies, Series[]}</c> consommée par

@@ -11,7 +11,6 @@ using SpeakerBoxDesigner.Shared;
 
 namespace SpeakerBoxDesigner.Pages;
 
-[Route("/")]
 public partial class Index : ComponentBase, IDriverCardHost, ICardHost, IEnclosureCardHost, ICrossoverCardHost, IRoomCardHost, IResultsCardHost, IDisposable
 {
     /// <summary>

@@ -11,17 +11,6 @@ namespace SpeakerBoxDesigner.Pages;
 
 public partial class Index : ComponentBase, IDriverCardHost, ICardHost, IEnclosureCardHost, ICrossoverCardHost, IRoomCardHost, IResultsCardHost, IDisposable
 {
-    /// <summary>
-    /// Null until a simulation has run. ThreeWayMolCurves returns null while it is unset.
-    /// </summary>
-    private SimulationResult? Result { get; set; }
-    private EnclosureConfig Enclosure { get; set; } = new();
-	private CrossoverConfig Crossover { get; set; } = new();
-	private TweeterConfig Tweeter { get; set; } = new();
-	private TwoWayCrossoverConfig TwoWayCrossover { get; set; } = new();
-	private MidrangeConfig Midrange { get; set; } = new();
-	private ThreeWayCrossoverConfig ThreeWayCrossover { get; set; } = new();
-
 	/// <summary>(Woofer, Mid, Tweeter) phase curves in radians for the three-way complex sum: the crossover
 	/// network phases, plus the woofer's shaping, EQ and splice phase, and the mid/tweeter baffle-step,
 	/// room-crossover, EQ, shelf and Linkwitz-transform filters as minimum phase. The shelf and

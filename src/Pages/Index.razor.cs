@@ -65,9 +65,6 @@ namespace SpeakerBoxDesigner.Pages
 
         // --- Room sensitivity for the current design (SPL page). ---
 
-        // The active (unsaved) room-sensitivity sweep for the open design's current room.
-        private (List<double> FrequencyHz, List<double> SplDbAbsolute, List<(string BoxSource, List<double> SplDbAbsolute)> SourceSplDbAbsolute)? RoomSensitivityRawResult;
-
         // The design state RoomSensitivityRawResult was computed against.
         private string? RoomSensitivityCalculatedSnapshot;
         private CancellationTokenSource? _roomSensitivityCts;
@@ -255,7 +252,7 @@ namespace SpeakerBoxDesigner.Pages
         /// <summary>
         /// The active project's simulation result.
         /// </summary>
-        private SimulationResult Result
+        private SimulationResult? Result
         {
             get => CurrentProject.Result;
             set => CurrentProject.Result = value;
@@ -440,7 +437,7 @@ namespace SpeakerBoxDesigner.Pages
             if (SimplifiedMode && target.Enclosure.Type == EnclosureType.TransmissionLine)
             {
                 target.Result = null; // Clear any stale normal-mode response.
-                NotifyCalculationIssue(T("simplified_mode_no_tl"));
+                StatusMessage = T("simplified_mode_no_tl");
                 return true; // Not a failure -- just nothing to do in this mode.
             }
 
@@ -490,50 +487,41 @@ namespace SpeakerBoxDesigner.Pages
                 }
 
                 var result = await Task.Run(
-                    () => AcousticsEngine.Calculate(driverForSimulation, enclosureForSimulation,
-                        Workspace.Settings.SpeedOfSoundMetersPerSecond(), crossoverForSimulation,
-                                roomGain,
-                                roomCrossoverForSimulation,
-                                advancedPlacement: advancedPlacementForSimulation,
-                                toneShaping: toneShapingForSimulation,
-                                fMin: fMinForSimulation, fMax: fMaxForSimulation,
-                                sweepPoints: sweepPointsForSimulation,
-                                operatingPowerWatts: operatingPowerWatts,
-                                simplifiedMode: SimplifiedMode,
-                                wantsTweeterHeightResponse: wantsTweeterHeight,
-                                wantsMidHeightResponse: wantsMidHeight,
-                                midHeightResponseZCm: midZForSimulation,
-                                tweeterHeightResponseZCm: tweeterZForSimulation,
-                                directivityProfile: directivityProfileForSimulation,
-                                baffleStepResponse: baffleStepForSimulation,
-                                splSmoothingFraction: smoothingForSimulation),
+                    () => SimulateWithWayHeights(() => Engine.Simulate(
+                        driverForSimulation,
+                        enclosureForSimulation,
+                        roomGain,
+                        crossoverForSimulation,
+                        advancedPlacementForSimulation,
+                        smoothingForSimulation,
+                        2.83,
+                        sweepPointsForSimulation,
+                        fMinForSimulation,
+                        fMaxForSimulation,
+                        token,
+                        toneShapingForSimulation,
+                        operatingPowerWatts,
+                        directivityProfileForSimulation,
+                        baffleStepForSimulation,
+                        roomCrossoverForSimulation),
+                            roomGain, advancedPlacementForSimulation, wantsTweeterHeight, wantsMidHeight,
+                            tweeterZForSimulation, midZForSimulation, fMinForSimulation, fMaxForSimulation,
+                            sweepPointsForSimulation, directivityProfileForSimulation, smoothingForSimulation, token),
                     token);
 
                 if (roomResponseStep) { _progress.BeginStep(progressRun, 1); _roomResponseProgressRun = progressRun; }
                 else _progress.Finish(progressRun);
                 await InvokeAsync(() =>
                 {
-                    CalculationResult = result;
-                    ApplyCalculationResult(target, result);
-                    MarkSharedStateDirty();
-                    CalculationError = null;
+                    target.Result = result;
+                    target.ResultSmoothingFraction = smoothingForSimulation;
                     if (design == null)
                     {
-                        var chart = BuildResultChart(target, result);
-                        uiService.RenderLineChart("ensemble-result", chart, autoYAxis: true,
-                            languageCode: Loc.LanguageCode ?? "en");
-                        _chartSplResult = result;
-                        ResetResultChartZoomToDefault();
-                        RunningFullRangeSweep = false;
-                        if ((RoomSlot0WasCalculated || RoomResponseResults.Count > 0) && _roomResponseChosen == null && RoomResponseCalculatedSnapshot == null)
-                            _pendingChartsRender = true;
-                        ClearRoomSensitivityChart(review: false);
-                        _chartRoomResult = null;
-                        ClearAllSpeakerSamples();
-                        _scrollSplToBottom = true;
-                        RerenderMiniStats();
-                        MaybeNotifyCompletedTestTone(result.TestTonePlayback);
+                        // The room-response sweeps named in the progress panel run next, without their debounce.
+                        if (roomResponseStep) { _roomResponseFollowsCalculation = true; _pendingRoomResponse = true; }
+                        _pendingChartsRender = true;
                     }
+                    StateHasChanged();
                 });
 
                 return true;
@@ -554,8 +542,7 @@ namespace SpeakerBoxDesigner.Pages
                     await InvokeAsync(() =>
                     {
                         target.Result = null; // Drop any stale response so a failed run doesn't keep showing it.
-                        CalculationError = $"Simulation failed -- {ex.Message}";
-                        NotifyCalculationIssue(CalculationError);
+                        StatusMessage = $"Simulation failed -- {ex.Message}";
                     });
                 }
                 catch (ObjectDisposedException)
