@@ -43,7 +43,7 @@ public partial class Index : ComponentBase, IDriverCardHost, ICardHost, IEnclosu
         if (designed is not { } parts) return;
         var (wooferSeries, wooferShunt, midSeries, midShunt, l2Series, l2Shunt, tweeterSeries, tweeterShunt, wooferPad, midPad, tweeterPad) = parts;
         xo.WooferNetwork = AcousticsEngine.LadderAsNetwork(wooferSeries, PartKind.Inductor, wooferShunt, PartKind.Capacitor, wooferPad);
-        PassiveNetwork mid = AcousticsEngine.LadderAsNetwork(midSeries, PartKind.Capacitor, midShunt, PartKind.Inductor);
+        PassiveNetwork mid = AcousticsEngine.LadderAsNetwork(midSeries, PartKind.Capacitor, midShunt, PartKind.Inductor, null);
         // The mid band-pass is a high-pass ladder (series C, shunt L) followed by a low-pass
         // ladder (series L, shunt C). Only the second ladder gets midPad, so the pad elements end
         // up last in the combined list.

@@ -462,7 +462,7 @@ public partial class Index : ComponentBase, IDriverCardHost, ICardHost, IEnclosu
         {
             (Math.Clamp(CurrentRoomIndex, 0, Rooms.Count - 1), CurrentRoom),
         };
-        rows.AddRange(ComparedRoomCandidates().Select(c => (c.SourceIndex, c.Room)));
+        rows.AddRange(ComparedRoomCandidates().Select(c => (c.RoomIndex, c.Room)));
         return rows;
     }
 }

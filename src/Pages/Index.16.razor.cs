@@ -62,7 +62,7 @@ public partial class Index : ComponentBase, IDriverCardHost, ICardHost, IEnclosu
 
     private bool RoomFootprintSnapToRightAngles = true;
 
-    private List<(int, RoomSetup, List<double>, List<double>, List<(string, List<double>)>, bool)> RoomResponseResults = new();
+    private List<(int RoomIndex, RoomSetup Room, List<double> FrequencyHz, List<double> Levels, List<(string, List<double>)> SystemSpeakerLevels, bool RawAddLevels)> RoomResponseResults = new();
 
     private List<string> _roomResponseProgressLabels = new();
 

@@ -57,7 +57,7 @@ public partial class Index : IDriverCardHost, ICardHost, IEnclosureCardHost, ICr
 			: ChartBuilder.LineConfig(useAbsolute ? T("chart_spl_title_absolute"): T("chart_spl_title"), null, splSeriesList.ToArray());
 		// The mini config is built only when the mini graph selection is "spl"; otherwise it is
 		// null.
-		return (splConfig, MiniGraphSelection == "spl" ? ChartBuilder.LineConfig(useAbsolute ? T("chart_spl_title_absolute") : T("chart_spl_title"), null, showLegend: true, splSeries) : null);
+		return (splConfig, MiniGraphSelection == "spl" ? ChartBuilder.LineConfig(useAbsolute ? T("chart_spl_title_absolute") : T("chart_spl_title"), null, true, splSeries) : null);
 	}
 
 	private (string label, double sdCm2) DirectivityStageLabelAndSd(bool tweeter)
@@ -86,7 +86,7 @@ public partial class Index : IDriverCardHost, ICardHost, IEnclosureCardHost, ICr
 			// float accumulation: step 2 gives 91 points, step 5 gives 37.
 			for (var db = -angularHalfWidthDegrees; db <= angularHalfWidthDegrees + 1e-4; db += step)
 			{
-				var (px, py) = PolarPointToCanvas(db, radiusAtAngle(db));
+				var (px, py) = PolarPoint(db, radiusAtAngle(db));
 				points.Add(FormattableString.Invariant($"{px:0.#},{py:0.#}"));
 			}
 			return string.Join(" ", points);
@@ -120,14 +120,14 @@ public partial class Index : IDriverCardHost, ICardHost, IEnclosureCardHost, ICr
 			var r = ringMaxRadius * (ringDb + maxDbAttenuation) / maxDbAttenuation;
 			svg.Append($"<polyline points=\"{PolylinePoints(_ => r, 5)}\" class=\"polar-grid-ring\" />");
 			// Ring labels sit at -8°, just beside the 0° spoke.
-			var (labelX, labelY) = PolarPointToCanvas(-8, r);
+			var (labelX, labelY) = PolarPoint(-8, r);
 			svg.Append(FormattableString.Invariant($"<text x=\"{labelX:0.#}\" y=\"{labelY:0.#}\" class=\"polar-db-label\">{ringDb}</text>"));
 		}
 		for (var angle = -angularHalfWidthDegrees; angle <= angularHalfWidthDegrees + 1e-4; angle += 30)
 		{
-			var (endX, endY) = PolarPointToCanvas(angle, ringMaxRadius);
+			var (endX, endY) = PolarPoint(angle, ringMaxRadius);
 			svg.Append(FormattableString.Invariant($"<line x1=\"{centerX}\" y1=\"{centerY}\" x2=\"{endX:0.#}\" y2=\"{endY:0.#}\" class=\"polar-grid-spoke\" />"));
-			var (labelX, labelY) = PolarPointToCanvas(angle, ringMaxRadius + 15);
+			var (labelX, labelY) = PolarPoint(angle, ringMaxRadius + 15);
 			svg.Append(FormattableString.Invariant($"<text x=\"{labelX:0.#}\" y=\"{labelY:0.#}\" class=\"polar-angle-label\">{angle:0}°</text>"));
 		}
 		foreach (var (driverLabel, dashArray, driverSd) in drivers)

@@ -65,7 +65,7 @@ public partial class Index : ComponentBase, IDriverCardHost, ICardHost, IEnclosu
                         40,
                         (T("twoway_series_woofer"), "#4f8cff", Result.FrequencyHz, twoWayMolSeries.Woofer),
                         (T("twoway_series_tweeter"), "#e74c3c", Result.FrequencyHz, twoWayMolSeries.Tweeter),
-                        (T("twoway_series_system"), "#2ecc71", Result.FrequencyHz, twoWayMolSeries.System));
+                        (T("twoway_series_system"), "#2ecc71", Result.FrequencyHz, twoWayMolSeries.Combined));
                     await JS.InvokeVoidAsync("chartInterop.renderChart", "twoWayMolChart", twoWayMolConfig);
                 }
                 else
@@ -86,7 +86,7 @@ public partial class Index : ComponentBase, IDriverCardHost, ICardHost, IEnclosu
                 // System impedance can be null. The chart then shows only the woofer and tweeter
                 // curves.
                 if (AcousticsEngine.SystemImpedanceOhms(Result, Tweeter, TwoWayCrossover, Result.FrequencyHz) is { } twoWaySystem)
-                    twoWayImpSeries.Add((T("twoway_series_system"), "#2ecc71", Result.FrequencyHz, twoWaySystem.Ohms));
+                    twoWayImpSeries.Add((T("twoway_series_system"), "#2ecc71", Result.FrequencyHz, twoWaySystem.Item3));
                 // Compared designs are appended after the design's own series, so their colours
                 // and labels follow them.
                 AddComparedDesignImpedanceSeries(twoWayImpSeries);
@@ -116,7 +116,7 @@ public partial class Index : ComponentBase, IDriverCardHost, ICardHost, IEnclosu
                         (T("threeway_series_woofer"), "#4f8cff", Result.FrequencyHz, threeWayMolSeries.Woofer),
                         (T("threeway_series_mid"), "#f5a623", Result.FrequencyHz, threeWayMolSeries.Mid),
                         (T("threeway_series_tweeter"), "#e74c3c", Result.FrequencyHz, threeWayMolSeries.Tweeter),
-                        (T("threeway_series_system"), "#2ecc71", Result.FrequencyHz, threeWayMolSeries.System));
+                        (T("threeway_series_system"), "#2ecc71", Result.FrequencyHz, threeWayMolSeries.Sum));
                     await JS.InvokeVoidAsync("chartInterop.renderChart", "threeWayMolChart", threeWayMolConfig);
                 }
                 else
@@ -138,7 +138,7 @@ public partial class Index : ComponentBase, IDriverCardHost, ICardHost, IEnclosu
                 // The midrange and system impedances depend on the effective box volume, not on
                 // raw enclosure settings.
                 if (AcousticsEngine.SystemImpedanceOhmsThreeWay(Result, Midrange, Tweeter, ThreeWayCrossover, Result.FrequencyHz, AcousticsEngine.EffectiveBoxVolumeLiters(Enclosure)) is { } threeWaySystem)
-                    threeWayImpSeries.Add((T("threeway_series_system"), "#2ecc71", Result.FrequencyHz, threeWaySystem.Ohms));
+                    threeWayImpSeries.Add((T("threeway_series_system"), "#2ecc71", Result.FrequencyHz, threeWaySystem.SystemOhms));
                 AddComparedDesignImpedanceSeries(threeWayImpSeries);
                 var threeWayImpConfig = ChartBuilder.LineConfig(T("threeway_imp_chart_title"), threeWayImpSeries.ToArray());
                 await JS.InvokeVoidAsync("chartInterop.renderChart", "threeWayImpChart", threeWayImpConfig);

@@ -68,7 +68,7 @@ public partial class Index : ComponentBase, IDriverCardHost, ICardHost, IEnclosu
         // flag takes effect.
         if (RoomResponseResults.Count == 0)
         {
-            await RunRoomResponseAsync(preemptResults: false);
+            await RunRoomResponseAsync();
         }
         // A null or non-boolean value reads as unchecked.
         room.CompareInCharts = e.Value is true;
@@ -303,7 +303,7 @@ public partial class Index : ComponentBase, IDriverCardHost, ICardHost, IEnclosu
                 design.Tweeter,
                 crossover,
                 design.Enclosure,
-                absolute: false);
+                includePlacement: false);
             (List<double> wooferPhase, List<double> midPhase, List<double> tweeterPhase) = ThreeWayPhases(
                 result,
                 design.Midrange,
@@ -340,7 +340,7 @@ public partial class Index : ComponentBase, IDriverCardHost, ICardHost, IEnclosu
                 design.Tweeter,
                 crossover,
                 design.Enclosure,
-                absolute: false);
+                includePlacement: false);
             (List<double> driverPhase, List<double> tweeterPhase) = TwoWayPhases(
                 result,
                 design.Tweeter,
@@ -621,7 +621,7 @@ public partial class Index : ComponentBase, IDriverCardHost, ICardHost, IEnclosu
             _historyBaseline = SerializeSharedSessionState(CaptureSharedSessionState());
             // Recalculate the restored state; designs still without results are calculated
             // afterwards.
-            await RunCalculateAsync(showInvalidWaitMessage: false, preemptResults: 0);
+            await RunCalculateAsync(roomOnly: false);
             if (Projects.Any(project => project.Result is null))
             {
                 _pendingMissingResultsCalculation = true;

@@ -303,7 +303,7 @@ namespace SpeakerBoxDesigner.Pages
             // The midrange resolves its area as a cone, the tweeter through the tweeter resolver.
             var midBsl = midMeasured is { IncludesBaffleStep: true }
                 ? null
-                : BuildMemoisedBaffleStepFunction(design, DirectivityProfile.ResolveConeSdCm2(design.Midrange.Sd, design.Midrange.SizeIn), "midrange");
+                : BuildMemoisedBaffleStepFunction(design, DirectivityProfile.ResolveConeSdCm2(design.Midrange.Sd, design.Midrange.SizeIn, 52), "midrange");
             var tweeterMeasured = design.Tweeter.MeasuredResponse;
             var twtBsl = tweeterMeasured is { IncludesBaffleStep: true }
                 ? null

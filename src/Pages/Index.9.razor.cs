@@ -50,13 +50,13 @@ public partial class Index : ComponentBase, IDriverCardHost, ICardHost, IEnclosu
 		AddPhase(midExtra, AcousticsEngine.MinimumPhaseRad(f =>
 			(inputs.MidrangeBaffleStepDb?.Invoke(f) ?? 0) + (inputs.RoomCrossoverDb?.Invoke(f) ?? 0)
 			+ AcousticsEngine.EqBandGainDb(midEq, f)
-			+ AcousticsEngine.ShelfGainDb(midBassShelf, f, bass: true) + AcousticsEngine.ShelfGainDb(midTrebleShelf, f, bass: false)
+			+ AcousticsEngine.ShelfGainDb(midBassShelf, f, isLowShelf: true) + AcousticsEngine.ShelfGainDb(midTrebleShelf, f, isLowShelf: false)
 			+ AcousticsEngine.LinkwitzTransformGainDb(midLinkwitz, f, AcousticsEngine.MidrangeNaturalRolloffDb(midrange, boxVolumeLiters, f)), freqs));
 		// The tweeter gets the same terms as the mid, minus the Linkwitz transform.
 		AddPhase(tweeterExtra, AcousticsEngine.MinimumPhaseRad(f =>
 			(inputs.TweeterBaffleStepDb?.Invoke(f) ?? 0) + (inputs.RoomCrossoverDb?.Invoke(f) ?? 0)
 			+ AcousticsEngine.EqBandGainDb(tweeterEq, f)
-			+ AcousticsEngine.ShelfGainDb(tweeterBassShelf, f, bass: true) + AcousticsEngine.ShelfGainDb(tweeterTrebleShelf, f, bass: false), freqs));
+			+ AcousticsEngine.ShelfGainDb(tweeterBassShelf, f, isLowShelf: true) + AcousticsEngine.ShelfGainDb(tweeterTrebleShelf, f, isLowShelf: false), freqs));
 		// These are the lists from ThreeWayPhasesRad, modified in place by the steps above.
 		return (wooferExtra, midExtra, tweeterExtra);
 	}
@@ -173,7 +173,7 @@ public partial class Index : ComponentBase, IDriverCardHost, ICardHost, IEnclosu
 			.Select((db, i) => db + result.ListenerDistanceAttenuationDb[i]
 				+ (inputs.MidrangeBaffleStepDb?.Invoke(freqs[i]) ?? 0) - midAttenuationDb
 				+ AcousticsEngine.EqBandGainDb(AcousticsEngine.EqBandsFor(crossover.Mode, crossover.MidEqBands), freqs[i])
-				+ AcousticsEngine.ShelfGainDb(midBassShelf, freqs[i], bass: true) + AcousticsEngine.ShelfGainDb(midTrebleShelf, freqs[i], bass: false)
+				+ AcousticsEngine.ShelfGainDb(midBassShelf, freqs[i], isLowShelf: true) + AcousticsEngine.ShelfGainDb(midTrebleShelf, freqs[i], isLowShelf: false)
 				+ AcousticsEngine.LinkwitzTransformGainDb(midLinkwitzTransform, freqs[i],
 					AcousticsEngine.MidrangeNaturalRolloffDb(midrange, AcousticsEngine.EffectiveBoxVolumeLiters(enclosure), freqs[i]))
 				+ multiSpeakerGainDb).ToList();
@@ -185,7 +185,7 @@ public partial class Index : ComponentBase, IDriverCardHost, ICardHost, IEnclosu
 			.Select((db, i) => db + result.ListenerDistanceAttenuationDb[i]
 				+ (inputs.TweeterBaffleStepDb?.Invoke(freqs[i]) ?? 0) - tweeterAttenuationDb
 				+ AcousticsEngine.EqBandGainDb(AcousticsEngine.EqBandsFor(crossover.Mode, crossover.TweeterEqBands), freqs[i])
-				+ AcousticsEngine.ShelfGainDb(tweeterBassShelf, freqs[i], bass: true) + AcousticsEngine.ShelfGainDb(tweeterTrebleShelf, freqs[i], bass: false)
+				+ AcousticsEngine.ShelfGainDb(tweeterBassShelf, freqs[i], isLowShelf: true) + AcousticsEngine.ShelfGainDb(tweeterTrebleShelf, freqs[i], isLowShelf: false)
 				+ multiSpeakerGainDb).ToList();
 		// Network-consistent phases drive the complex sum, with the mid and tweeter polarities applied.
 		var (wooferPhase, midPhase, tweeterPhase) = ThreeWayPhases(result, midrange, tweeter, inputs, enclosure);

@@ -155,7 +155,7 @@ public partial class Index : ComponentBase, IDriverCardHost, ICardHost, IEnclosu
             IReadOnlyList<double> wayDb;
             if (design.ThreeWayCrossover.Enabled)
             {
-                var (wWoofer, wMid, wTweeter, wSys) = ComputeThreeWayCurves(result, design.Midrange, design.Tweeter, ResolvedThreeWay(design), design.Enclosure, raw: false);
+                var (wWoofer, wMid, wTweeter, wSys) = ComputeThreeWayCurves(result, design.Midrange, design.Tweeter, ResolvedThreeWay(design), design.Enclosure, includePlacement: false);
                 wayDb = wSys;
                 if (withWays)
                 {
@@ -166,7 +166,7 @@ public partial class Index : ComponentBase, IDriverCardHost, ICardHost, IEnclosu
             }
             else
             {
-                var (wWoofer, wTweeter, wSys) = ComputeTwoWayCurves(result, design.Tweeter, ResolvedTwoWay(design), design.Enclosure, raw: false);
+                var (wWoofer, wTweeter, wSys) = ComputeTwoWayCurves(result, design.Tweeter, ResolvedTwoWay(design), design.Enclosure, includePlacement: false);
                 wayDb = wSys;
                 if (withWays)
                 {

@@ -155,7 +155,7 @@ public partial class Index
                 StatusMessage = query.ContainsKey("resumed") ? T("session_resumed_status") :
                     query.ContainsKey("file") ? T("session_file_loaded_status") :
                     T("share_link_loaded_status");
-                await RunCalculateAsync();
+                await RunCalculateAsync(roomOnly: false);
                 // Projects still lacking results get a full calculation after first render.
                 if (Projects.Any(p => p.Result is null))
                     _pendingMissingResultsCalculation = true;
@@ -175,7 +175,7 @@ public partial class Index
         Workspace.Tools.SlotPortCalcFbHz = Enclosure.TuningFrequencyHz;
         // This is skipped when the shared-state path above already produced a result.
         if (Result is null)
-            await RunCalculateAsync();
+            await RunCalculateAsync(roomOnly: false);
         // This runs after the calculation so it mirrors the calculated design.
         Workspace.Tools.MirrorBaffleStepTargetFrequency();
     }
@@ -272,9 +272,9 @@ public partial class Index
         var markers = new
         {
             speaker = new RoomFootprintPointDto(Placement.SpeakerXCm, Placement.SpeakerYCm),
-            speaker2 = SpeakerFootprintMarker(2, modelledSpeakers),
-            speaker3 = SpeakerFootprintMarker(3, modelledSpeakers),
-            speaker4 = SpeakerFootprintMarker(4, modelledSpeakers),
+            speaker2 = SpeakerFootprintPoint(2, modelledSpeakers),
+            speaker3 = SpeakerFootprintPoint(3, modelledSpeakers),
+            speaker4 = SpeakerFootprintPoint(4, modelledSpeakers),
             listener = new RoomFootprintPointDto(AdvancedPlacement.ListenerXCm, AdvancedPlacement.ListenerYCm)
         };
         await JS.InvokeVoidAsync("roomFootprintInterop.render", "room-footprint-canvas", polygon, markers);
