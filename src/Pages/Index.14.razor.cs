@@ -437,7 +437,7 @@ public partial class Index
         }
     }
 
-    private bool RoomAddsToSpeaker => CurrentRoom.CalculationMode() != RoomCalculationMode.Off;
+    private bool RoomAddsToSpeaker => CurrentRoom.CalculationMode() != RoomCalculationMode.None;
 
     private void ToggleSplDisplayMode()
     {

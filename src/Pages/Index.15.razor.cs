@@ -580,11 +580,11 @@ public partial class Index : ComponentBase, IDriverCardHost,
                 }
                 // Passive radiator designs are treated as having no port here. Port velocity and
                 // port length are left out for them as well as for closed boxes.
-                if (!SimplifiedMode && Enclosure.Type != EnclosureType.ClosedBox && !Enclosure.IsPassiveRadiator && MiniStatsVisible.Contains("port_velocity"))
+                if (!SimplifiedMode && Enclosure.Type != EnclosureType.Sealed && !Enclosure.IsPassiveRadiator && MiniStatsVisible.Contains("port_velocity"))
                 {
                     MiniStat(T("miniresults_port_velocity"), (Result.PortVelocityMsAtRatedPower.Count > 0 ? Result.PortVelocityMsAtRatedPower.Max().ToString("0.#") : "-") + " m/s");
                 }
-                if (Enclosure.Type != EnclosureType.ClosedBox && !Enclosure.IsPassiveRadiator && MiniStatsVisible.Contains("port_length"))
+                if (Enclosure.Type != EnclosureType.Sealed && !Enclosure.IsPassiveRadiator && MiniStatsVisible.Contains("port_length"))
                 {
                     MiniStat(T("miniresults_port_length"), Result.PortLengthCm.ToString("0.#") + " cm");
                 }
@@ -609,7 +609,7 @@ public partial class Index : ComponentBase, IDriverCardHost,
             {
                 MiniStat(T("miniresults_box_volume"), Enclosure.BoxVolumeLiters.ToString("0.#") + " L");
             }
-            if (Enclosure.Type != EnclosureType.ClosedBox && MiniStatsVisible.Contains("tuning_freq"))
+            if (Enclosure.Type != EnclosureType.Sealed && MiniStatsVisible.Contains("tuning_freq"))
             {
                 // A passive radiator design shows the tuning computed by AcousticsEngine rather
                 // than the stored TuningFrequencyHz.
@@ -694,11 +694,11 @@ public partial class Index : ComponentBase, IDriverCardHost,
             {
                 MiniStatCheck("fc", T("miniresults_fc"));
                 MiniStatCheck("qtc", T("miniresults_qtc"));
-                if (!SimplifiedMode && Enclosure.Type != EnclosureType.ClosedBox && !Enclosure.IsPassiveRadiator)
+                if (!SimplifiedMode && Enclosure.Type != EnclosureType.Sealed && !Enclosure.IsPassiveRadiator)
                 {
                     MiniStatCheck("port_velocity", T("miniresults_port_velocity"));
                 }
-                if (Enclosure.Type != EnclosureType.ClosedBox && !Enclosure.IsPassiveRadiator)
+                if (Enclosure.Type != EnclosureType.Sealed && !Enclosure.IsPassiveRadiator)
                 {
                     MiniStatCheck("port_length", T("miniresults_port_length"));
                 }
@@ -716,7 +716,7 @@ public partial class Index : ComponentBase, IDriverCardHost,
             {
                 MiniStatCheck("box_volume", T("miniresults_box_volume"));
             }
-            if (Enclosure.Type != EnclosureType.ClosedBox)
+            if (Enclosure.Type != EnclosureType.Sealed)
             {
                 MiniStatCheck("tuning_freq", T("miniresults_tuning_freq"));
             }
@@ -755,7 +755,7 @@ public partial class Index : ComponentBase, IDriverCardHost,
             {
                 GraphOption("imp", T("chart_imp_title"));
                 GraphOption("ex", T("chart_ex_title"));
-                if (Enclosure.Type != EnclosureType.ClosedBox)
+                if (Enclosure.Type != EnclosureType.Sealed)
                 {
                     // The "port" chart keeps one key and takes a line, passive radiator or port
                     // title depending on the enclosure.

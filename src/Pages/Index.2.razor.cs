@@ -110,7 +110,7 @@ public partial class Index : ComponentBase, IDisposable, IDriverCardHost, ICardH
         // When the baffle-step correction is on, every call recomputes, whether or not the frames
         // changed.
         var bscShift = BaffleStep.Enabled;
-        // Only FromEnclosure counts here, while WantsWayHeights treats every mode except Custom as
+        // Only FromEnclosure counts here, while WantsWayHeights treats every mode except Shared as
         // coming from the enclosure.
         var wayHeightsFromEnclosure = Placement.DriverHeightMode == DriverHeightMode.FromEnclosure;
         // Charts are flagged for redraw on every call, even when no recompute follows.
@@ -139,13 +139,13 @@ public partial class Index : ComponentBase, IDisposable, IDriverCardHost, ICardH
             .Select(f => $"{f.Item1}:{f.Item2}:{f.Item3}:{f.Item4}"));
 
     /// <summary>
-    /// Any DriverHeightMode other than Custom takes the way heights from the enclosure.
+    /// Any DriverHeightMode other than Shared gives the ways their own heights.
     /// </summary>
     private static (bool Tweeter, bool Midrange) WantsWayHeights(SpeakerProject design, RoomAdvancedPlacementConfig placement)
     {
         // The tweeter height is wanted when either crossover is enabled. The midrange height is
         // wanted only for the three-way crossover.
-        var fromEnclosure = placement.DriverHeightMode != DriverHeightMode.Custom;
+        var fromEnclosure = placement.DriverHeightMode != DriverHeightMode.Shared;
         return (
             Tweeter: fromEnclosure && (design.TwoWayCrossover.Enabled || design.ThreeWayCrossover.Enabled),
             Midrange: fromEnclosure && design.ThreeWayCrossover.Enabled

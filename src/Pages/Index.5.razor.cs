@@ -231,7 +231,7 @@ public partial class Index : ComponentBase, IDriverCardHost, ICardHost, IEnclosu
             }
 
             // A closed box has no port, line or radiator, so no port chart is built.
-            if (Enclosure.Type != EnclosureType.ClosedBox)
+            if (Enclosure.Type != EnclosureType.Sealed)
             {
                 bool isLine = Enclosure.Type == EnclosureType.TransmissionLine;
                 bool isPassiveRadiator = Enclosure.IsPassiveRadiator;
