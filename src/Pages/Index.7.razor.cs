@@ -438,11 +438,11 @@ namespace SpeakerBoxDesigner.Pages
         private bool PassiveMultiwayCrossoverActive => PassiveMultiwayCrossoverActiveFor(CurrentProject);
 
         /// <summary>
-        /// Active when either multiway crossover is on and its mode is not FrontPanelNoCrossover.
+        /// Active when either multiway crossover is on and its mode is not Electronic.
         /// </summary>
         private static bool PassiveMultiwayCrossoverActiveFor(SpeakerProject design) =>
-            (design.TwoWayCrossover.Enabled && design.TwoWayCrossover.Mode != TwoWayCrossoverMode.FrontPanelNoCrossover) ||
-            (design.ThreeWayCrossover.Enabled && design.ThreeWayCrossover.Mode != ThreeWayCrossoverMode.FrontPanelNoCrossover);
+            (design.TwoWayCrossover.Enabled && design.TwoWayCrossover.Mode != CrossoverMode.Electronic) ||
+            (design.ThreeWayCrossover.Enabled && design.ThreeWayCrossover.Mode != CrossoverMode.Electronic);
 
         private static int MaxDriversPerBoxHere => 4;
 
