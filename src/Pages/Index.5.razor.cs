@@ -86,7 +86,7 @@ public partial class Index : ComponentBase, IDriverCardHost, ICardHost, IEnclosu
                 // System impedance can be null. The chart then shows only the woofer and tweeter
                 // curves.
                 if (AcousticsEngine.SystemImpedanceOhms(Result, Tweeter, TwoWayCrossover, Result.FrequencyHz) is { } twoWaySystem)
-                    twoWayImpSeries.Add((T("twoway_series_system"), "#2ecc71", Result.FrequencyHz, twoWaySystem.Item3));
+                    twoWayImpSeries.Add((T("twoway_series_system"), "#2ecc71", Result.FrequencyHz, twoWaySystem.Ohms));
                 // Compared designs are appended after the design's own series, so their colours
                 // and labels follow them.
                 AddComparedDesignImpedanceSeries(twoWayImpSeries);
@@ -138,7 +138,7 @@ public partial class Index : ComponentBase, IDriverCardHost, ICardHost, IEnclosu
                 // The midrange and system impedances depend on the effective box volume, not on
                 // raw enclosure settings.
                 if (AcousticsEngine.SystemImpedanceOhmsThreeWay(Result, Midrange, Tweeter, ThreeWayCrossover, Result.FrequencyHz, AcousticsEngine.EffectiveBoxVolumeLiters(Enclosure)) is { } threeWaySystem)
-                    threeWayImpSeries.Add((T("threeway_series_system"), "#2ecc71", Result.FrequencyHz, threeWaySystem.SystemOhms));
+                    threeWayImpSeries.Add((T("threeway_series_system"), "#2ecc71", Result.FrequencyHz, threeWaySystem.Ohms));
                 AddComparedDesignImpedanceSeries(threeWayImpSeries);
                 var threeWayImpConfig = ChartBuilder.LineConfig(T("threeway_imp_chart_title"), threeWayImpSeries.ToArray());
                 await JS.InvokeVoidAsync("chartInterop.renderChart", "threeWayImpChart", threeWayImpConfig);
