@@ -244,7 +244,7 @@ public partial class Index : ComponentBase, IDisposable, IDriverCardHost, ICardH
     void IRoomCardHost.ResetRoomFootprintView() => ResetRoomFootprintView();
     void IRoomCardHost.OnPolygonEdgeLengthChanged(int edgeIndex, Microsoft.AspNetCore.Components.ChangeEventArgs e) => OnPolygonEdgeLengthChanged(edgeIndex, e);
     Task IRoomCardHost.RunRoomSensitivityCalculator() => RunRoomSensitivityCalculator();
-    (double? LowerCm, double? UpperCm) IRoomCardHost.DerivedWayHeightsCm(SpeakerProject design, RoomSetup? room) => DerivedWayHeightsCm(design, room, null);
+    (double? MidZCm, double? TweeterZCm) IRoomCardHost.DerivedWayHeightsCm(SpeakerProject design, RoomSetup? room) => DerivedWayHeightsCm(design, room, null);
     int IRoomCardHost.PolygonEdgeLengthFixups => PolygonEdgeLengthFixups;
     void IRoomCardHost.OnRoomFootprintEdited() => OnRoomFootprintEdited();
     bool IRoomCardHost.RoomFootprintSnapToRightAngles { get => RoomFootprintSnapToRightAngles; set => RoomFootprintSnapToRightAngles = value; }
@@ -294,15 +294,15 @@ public partial class Index : ComponentBase, IDisposable, IDriverCardHost, ICardH
     void IEnclosureCardHost.RunBoxCalculator() => RunBoxCalculator();
     void IEnclosureCardHost.ApplyBoxCalculatorToEnclosure() => ApplyBoxCalculatorToEnclosure();
     void IEnclosureCardHost.ToggleVentedSuggestions() => ToggleVentedSuggestions();
-    (double VbLiters, double FbHz, double RvCm)? IEnclosureCardHost.VentKeele => VentKeele;
-    (double VbLiters, double FbHz, double VentLengthCm)? IEnclosureCardHost.VentMargolis => VentMargolis;
+    (double VbLiters, double FbHz, double F3Hz)? IEnclosureCardHost.VentKeele => VentKeele;
+    (double VbLiters, double FbHz, double F3Hz)? IEnclosureCardHost.VentMargolis => VentMargolis;
     (double VbLiters, double FbHz)? IEnclosureCardHost.VentOhman => VentOhman;
     void IEnclosureCardHost.ApplyVentedSuggestion(double vbLiters, double fbHz) => ApplyVentedSuggestion(vbLiters, fbHz);
     double IEnclosureCardHost.MaxDesignBaffleStepChamferCm => MaxDesignBaffleStepChamferCm;
     void IEnclosureCardHost.OnBaffleStepChamferChanged() => OnBaffleStepChamferChanged();
     double IEnclosureCardHost.BscTargetFrequencyDisplayHz { get => BscTargetFrequencyDisplayHz; set => BscTargetFrequencyDisplayHz = value; }
     void IEnclosureCardHost.ResetBscTargetFrequency() => ResetBscTargetFrequency();
-    (double BaffleStepHz, double LossDb, double ReferenceHz, Func<double, double> RollOff)? IEnclosureCardHost.DesignBaffleStepCorrection(SpeakerProject design) => DesignBaffleStepCorrection(design);
+    (double TargetFrequencyHz, double ResistorOhms, double InductorMh, Func<double, double> CorrectionResponse)? IEnclosureCardHost.DesignBaffleStepCorrection(SpeakerProject design) => DesignBaffleStepCorrection(design);
     double IEnclosureCardHost.DesignBaffleStepTargetFrequencyHz(SpeakerProject design) => DesignBaffleStepTargetFrequencyHz(design);
     double IEnclosureCardHost.DesignRawBaffleStepFrequencyHz(SpeakerProject design) => DesignRawBaffleStepFrequencyHz(design);
 }
