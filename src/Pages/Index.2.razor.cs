@@ -110,7 +110,7 @@ public partial class Index : ComponentBase, IDisposable, IDriverCardHost, ICardH
         // When the baffle-step correction is on, every call recomputes, whether or not the frames
         // changed.
         var bscShift = BaffleStep.Enabled;
-        // Only FromEnclosure counts here, while WantsWayHeights treats every mode except Custom as
+        // Only FromEnclosure counts here, while WantsWayHeights treats every mode except Shared as
         // coming from the enclosure.
         var wayHeightsFromEnclosure = Placement.DriverHeightMode == DriverHeightMode.FromEnclosure;
         // Charts are flagged for redraw on every call, even when no recompute follows.
@@ -139,13 +139,13 @@ public partial class Index : ComponentBase, IDisposable, IDriverCardHost, ICardH
             .Select(f => $"{f.Item1}:{f.Item2}:{f.Item3}:{f.Item4}"));
 
     /// <summary>
-    /// Any DriverHeightMode other than Custom takes the way heights from the enclosure.
+    /// Any DriverHeightMode other than Shared gives the ways their own heights.
     /// </summary>
     private static (bool Tweeter, bool Midrange) WantsWayHeights(SpeakerProject design, RoomAdvancedPlacementConfig placement)
     {
         // The tweeter height is wanted when either crossover is enabled. The midrange height is
         // wanted only for the three-way crossover.
-        var fromEnclosure = placement.DriverHeightMode != DriverHeightMode.Custom;
+        var fromEnclosure = placement.DriverHeightMode != DriverHeightMode.Shared;
         return (
             Tweeter: fromEnclosure && (design.TwoWayCrossover.Enabled || design.ThreeWayCrossover.Enabled),
             Midrange: fromEnclosure && design.ThreeWayCrossover.Enabled
@@ -244,7 +244,7 @@ public partial class Index : ComponentBase, IDisposable, IDriverCardHost, ICardH
     void IRoomCardHost.ResetRoomFootprintView() => ResetRoomFootprintView();
     void IRoomCardHost.OnPolygonEdgeLengthChanged(int edgeIndex, Microsoft.AspNetCore.Components.ChangeEventArgs e) => OnPolygonEdgeLengthChanged(edgeIndex, e);
     Task IRoomCardHost.RunRoomSensitivityCalculator() => RunRoomSensitivityCalculator();
-    (double? TweeterZCm, double? MidrangeZCm) IRoomCardHost.DerivedWayHeightsCm(SpeakerProject design, RoomSetup room) => DerivedWayHeightsCm(design, room, null);
+    (double? MidZCm, double? TweeterZCm) IRoomCardHost.DerivedWayHeightsCm(SpeakerProject design, RoomSetup? room) => DerivedWayHeightsCm(design, room, null);
     int IRoomCardHost.PolygonEdgeLengthFixups => PolygonEdgeLengthFixups;
     void IRoomCardHost.OnRoomFootprintEdited() => OnRoomFootprintEdited();
     bool IRoomCardHost.RoomFootprintSnapToRightAngles { get => RoomFootprintSnapToRightAngles; set => RoomFootprintSnapToRightAngles = value; }
@@ -294,15 +294,15 @@ public partial class Index : ComponentBase, IDisposable, IDriverCardHost, ICardH
     void IEnclosureCardHost.RunBoxCalculator() => RunBoxCalculator();
     void IEnclosureCardHost.ApplyBoxCalculatorToEnclosure() => ApplyBoxCalculatorToEnclosure();
     void IEnclosureCardHost.ToggleVentedSuggestions() => ToggleVentedSuggestions();
-    (double TuneLiters, double TunePortCutoffHz, double QtcLiters)? IEnclosureCardHost.VentKeele => VentKeele;
-    (double TuneLiters, double TunePortCutoffHz, double QtcLiters)? IEnclosureCardHost.VentMargolis => VentMargolis;
-    (double RefLiters, double QtcLiters)? IEnclosureCardHost.VentOhman => VentOhman;
+    (double VbLiters, double FbHz, double F3Hz)? IEnclosureCardHost.VentKeele => VentKeele;
+    (double VbLiters, double FbHz, double F3Hz)? IEnclosureCardHost.VentMargolis => VentMargolis;
+    (double VbLiters, double FbHz)? IEnclosureCardHost.VentOhman => VentOhman;
     void IEnclosureCardHost.ApplyVentedSuggestion(double vbLiters, double fbHz) => ApplyVentedSuggestion(vbLiters, fbHz);
     double IEnclosureCardHost.MaxDesignBaffleStepChamferCm => MaxDesignBaffleStepChamferCm;
     void IEnclosureCardHost.OnBaffleStepChamferChanged() => OnBaffleStepChamferChanged();
     double IEnclosureCardHost.BscTargetFrequencyDisplayHz { get => BscTargetFrequencyDisplayHz; set => BscTargetFrequencyDisplayHz = value; }
     void IEnclosureCardHost.ResetBscTargetFrequency() => ResetBscTargetFrequency();
-    (double RegionStartHz, double BaffleWidthCm, double XMidCm, Func<double, double> NormalizedCorrectionDb)? IEnclosureCardHost.DesignBaffleStepCorrection(SpeakerProject design) => DesignBaffleStepCorrection(design);
+    (double TargetFrequencyHz, double ResistorOhms, double InductorMh, Func<double, double> CorrectionResponse)? IEnclosureCardHost.DesignBaffleStepCorrection(SpeakerProject design) => DesignBaffleStepCorrection(design);
     double IEnclosureCardHost.DesignBaffleStepTargetFrequencyHz(SpeakerProject design) => DesignBaffleStepTargetFrequencyHz(design);
     double IEnclosureCardHost.DesignRawBaffleStepFrequencyHz(SpeakerProject design) => DesignRawBaffleStepFrequencyHz(design);
 }

@@ -11,7 +11,6 @@ using SpeakerBoxDesigner.Shared;
 
 namespace SpeakerBoxDesigner.Pages;
 
-[Route("/")]
 public partial class Index : ComponentBase, IDriverCardHost, ICardHost, IEnclosureCardHost, ICrossoverCardHost, IRoomCardHost, IResultsCardHost, IDisposable
 {
     /// <summary>
@@ -66,7 +65,7 @@ public partial class Index : ComponentBase, IDriverCardHost, ICardHost, IEnclosu
                         40,
                         (T("twoway_series_woofer"), "#4f8cff", Result.FrequencyHz, twoWayMolSeries.Woofer),
                         (T("twoway_series_tweeter"), "#e74c3c", Result.FrequencyHz, twoWayMolSeries.Tweeter),
-                        (T("twoway_series_system"), "#2ecc71", Result.FrequencyHz, twoWayMolSeries.System));
+                        (T("twoway_series_system"), "#2ecc71", Result.FrequencyHz, twoWayMolSeries.Combined));
                     await JS.InvokeVoidAsync("chartInterop.renderChart", "twoWayMolChart", twoWayMolConfig);
                 }
                 else
@@ -117,7 +116,7 @@ public partial class Index : ComponentBase, IDriverCardHost, ICardHost, IEnclosu
                         (T("threeway_series_woofer"), "#4f8cff", Result.FrequencyHz, threeWayMolSeries.Woofer),
                         (T("threeway_series_mid"), "#f5a623", Result.FrequencyHz, threeWayMolSeries.Mid),
                         (T("threeway_series_tweeter"), "#e74c3c", Result.FrequencyHz, threeWayMolSeries.Tweeter),
-                        (T("threeway_series_system"), "#2ecc71", Result.FrequencyHz, threeWayMolSeries.System));
+                        (T("threeway_series_system"), "#2ecc71", Result.FrequencyHz, threeWayMolSeries.Sum));
                     await JS.InvokeVoidAsync("chartInterop.renderChart", "threeWayMolChart", threeWayMolConfig);
                 }
                 else
@@ -232,7 +231,7 @@ public partial class Index : ComponentBase, IDriverCardHost, ICardHost, IEnclosu
             }
 
             // A closed box has no port, line or radiator, so no port chart is built.
-            if (Enclosure.Type != EnclosureType.ClosedBox)
+            if (Enclosure.Type != EnclosureType.Sealed)
             {
                 bool isLine = Enclosure.Type == EnclosureType.TransmissionLine;
                 bool isPassiveRadiator = Enclosure.IsPassiveRadiator;

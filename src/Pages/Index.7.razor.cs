@@ -303,7 +303,7 @@ namespace SpeakerBoxDesigner.Pages
             // The midrange resolves its area as a cone, the tweeter through the tweeter resolver.
             var midBsl = midMeasured is { IncludesBaffleStep: true }
                 ? null
-                : BuildMemoisedBaffleStepFunction(design, DirectivityProfile.ResolveConeSdCm2(design.Midrange.Sd, design.Midrange.SizeIn), "midrange");
+                : BuildMemoisedBaffleStepFunction(design, DirectivityProfile.ResolveConeSdCm2(design.Midrange.Sd, design.Midrange.SizeIn, 52), "midrange");
             var tweeterMeasured = design.Tweeter.MeasuredResponse;
             var twtBsl = tweeterMeasured is { IncludesBaffleStep: true }
                 ? null
@@ -438,11 +438,11 @@ namespace SpeakerBoxDesigner.Pages
         private bool PassiveMultiwayCrossoverActive => PassiveMultiwayCrossoverActiveFor(CurrentProject);
 
         /// <summary>
-        /// Active when either multiway crossover is on and its mode is not FrontPanelNoCrossover.
+        /// Active when either multiway crossover is on and its mode is not Electronic.
         /// </summary>
         private static bool PassiveMultiwayCrossoverActiveFor(SpeakerProject design) =>
-            (design.TwoWayCrossover.Enabled && design.TwoWayCrossover.Mode != TwoWayCrossoverMode.FrontPanelNoCrossover) ||
-            (design.ThreeWayCrossover.Enabled && design.ThreeWayCrossover.Mode != ThreeWayCrossoverMode.FrontPanelNoCrossover);
+            (design.TwoWayCrossover.Enabled && design.TwoWayCrossover.Mode != CrossoverMode.Electronic) ||
+            (design.ThreeWayCrossover.Enabled && design.ThreeWayCrossover.Mode != CrossoverMode.Electronic);
 
         private static int MaxDriversPerBoxHere => 4;
 
