@@ -403,7 +403,8 @@ public partial class Index : ComponentBase, IDriverCardHost, ICardHost, IEnclosu
         }
 
         List<double> listenerRawDb = roomTotals[0]!;
-        List<(string Id, List<double> SlotMagnitudeDb)> positionGainDb = positions.Select((position, index) =>
+        // Offsets were swept only with room modelling on; without it only the listener was.
+        List<(string Id, List<double> SlotMagnitudeDb)> positionGainDb = positions.Take(roomTotals.Count - 1).Select((position, index) =>
             (position.Id, roomTotals[1 + index]!)).ToList();
         // The frequency axis is taken from the first position's first slot, which is why every
         // position must share the same grid.

@@ -22,25 +22,33 @@ public class PageTests : IClassFixture<AppFactory>
         public required IRenderedComponent<Pages.Index> Cut { get; init; }
         public required DesignWorkspace Workspace { get; init; }
         public void Dispose() => Context.Dispose();
-        public IElement Button(string key) => Cut.FindAll("button").First(b => b.TextContent.Contains(Translations.Get("en", key)));
+        public IElement Button(string key) => Cut.FindAll("button").First(b => b.TextContent.Trim() == Translations.Get("en", key));
+        /// <summary>Shows the card of <paramref name="section"/> (only the shown card renders).</summary>
+        public void Section(string section) => Until(() => Cut.Find("#section-" + section).GetAttribute("style") == "",
+            () => Cut.FindAll(".sidebar-nav-item").First(n => n.TextContent.Contains(Translations.Get("en", "nav_" + section))).Click());
         /// <summary>Opens menu <paramref name="menu"/> (0 design, 1 room) and clicks its <paramref name="key"/> item
         /// until <paramref name="done"/> holds.</summary>
         public void InMenu(int menu, string key, Func<bool> done) => Until(done, () =>
         {
             if (Cut.FindAll(".context-menu-panel").Count == 0) Cut.FindAll(".context-menu-btn")[menu].Click();
-            else Cut.Find(".context-menu-panel").QuerySelectorAll("button").First(b => b.TextContent.Contains(Translations.Get("en", key))).Click();
+            else Cut.Find(".context-menu-panel").QuerySelectorAll("button").First(b => b.TextContent.Trim() == Translations.Get("en", key)).Click();
         });
         public void OpenMenu(string panel, Func<IElement> toggle) => Until(() => Cut.FindAll(panel).Count > 0, () => toggle().Click());
 
-        /// <summary>Repeats <paramref name="act"/> until <paramref name="done"/> holds: a click that lands while a
-        /// background calculation re-renders the page finds its handler gone.</summary>
+        /// <summary>Repeats <paramref name="act"/> until <paramref name="done"/> holds (some effects follow a
+        /// background calculation).</summary>
         public void Until(Func<bool> done, Action act)
         {
             for (var end = DateTime.UtcNow + Wait; !done(); Thread.Sleep(100))
             {
                 Assert.True(DateTime.UtcNow < end, "the page did not answer");
-                act();
+                Cut.InvokeAsync(act).Wait(); // find and click with no render in between
             }
+        }
+        public void ResultsSettings()
+        {
+            var header = () => Cut.FindAll("h2").First(h => h.TextContent == Translations.Get("en", "results_settings_group")).ParentElement!;
+            Until(() => header().GetAttribute("aria-expanded") == "true", () => header().Click());
         }
         public void Calculated() => Cut.WaitForAssertion(() => Assert.NotNull(Workspace.CurrentProject.Result), Wait);
     }
@@ -175,5 +183,151 @@ public class PageTests : IClassFixture<AppFactory>
         }
         using var unknown = Open("/?s=nosuchid");
         Assert.Equal(Translations.Get("en", "share_link_invalid_status"), unknown.Workspace.StatusMessage);
+    }
+
+    [Fact]
+    public void TsCalculatorFillsAMissingParameter()
+    {
+        using var page = Open();
+        page.Calculated();
+        var card = page.Workspace.DriverCard;
+        page.Until(() => card.ShowDriverFields, () => page.Button("driver_fields_toggle_show").Click());
+        page.Until(() => card.ShowCalculator, () => page.Button("calc_toggle_show").Click());
+        card.CalcQes = 0.4;
+        card.CalcQms = 4;
+        page.Until(() => card.CalcResult != null, () => page.Button("calc_calculate_btn").Click());
+        Assert.Equal(0.4 * 4 / 4.4, card.CalcQts!.Value, 3);
+    }
+
+    [Fact]
+    public void SealedBoxCalculatorIsAppliedAndVentedSuggestionsAreOffered()
+    {
+        using var page = Open();
+        page.Calculated();
+        var card = page.Workspace.EnclosureCard;
+        page.Section("enclosure");
+        page.Until(() => card.ShowBoxCalculator, () => page.Button("boxcalc_toggle_show").Click());
+        page.Until(() => card.BoxCalcSuggestedVb != null, () => page.Button("boxcalc_calculate_btn").Click());
+        page.Until(() => !card.ShowBoxCalculator, () => page.Button("boxcalc_apply_btn").Click());
+        Assert.Equal(Math.Round(card.BoxCalcSuggestedVb!.Value, 1), page.Workspace.CurrentProject.Enclosure.BoxVolumeLiters);
+
+        var host = (SpeakerBoxDesigner.Shared.IEnclosureCardHost)page.Cut.Instance;
+        page.Workspace.CurrentProject.Driver.Qts = 0.3;
+        Assert.NotNull(host.VentKeele);
+        Assert.NotNull(host.VentOhman);
+    }
+
+    [Fact]
+    public void BaffleStepCorrectionHasItsParts()
+    {
+        using var page = Open();
+        page.Calculated();
+        var design = page.Workspace.CurrentProject;
+        design.BaffleStep.Enabled = true;
+        design.BaffleStep.CorrectionEnabled = true;
+        var host = (SpeakerBoxDesigner.Shared.IEnclosureCardHost)page.Cut.Instance;
+        var (frequencyHz, resistorOhms, inductorMh, response) = host.DesignBaffleStepCorrection(design)!.Value;
+        Assert.Equal(host.DesignBaffleStepTargetFrequencyHz(design), frequencyHz);
+        Assert.True(resistorOhms > 0 && inductorMh > 0);
+        Assert.True(response(20) < response(10000));
+    }
+
+    [Fact]
+    public void RoomPlanCallbacksMoveACornerAndASpeaker()
+    {
+        using var page = Open();
+        page.Calculated();
+        var room = page.Workspace.CurrentRoom;
+        var corners = room.RoomGain.Polygon.Vertices.Select(v => new { x = v.XCm, y = v.YCm }).ToList();
+        corners[0] = new { x = corners[0].x + 50, y = corners[0].y };
+        page.Cut.InvokeAsync(() => page.Cut.Instance.OnPolygonVerticesChanged(System.Text.Json.JsonSerializer.Serialize(corners))).Wait();
+        Assert.Equal(corners[0].x, room.RoomGain.Polygon.Vertices[0].XCm);
+
+        var (minX, maxX, minY, maxY) = room.RoomGain.Polygon.BoundingBoxCm();
+        double x = (minX + maxX) / 2 + 10, y = (minY + maxY) / 2 + 10;
+        page.Cut.InvokeAsync(() => page.Cut.Instance.OnPolygonMarkerMoved("speaker", x, y)).Wait();
+        Assert.Equal((x, y), (room.Placement.SpeakerXCm, room.Placement.SpeakerYCm));
+    }
+
+    [Fact]
+    public void MiniStatsShowTheF3()
+    {
+        using var page = Open();
+        page.Calculated();
+        page.Cut.WaitForAssertion(() => Assert.Contains(
+            page.Workspace.CurrentProject.Result!.F3.ToString("0.#") + " Hz", page.Cut.Find(".mini-stats-items").TextContent), Wait);
+    }
+
+    [Fact]
+    public void ComparedDesignIsDrawnInTheSplChart()
+    {
+        using var page = Open();
+        page.Calculated();
+        var ws = page.Workspace;
+        page.OpenMenu(".context-menu-panel", () => page.Cut.FindAll(".context-menu-btn")[0]);
+        page.Until(() => ws.Projects[0].Name == "Reference", () => page.Cut.Find(".design-name-input").Change("Reference"));
+        page.InMenu(0, "design_add", () => ws.Projects.Count == 2);
+        page.Calculated();
+        page.Until(() => ws.Projects[0].CompareInResults, () =>
+            page.Cut.FindAll("input[type=checkbox]").First(c => c.ParentElement!.TextContent.Contains("Reference")).Change(true));
+        page.Cut.WaitForAssertion(() => Assert.Contains(page.Context.JSInterop.Invocations["chartInterop.renderChart"],
+            i => (string)i.Arguments[0]! == "splChart" && System.Text.Json.JsonSerializer.Serialize(i.Arguments[1]).Contains("Reference")), Wait);
+    }
+
+    [Fact]
+    public void ListeningPositionVariationIsCalculated()
+    {
+        using var page = Open();
+        page.Calculated();
+        var host = (SpeakerBoxDesigner.Shared.IRoomCardHost)page.Cut.Instance;
+        page.Cut.InvokeAsync(() => host.RunRoomSensitivityCalculator()).Wait();
+        var results = (SpeakerBoxDesigner.Shared.IResultsCardHost)page.Cut.Instance;
+        var (frequencies, listener, _) = results.RoomSensitivityRawResult!.Value;
+        Assert.Equal(frequencies.Count, listener.Count);
+        Assert.False(results.RoomSensitivityIsStale);
+    }
+
+    [Fact]
+    public void ExportsWriteFrdZmaAndCsv()
+    {
+        using var page = Open();
+        page.Calculated();
+        var saves = () => page.Context.JSInterop.Invocations["downloadInterop.saveText"];
+        page.ResultsSettings();
+        foreach (var (key, count) in new[] { ("export_frd_btn", 1), ("export_zma_btn", 2), ("export_csv_btn", 3) })
+            page.Until(() => saves().Count == count, () => page.Button(key).Click());
+        int points = page.Workspace.CurrentProject.Result!.FrequencyHz.Count;
+        var files = saves().Select(i => ((string)i.Arguments[0]!, (string)i.Arguments[1]!)).ToList();
+        Assert.Equal(new[] { ".frd", ".zma", ".csv" }, files.Select(f => Path.GetExtension(f.Item1)));
+        Assert.All(files, f => Assert.True(f.Item2.Split('\n', StringSplitOptions.RemoveEmptyEntries).Length >= points));
+    }
+
+    [Fact]
+    public void MeasurementOverlayIsDrawnInTheSplChart()
+    {
+        using var page = Open();
+        page.Calculated();
+        page.Workspace.Results.SplChartShowAbsolute = true;
+        page.Workspace.Results.MeasurementOverlaysOnSpeakerChart = true;
+        page.ResultsSettings();
+        page.Cut.FindComponent<Microsoft.AspNetCore.Components.Forms.InputFile>()
+            .UploadFiles(InputFileContent.CreateFromText("20 80\n200 88\n2000 90\n", "nearfield.frd"));
+        Assert.Single(page.Workspace.Results.ImportedMeasurements);
+        page.Cut.WaitForAssertion(() => Assert.Contains(page.Context.JSInterop.Invocations["chartInterop.renderChart"],
+            i => (string)i.Arguments[0]! == "splChart" && System.Text.Json.JsonSerializer.Serialize(i.Arguments[1]).Contains("nearfield")), Wait);
+    }
+
+    [Fact]
+    public void LanguageAndThemeFollowTheMenu()
+    {
+        using var page = Open();
+        page.Calculated();
+        page.OpenMenu(".hamburger-menu-panel", () => page.Cut.Find(".hamburger-btn[aria-label=Menu]"));
+        page.Until(() => page.Cut.Find(".lang-btn.active").TextContent == "SV", () => page.Cut.FindAll(".lang-btn")[1].Click());
+        page.Cut.WaitForAssertion(() => Assert.Contains(page.Context.JSInterop.Invocations["a11yInterop.setLanguage"], i => (string)i.Arguments[0]! == "sv"), Wait);
+        Assert.Contains(Translations.Get("sv", "design_label"), page.Cut.Markup);
+        var light = () => page.Cut.FindAll(".theme-btn")[1];
+        page.Until(() => light().ClassList.Contains("active"), () => light().Click());
+        Assert.Contains(page.Context.JSInterop.Invocations["themeInterop.setTheme"], i => (string)i.Arguments[0]! == "light");
     }
 }
