@@ -1,6 +1,7 @@
 using System.Globalization;
 using System.Numerics;
 using System.Text;
+using System.Text.Json;
 using AngleSharp.Dom;
 using Bunit;
 using Microsoft.AspNetCore.Components;
@@ -25,6 +26,41 @@ public class CardTests : IClassFixture<AppFactory>
         ctx.JSInterop.Mode = JSRuntimeMode.Loose;
         ctx.Services.AddFallbackServiceProvider(_factory.Services.CreateScope().ServiceProvider);
         return ctx;
+    }
+
+    private static readonly TimeSpan Wait = TimeSpan.FromSeconds(60);
+
+    /// <summary>The designer page, the cards' host, in a circuit of its own once it has calculated.</summary>
+    private (BunitContext Ctx, IRenderedComponent<Pages.Index> Cut, SpeakerProject Design) Page()
+    {
+        var ctx = Circuit();
+        var cut = ctx.Render<Pages.Index>();
+        var design = ctx.Services.GetRequiredService<DesignWorkspace>().CurrentProject;
+        cut.WaitForAssertion(() => Assert.NotNull(design.Result), Wait);
+        return (ctx, cut, design);
+    }
+
+    /// <summary>Repeats <paramref name="act"/> until <paramref name="done"/> holds: an event that lands
+    /// while a background calculation re-renders the page finds its handler gone.</summary>
+    private static void Until(Func<bool> done, Action act)
+    {
+        for (var end = DateTime.UtcNow + Wait; !done(); Thread.Sleep(100))
+        {
+            Assert.True(DateTime.UtcNow < end, "the page did not answer");
+            act();
+        }
+    }
+
+    /// <summary>Shows the card of <paramref name="section"/> through the sidebar.</summary>
+    private static void GoTo(IRenderedComponent<Pages.Index> cut, string section) => Until(
+        () => cut.Find("#section-" + section).GetAttribute("style") == "",
+        () => cut.FindAll(".sidebar-nav-item").First(i => i.TextContent.Contains(Translations.Get("en", "nav_" + section))).Click());
+
+    /// <summary>Waits until <paramref name="design"/>'s result is a new one.</summary>
+    private static SimulationResult Rerun(IRenderedComponent<Pages.Index> cut, SpeakerProject design, SimulationResult? before)
+    {
+        cut.WaitForAssertion(() => Assert.True(design.Result is { } r && r != before), Wait);
+        return design.Result!;
     }
 
     private static IRenderedComponent<ToolsCard> RenderTools(BunitContext ctx) =>
@@ -114,5 +150,65 @@ public class CardTests : IClassFixture<AppFactory>
         Assert.InRange(driver.Qts, 0.34, 0.39);
         Assert.Contains(ctx.Services.GetRequiredService<DesignWorkspace>().DriverCard.PresetSummaries,
             s => s.Name == "fitted woofer");
+    }
+
+    [Fact]
+    public void PresetLoadsIntoTheSelectedRoleFromThePicker()
+    {
+        var driver = new SpeakerProject().Driver.Clone();
+        driver.Name = "Picked woofer";
+        driver.Fs *= 1.5;
+        _factory.Services.GetRequiredService<PresetService>().Save(new DesignPreset { Name = "Picked woofer", Driver = driver });
+
+        var (ctx, cut, design) = Page();
+        using var _ = ctx;
+        var before = design.Result;
+        Until(() => cut.FindAll(".preset-row").Count > 0, () => Button(cut, "preset_search_toggle_show", "#section-driver").Click());
+        Until(() => design.Driver.Name == "Picked woofer",
+            () => cut.FindAll(".preset-row").First(r => r.TextContent.Contains("Picked woofer")).QuerySelector(".preset-load-btn")!.Click());
+        Assert.Equal(driver.Fs, design.Driver.Fs);
+        Rerun(cut, design, before);
+    }
+
+    [Fact]
+    public void TwoWayNetworkModeSeedsItsNetworksAndReruns()
+    {
+        var (ctx, cut, design) = Page();
+        using var _ = ctx;
+        var cx = design.TwoWayCrossover;
+        var before = design.Result;
+        Until(() => cx.Enabled, () => cut.FindAll("#section-driver input[name=xo-mode]")[1].Change(true));
+        before = Rerun(cut, design, before);
+
+        GoTo(cut, "crossover");
+        Until(() => cx.Mode == CrossoverMode.Network, () => cut.Find("#section-crossover select").Change(nameof(CrossoverMode.Network)));
+        Assert.NotEmpty(cx.WooferNetwork.Elements);
+        Assert.NotEmpty(cx.TweeterNetwork.Elements);
+        Rerun(cut, design, before);
+    }
+
+    [Fact]
+    public void RoomPlacementChangeRerunsTheRoomResponse()
+    {
+        var (ctx, cut, design) = Page();
+        using var _ = ctx;
+        var room = ctx.Services.GetRequiredService<DesignWorkspace>().CurrentRoom;
+        GoTo(cut, "room");
+        Until(() => room.RoomGain.Enabled, () => cut.Find("#section-room input[name=roomMode][value=full]").Change(true));
+
+        // The room response goes to its chart as the series drawn.
+        var drawn = () => ctx.JSInterop.Invocations["chartInterop.renderChart"]
+            .Where(i => (string)i.Arguments[0]! == "roomResponseChart").Select(i => JsonSerializer.Serialize(i.Arguments[1])).ToList();
+        cut.WaitForAssertion(() => Assert.NotEmpty(drawn()), Wait);
+        string first = drawn()[^1];
+
+        string Listener() => Translations.Get("en", "room_group_listener");
+        Until(() => cut.FindAll("#section-room .subgroup-open h2").Any(h => h.TextContent == Listener()),
+            () => cut.FindAll("#section-room .subgroup-header h2").First(h => h.TextContent == Listener()).ParentElement!.Click());
+        double x = room.Placement.ListenerXCm + 60;
+        Until(() => room.Placement.ListenerXCm == x, () => cut.FindAll("#section-room .subgroup-open h2")
+            .First(h => h.TextContent == Listener()).ParentElement!.NextElementSibling!.QuerySelector("input[type=number]")!
+            .Change(x.ToString(CultureInfo.InvariantCulture)));
+        cut.WaitForAssertion(() => Assert.NotEqual(first, drawn()[^1]), Wait);
     }
 }
