@@ -213,8 +213,8 @@ public partial class Index
         // Restore the Mini Stats strip's saved metric selection and graph choice once after first render.
         if (firstRender && !MiniStatsPrefsSynced)
         {
-            MiniStatsPrefsSynced = true;
             string? savedPrefs = await JS.InvokeAsync<string?>("miniStatsInterop.getPrefs");
+            MiniStatsPrefsSynced = true;
             if (!string.IsNullOrWhiteSpace(savedPrefs))
             {
                 try
@@ -234,8 +234,9 @@ public partial class Index
                 catch { /* ignore corrupt prefs */ }
             }
         }
-        // Draw the charts once the canvas elements exist: either a full redraw or an SPL-only redraw.
-        if (_pendingChartsRender)
+        // Draw the charts once the canvas elements exist and the saved mini graph choice is read
+        // (a render in between would clear the mini chart): either a full redraw or an SPL-only redraw.
+        if (_pendingChartsRender && MiniStatsPrefsSynced)
         {
             // All flags are cleared before awaiting, because the full redraw supersedes the
             // narrower redraws. A request raised while drawing survives to the next render.
