@@ -40,19 +40,20 @@ public class CardTests : IClassFixture<AppFactory>
         return (ctx, cut, design);
     }
 
-    /// <summary>Repeats <paramref name="act"/> until <paramref name="done"/> holds: an event that lands
-    /// while a background calculation re-renders the page finds its handler gone.</summary>
-    private static void Until(Func<bool> done, Action act)
+    /// <summary>Repeats <paramref name="act"/> until <paramref name="done"/> holds: an event may land before a
+    /// background calculation's re-render shows its effect. Each try finds and acts in one go on the
+    /// renderer's thread, so no re-render takes the handler away in between.</summary>
+    internal static void Until(IRenderedComponent<Pages.Index> cut, Func<bool> done, Action act)
     {
         for (var end = DateTime.UtcNow + Wait; !done(); Thread.Sleep(100))
         {
             Assert.True(DateTime.UtcNow < end, "the page did not answer");
-            act();
+            cut.InvokeAsync(act).GetAwaiter().GetResult();
         }
     }
 
     /// <summary>Shows the card of <paramref name="section"/> through the sidebar.</summary>
-    private static void GoTo(IRenderedComponent<Pages.Index> cut, string section) => Until(
+    internal static void GoTo(IRenderedComponent<Pages.Index> cut, string section) => Until(cut,
         () => cut.Find("#section-" + section).GetAttribute("style") == "",
         () => cut.FindAll(".sidebar-nav-item").First(i => i.TextContent.Contains(Translations.Get("en", "nav_" + section))).Click());
 
@@ -163,8 +164,8 @@ public class CardTests : IClassFixture<AppFactory>
         var (ctx, cut, design) = Page();
         using var _ = ctx;
         var before = design.Result;
-        Until(() => cut.FindAll(".preset-row").Count > 0, () => Button(cut, "preset_search_toggle_show", "#section-driver").Click());
-        Until(() => design.Driver.Name == "Picked woofer",
+        Until(cut, () => cut.FindAll(".preset-row").Count > 0, () => Button(cut, "preset_search_toggle_show", "#section-driver").Click());
+        Until(cut, () => design.Driver.Name == "Picked woofer",
             () => cut.FindAll(".preset-row").First(r => r.TextContent.Contains("Picked woofer")).QuerySelector(".preset-load-btn")!.Click());
         Assert.Equal(driver.Fs, design.Driver.Fs);
         Rerun(cut, design, before);
@@ -177,11 +178,11 @@ public class CardTests : IClassFixture<AppFactory>
         using var _ = ctx;
         var cx = design.TwoWayCrossover;
         var before = design.Result;
-        Until(() => cx.Enabled, () => cut.FindAll("#section-driver input[name=xo-mode]")[1].Change(true));
+        Until(cut, () => cx.Enabled, () => cut.FindAll("#section-driver input[name=xo-mode]")[1].Change(true));
         before = Rerun(cut, design, before);
 
         GoTo(cut, "crossover");
-        Until(() => cx.Mode == CrossoverMode.Network, () => cut.Find("#section-crossover select").Change(nameof(CrossoverMode.Network)));
+        Until(cut, () => cx.Mode == CrossoverMode.Network, () => cut.Find("#section-crossover select").Change(nameof(CrossoverMode.Network)));
         Assert.NotEmpty(cx.WooferNetwork.Elements);
         Assert.NotEmpty(cx.TweeterNetwork.Elements);
         Rerun(cut, design, before);
@@ -194,7 +195,7 @@ public class CardTests : IClassFixture<AppFactory>
         using var _ = ctx;
         var room = ctx.Services.GetRequiredService<DesignWorkspace>().CurrentRoom;
         GoTo(cut, "room");
-        Until(() => room.RoomGain.Enabled, () => cut.Find("#section-room input[name=roomMode][value=full]").Change(true));
+        Until(cut, () => room.RoomGain.Enabled, () => cut.Find("#section-room input[name=roomMode][value=full]").Change(true));
 
         // The room response goes to its chart as the series drawn.
         var drawn = () => ctx.JSInterop.Invocations["chartInterop.renderChart"]
@@ -203,10 +204,10 @@ public class CardTests : IClassFixture<AppFactory>
         string first = drawn()[^1];
 
         string Listener() => Translations.Get("en", "room_group_listener");
-        Until(() => cut.FindAll("#section-room .subgroup-open h2").Any(h => h.TextContent == Listener()),
+        Until(cut, () => cut.FindAll("#section-room .subgroup-open h2").Any(h => h.TextContent == Listener()),
             () => cut.FindAll("#section-room .subgroup-header h2").First(h => h.TextContent == Listener()).ParentElement!.Click());
         double x = room.Placement.ListenerXCm + 60;
-        Until(() => room.Placement.ListenerXCm == x, () => cut.FindAll("#section-room .subgroup-open h2")
+        Until(cut, () => room.Placement.ListenerXCm == x, () => cut.FindAll("#section-room .subgroup-open h2")
             .First(h => h.TextContent == Listener()).ParentElement!.NextElementSibling!.QuerySelector("input[type=number]")!
             .Change(x.ToString(CultureInfo.InvariantCulture)));
         cut.WaitForAssertion(() => Assert.NotEqual(first, drawn()[^1]), Wait);
