@@ -42,7 +42,10 @@ public class PageTests : IClassFixture<AppFactory>
             for (var end = DateTime.UtcNow + Wait; !done(); Thread.Sleep(100))
             {
                 Assert.True(DateTime.UtcNow < end, "the page did not answer");
-                Cut.InvokeAsync(act).Wait(); // find and click with no render in between
+                // Find and click with no render in between; an element a re-render has just
+                // replaced is looked up again on the next round.
+                try { Cut.InvokeAsync(act).Wait(); }
+                catch (AggregateException e) when (e.InnerException is InvalidOperationException) { }
             }
         }
         public void ResultsSettings()
