@@ -19,8 +19,8 @@ public partial class BoxBuilderCard : ComponentBase, IAsyncDisposable
         // Bandpass boxes never take ports on the front baffle.
         bool portOnFront = Geometry.PortWall == "front" && !IsBandpassBox;
 
-        List<(string name, double w, double h, double offX, double offY, double depth)> drivers = GetBoxBuildDriverItems(false);
-        var sizes = drivers.Select(d => (d.w, d.h)).ToList();
+        var drivers = GetBoxBuildDriverItems(false);
+        List<(double w, double h)> sizes = drivers.Select(d => FrontSizeOf(d.Kind, d.CutoutDiameterCm, d.FlangeDiameterCm)).ToList();
         if (portOnFront)
         {
             var portSize = FrontSizeOf("port", portD, Geometry.PortFlangeDiameterCm);
@@ -38,7 +38,7 @@ public partial class BoxBuilderCard : ComponentBase, IAsyncDisposable
             return sum + margin * (sizes.Count - 1);
         }
 
-        double longest = drivers.Select(d => d.w).Append(portOnFront ? portD : 0).Max() + 2 * margin;
+        double longest = drivers.Select(d => d.CutoutDiameterCm).Append(portOnFront ? portD : 0).Max() + 2 * margin;
         // sizes must be non-empty, because Max throws on an empty sequence. With no drivers, this
         // needs a front port.
         bool canH = MainPlanLengthSum(true) + 2 * margin <= Geometry.ExternalHeightCm
@@ -71,7 +71,7 @@ public partial class BoxBuilderCard : ComponentBase, IAsyncDisposable
         {
             double offX = horizontal ? 0.0 : centers[i];
             double offY = horizontal ? centers[i] : 0.0;
-            switch (drivers[i].name)
+            switch (drivers[i].Kind)
             {
                 case "tweeter": Geometry.TweeterOffsetXCm = offX; Geometry.TweeterOffsetYCm = offY; break;
                 case "midrange": Geometry.MidrangeOffsetXCm = offX; Geometry.MidrangeOffsetYCm = offY; break;
