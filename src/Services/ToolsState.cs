@@ -127,6 +127,7 @@ public class ToolsState
     public void SyncBaffleStepCalculatorFromEnclosure(BoxGeometryConfig boxGeometry)
     {
         BaffleStepCalcWidthCm = boxGeometry.ExternalWidthCm;
+        BaffleStepCalcHeightCm = boxGeometry.ExternalHeightCm;
         // Clearing the result here means the mirror step only updates the target and does not
         // rerun the calculator.
         BaffleStepCalcResult = null;
