@@ -13,7 +13,7 @@ public class ToolsState
     public BaffleStepConfig ToolsScratchBaffleStep { get; } = new();
     public bool ToolsHasTweeter { get; set; }
     public bool ToolsHasMidrange { get; set; }
-    public string ToolsDriversImportedFrom { get; private set; } = "";
+    public string? ToolsDriversImportedFrom { get; private set; }
 
     public void ImportDriversFrom(SpeakerProject design, string designName)
     {

@@ -99,8 +99,8 @@ public partial class BoxBuilderCard : ComponentBase, IAsyncDisposable
 
     protected override async Task OnAfterRenderAsync(bool firstRender)
     {
-        // The preview is built only while open and once a cut list exists.
-        if (Cabinet3dOpen && BoxBuildResult is { } bb)
+        // The preview is built only while open, the card is expanded and a cut list exists.
+        if (Cabinet3dOpen && !Collapsed && BoxBuildResult is { } bb)
         {
             var scene = BuildCabinetScene(bb);
             // The key is the serialized scene plus the view mode. OnAfterRenderAsync runs after
@@ -123,8 +123,8 @@ public partial class BoxBuilderCard : ComponentBase, IAsyncDisposable
             return;
         }
 
-        // A non-null key means a preview was shown. Closing it, or losing the cut list, disposes
-        // it once, and clearing the key stops later renders from disposing again.
+        // A non-null key means a preview was shown. Closing it, collapsing the card or losing the
+        // cut list disposes it once, and clearing the key stops later renders from disposing again.
         if (_cabinet3dSent != null)
         {
             _cabinet3dSent = null;
