@@ -13,7 +13,7 @@ public class ToolsState
     public BaffleStepConfig ToolsScratchBaffleStep { get; } = new();
     public bool ToolsHasTweeter { get; set; }
     public bool ToolsHasMidrange { get; set; }
-    public string ToolsDriversImportedFrom { get; private set; } = "";
+    public string? ToolsDriversImportedFrom { get; private set; }
 
     public void ImportDriversFrom(SpeakerProject design, string designName)
     {
@@ -127,6 +127,7 @@ public class ToolsState
     public void SyncBaffleStepCalculatorFromEnclosure(BoxGeometryConfig boxGeometry)
     {
         BaffleStepCalcWidthCm = boxGeometry.ExternalWidthCm;
+        BaffleStepCalcHeightCm = boxGeometry.ExternalHeightCm;
         // Clearing the result here means the mirror step only updates the target and does not
         // rerun the calculator.
         BaffleStepCalcResult = null;
