@@ -202,6 +202,7 @@ public partial class Index
                 // The main driver feeds the sealed-box suggestion, so that suggestion is
                 // recomputed from the new Qts, Vas and Fs.
                 RunBoxCalculator();
+                OnParameterChanged();
                 break;
         }
 
