@@ -616,12 +616,13 @@ public partial class Index : ComponentBase, IDriverCardHost, ICardHost, IEnclosu
             from.RemoveAt(from.Count - 1);
             to.Add(current);
             ApplySharedSessionState(target);
-            // The baseline is recaptured from the applied state rather than taken from the stored
-            // snapshot, so the next RecordHistory compares against exactly what is now shown.
-            _historyBaseline = SerializeSharedSessionState(CaptureSharedSessionState());
             // Recalculate the restored state; designs still without results are calculated
             // afterwards.
             await RunCalculateAsync(roomOnly: false);
+            // The baseline is recaptured from the applied and recalculated state (the calculation
+            // syncs the baffle width from the box) rather than taken from the stored snapshot, so
+            // the next RecordHistory compares against exactly what is now shown.
+            _historyBaseline = SerializeSharedSessionState(CaptureSharedSessionState());
             if (Projects.Any(project => project.Result is null))
             {
                 _pendingMissingResultsCalculation = true;
