@@ -1071,13 +1071,13 @@
         }
     }
 
-    // A reload of the bare designer page brings the last snapshot back through the server.
+    // A reload of the designer page brings the last snapshot back through the server; it is
+    // newer than any ?s= or ?d= state in the address (edits made after a resume or a link).
     (function resumeAfterReload() {
         const nav = performance.getEntriesByType && performance.getEntriesByType('navigation')[0];
         if (!nav || nav.type !== 'reload') return;
         const base = new URL(document.baseURI).pathname;
-        const params = new URLSearchParams(location.search);
-        if (location.pathname !== base || params.has('s') || params.has('d')) return;
+        if (location.pathname !== base) return;
         resumeSession();
     })();
 
