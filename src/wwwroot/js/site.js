@@ -166,6 +166,13 @@
         }
     }
 
+    // Log frequency axes: labels at 1, 2 and 5 of each decade, thousands as k (no crowding up to 20 kHz).
+    function frequencyTick(v) {
+        const m = v / Math.pow(10, Math.floor(Math.log10(v) + 1e-9));
+        if (![1, 2, 5].some(k => Math.abs(m - k) < 1e-6)) return '';
+        return v >= 1000 ? v / 1000 + 'k' : String(v);
+    }
+
     function drawVerticalLine(chart, hz, color, label) {
         const x = chart.scales.x;
         const area = chart.chartArea;
@@ -277,6 +284,8 @@
             }
             applyOverride(canvasId, options);
             themeChart(options);
+            const x = options.scales.x;
+            if (x && x.type === 'logarithmic') Object.assign(x.ticks, { callback: frequencyTick, autoSkip: false, maxRotation: 0 });
             const legendEl = document.getElementById(canvasId + '-legend');
             const legendWanted = !!(plugins.legend && plugins.legend.display);
             if (legendEl) {
