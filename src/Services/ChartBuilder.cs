@@ -256,14 +256,14 @@ public static class ChartBuilder
             new {
                 // The max dataset must come immediately before min, because min's fill "-1"
                 // targets the previous dataset. Reordering these two breaks the shaded band. Both
-                // share one label, so the band reads as a single legend name.
+                // share one label, so the band reads as a single legend name. It stays visible
+                // (borderWidth 0 draws no line): Chart.js fills nothing towards a hidden dataset.
                 label = extremesLabel,
                 data = Points(xSelectedCommon, maxSelected),
                 borderWidth = 0,
                 pointRadius = 0,
                 fill = false,
                 backgroundColor = "rgba(52, 152, 219, 0.22)",
-                hidden = true,
             },
             new {
                 label = extremesLabel,

@@ -79,4 +79,16 @@ public class PageJobTests : IClassFixture<AppFactory>
         Thread.Sleep(2500); // the snapshot after the recalculation
         Assert.False(cut.Find("button[data-redo]").HasAttribute("disabled"));
     }
+
+    [Fact]
+    public void RoomSensitivityBandEdgesAreBothDrawn()
+    {
+        double[] f = [20, 40, 80], low = [70, 72, 74], high = [80, 82, 84];
+        var config = System.Text.Json.JsonSerializer.SerializeToElement(
+            ChartBuilder.RoomSensitivityConfig("SPL", f, low, high, low, low, "Range", "Average", "Listener", []));
+        var datasets = config.GetProperty("data").GetProperty("datasets");
+        // Chart.js fills nothing towards a hidden dataset, so the band's max edge must stay visible.
+        Assert.False(datasets[0].TryGetProperty("hidden", out var hidden) && hidden.GetBoolean());
+        Assert.Equal("-1", datasets[1].GetProperty("fill").GetString());
+    }
 }

@@ -250,7 +250,7 @@
             item.className = 'chart-legend-item' + (chart.isDatasetVisible(i) ? '' : ' off');
             const swatch = document.createElement('span');
             swatch.className = 'chart-legend-swatch';
-            swatch.style.background = ds.borderColor;
+            swatch.style.background = ds.borderColor || ds.backgroundColor;
             item.append(swatch, document.createTextNode(ds.label || ''));
             item.addEventListener('click', () => {
                 chart.setDatasetVisibility(i, !chart.isDatasetVisible(i));
