@@ -359,7 +359,7 @@ public partial class Index : ComponentBase, IDriverCardHost, ICardHost, IEnclosu
         CancellationToken token = cts.Token;
         // There is one progress step per swept position, with all slots of that position inside
         // the step.
-        CalculationProgress.Run progressRun = _progress.Start(swept.Select(p => new CalculationProgress.Step("room-sensitivity", p.Id)).ToList());
+        CalculationProgress.Run progressRun = _progress.Start(swept.Select(p => new CalculationProgress.Step("room-sensitivity", T(p.Id))).ToList());
         List<List<(string Id, SimulationResult Sim, double DelayMs, SpeakerProject Design, SpeakerRoomCrossoverConfig Crossover, RoomAdvancedPlacementConfig Slot)>> swept_results;
         try
         {
