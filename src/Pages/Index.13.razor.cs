@@ -365,8 +365,9 @@ public partial class Index : ComponentBase, IDriverCardHost, ICardHost, IEnclosu
         {
             // Every position and slot runs one after another on a single background thread.
             // Cancellation reaches each simulation through the token.
-            swept_results = await Task.Run(() => swept.Select(position =>
+            swept_results = await Task.Run(() => swept.Select((position, index) =>
             {
+                _progress.BeginStep(progressRun, index);
                 RoomAdvancedPlacementConfig roomSlot = room.Placement.Clone();
                 roomSlot.ListenerXCm = position.X;
                 roomSlot.ListenerYCm = position.Y;
