@@ -359,14 +359,15 @@ public partial class Index : ComponentBase, IDriverCardHost, ICardHost, IEnclosu
         CancellationToken token = cts.Token;
         // There is one progress step per swept position, with all slots of that position inside
         // the step.
-        CalculationProgress.Run progressRun = _progress.Start(swept.Select(p => new CalculationProgress.Step("room-sensitivity", p.Id)).ToList());
+        CalculationProgress.Run progressRun = _progress.Start(swept.Select(p => new CalculationProgress.Step("room-sensitivity", T(p.Id))).ToList());
         List<List<(string Id, SimulationResult Sim, double DelayMs, SpeakerProject Design, SpeakerRoomCrossoverConfig Crossover, RoomAdvancedPlacementConfig Slot)>> swept_results;
         try
         {
             // Every position and slot runs one after another on a single background thread.
             // Cancellation reaches each simulation through the token.
-            swept_results = await Task.Run(() => swept.Select(position =>
+            swept_results = await Task.Run(() => swept.Select((position, index) =>
             {
+                _progress.BeginStep(progressRun, index);
                 RoomAdvancedPlacementConfig roomSlot = room.Placement.Clone();
                 roomSlot.ListenerXCm = position.X;
                 roomSlot.ListenerYCm = position.Y;

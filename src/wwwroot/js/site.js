@@ -166,6 +166,13 @@
         }
     }
 
+    // Log frequency axes: labels at 1, 2 and 5 of each decade, thousands as k (no crowding up to 20 kHz).
+    function frequencyTick(v) {
+        const m = v / Math.pow(10, Math.floor(Math.log10(v) + 1e-9));
+        if (![1, 2, 5].some(k => Math.abs(m - k) < 1e-6)) return '';
+        return v >= 1000 ? v / 1000 + 'k' : String(v);
+    }
+
     function drawVerticalLine(chart, hz, color, label) {
         const x = chart.scales.x;
         const area = chart.chartArea;
@@ -243,7 +250,7 @@
             item.className = 'chart-legend-item' + (chart.isDatasetVisible(i) ? '' : ' off');
             const swatch = document.createElement('span');
             swatch.className = 'chart-legend-swatch';
-            swatch.style.background = ds.borderColor;
+            swatch.style.background = ds.borderColor || ds.backgroundColor;
             item.append(swatch, document.createTextNode(ds.label || ''));
             item.addEventListener('click', () => {
                 chart.setDatasetVisibility(i, !chart.isDatasetVisible(i));
@@ -277,6 +284,8 @@
             }
             applyOverride(canvasId, options);
             themeChart(options);
+            const x = options.scales.x;
+            if (x && x.type === 'logarithmic') Object.assign(x.ticks, { callback: frequencyTick, autoSkip: false, maxRotation: 0 });
             const legendEl = document.getElementById(canvasId + '-legend');
             const legendWanted = !!(plugins.legend && plugins.legend.display);
             if (legendEl) {
@@ -1071,13 +1080,13 @@
         }
     }
 
-    // A reload of the bare designer page brings the last snapshot back through the server.
+    // A reload of the designer page brings the last snapshot back through the server; it is
+    // newer than any ?s= or ?d= state in the address (edits made after a resume or a link).
     (function resumeAfterReload() {
         const nav = performance.getEntriesByType && performance.getEntriesByType('navigation')[0];
         if (!nav || nav.type !== 'reload') return;
         const base = new URL(document.baseURI).pathname;
-        const params = new URLSearchParams(location.search);
-        if (location.pathname !== base || params.has('s') || params.has('d')) return;
+        if (location.pathname !== base) return;
         resumeSession();
     })();
 
