@@ -1,6 +1,10 @@
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Mvc.Testing;
 
+// The page tests wait on debounced snapshots and background calculations; run alone they keep
+// their timing.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace SpeakerBoxDesigner.Tests;
 
 /// <summary>The program as Program.cs joins it, with its data folders in a temporary folder.</summary>
