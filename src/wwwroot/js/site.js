@@ -426,6 +426,12 @@
         };
     }
 
+    // The drawing buffer follows the displayed size, so text, markers and hit radii are in CSS pixels.
+    function fitCanvas(c) {
+        const w = Math.round(c.clientWidth);
+        if (w > 0 && c.width !== w) { c.height = Math.round(w * c.height / c.width); c.width = w; }
+    }
+
     function drawMarker(ctx, x, y, which, colors) {
         const listener = which === 'listener';
         ctx.fillStyle = listener ? colors.listener : colors.speaker;
@@ -561,6 +567,7 @@
         draw(st) {
             const c = st.canvas;
             if (!c || !c.isConnected) return;
+            fitCanvas(c);
             const ctx = c.getContext('2d'), v = footprint.view(st), col = editorColors();
             ctx.fillStyle = col.bg;
             ctx.fillRect(0, 0, c.width, c.height);
@@ -678,6 +685,7 @@
         draw(st) {
             const c = st.canvas;
             if (!c || !c.isConnected || !st.model) return;
+            fitCanvas(c);
             const ctx = c.getContext('2d'), v = sideView.view(st), col = editorColors(), m = st.model;
             ctx.fillStyle = col.bg;
             ctx.fillRect(0, 0, c.width, c.height);
