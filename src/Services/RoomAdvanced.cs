@@ -26,10 +26,10 @@ public static class RoomAdvanced
         int speakers = room.ModelledSpeakerCount();
 
         // Way heights count only with full room gain on, a two- or three-way crossover enabled,
-        // and heights not taken from the loudspeaker.
+        // and the drivers not all at the loudspeaker's height (the default, Shared).
         bool wayHeights = room.RoomGain.Enabled
                           && (design.TwoWayCrossover.Enabled || design.ThreeWayCrossover.Enabled)
-                          && placement.DriverHeightMode != DriverHeightMode.FromEnclosure;
+                          && placement.DriverHeightMode != DriverHeightMode.Shared;
 
         // A single modelled speaker never counts a delay, even a non-zero one. Speakers are
         // numbered 1..ModelledSpeakerCount.
