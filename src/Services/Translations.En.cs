@@ -296,7 +296,7 @@ public static partial class Translations
         ["cutmap_title"] = "Cutting map",
         ["cutmap_too_big"] = "Too big for the sheet: {0}",
         ["cutmap_turning"] = "Panels may be turned to fit",
-        ["design_add"] = "New design",
+        ["design_add"] = "New",
         ["design_compare_freefield_note"] = "Compared in free field.",
         ["design_compare_label"] = "Compare with",
         ["design_compare_uncalculated"] = "Not calculated yet",
