@@ -19,14 +19,7 @@ public class CardTests : IClassFixture<AppFactory>
     private readonly AppFactory _factory;
     public CardTests(AppFactory factory) => _factory = factory;
 
-    /// <summary>One circuit: the program's services in a scope of their own, JS calls recorded.</summary>
-    private BunitContext Circuit()
-    {
-        var ctx = new BunitContext();
-        ctx.JSInterop.Mode = JSRuntimeMode.Loose;
-        ctx.Services.AddFallbackServiceProvider(_factory.Services.CreateScope().ServiceProvider);
-        return ctx;
-    }
+    private BunitContext Circuit() => _factory.Circuit();
 
     private static readonly TimeSpan Wait = TimeSpan.FromSeconds(60);
 

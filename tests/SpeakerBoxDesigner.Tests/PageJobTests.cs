@@ -15,12 +15,9 @@ public class PageJobTests : IClassFixture<AppFactory>
 
     private (BunitContext Context, IRenderedComponent<Pages.Index> Cut, DesignWorkspace Workspace) Open(string uri)
     {
-        var context = new BunitContext();
-        context.JSInterop.Mode = JSRuntimeMode.Loose;
-        var scope = _factory.Services.CreateScope();
-        context.Services.AddFallbackServiceProvider(scope.ServiceProvider);
+        var context = _factory.Circuit();
         context.Services.GetRequiredService<NavigationManager>().NavigateTo(uri);
-        return (context, context.Render<Pages.Index>(), scope.ServiceProvider.GetRequiredService<DesignWorkspace>());
+        return (context, context.Render<Pages.Index>(), context.Services.GetRequiredService<DesignWorkspace>());
     }
 
     private static void Until(Func<bool> done, Action act, IRenderedComponent<Pages.Index> cut)

@@ -58,13 +58,10 @@ public class PageTests : IClassFixture<AppFactory>
 
     private Page Open(string uri = "/")
     {
-        var context = new BunitContext();
-        context.JSInterop.Mode = JSRuntimeMode.Loose;
-        var scope = _factory.Services.CreateScope();
-        context.Services.AddFallbackServiceProvider(scope.ServiceProvider);
+        var context = _factory.Circuit();
         context.Services.GetRequiredService<NavigationManager>().NavigateTo(uri);
         var cut = context.Render<Pages.Index>();
-        return new Page { Context = context, Cut = cut, Workspace = scope.ServiceProvider.GetRequiredService<DesignWorkspace>() };
+        return new Page { Context = context, Cut = cut, Workspace = context.Services.GetRequiredService<DesignWorkspace>() };
     }
 
     private static string Encoded(string json)

@@ -16,13 +16,7 @@ public class TextTests : IClassFixture<AppFactory>
     private readonly AppFactory _factory;
     public TextTests(AppFactory factory) => _factory = factory;
 
-    private BunitContext Circuit()
-    {
-        var ctx = new BunitContext();
-        ctx.JSInterop.Mode = JSRuntimeMode.Loose;
-        ctx.Services.AddFallbackServiceProvider(_factory.Services.CreateScope().ServiceProvider);
-        return ctx;
-    }
+    private BunitContext Circuit() => _factory.Circuit();
 
     /// <summary>Words of the text nodes and the whole values of the shown attributes that look like a
     /// translation key English has no text for: Get returned the key itself.</summary>
