@@ -368,12 +368,12 @@ public partial class Index : ComponentBase, IDriverCardHost, ICardHost, IEnclosu
             swept_results = await Task.Run(() => swept.Select((position, index) =>
             {
                 _progress.BeginStep(progressRun, index);
-                RoomAdvancedPlacementConfig roomSlot = room.Placement.Clone();
-                roomSlot.ListenerXCm = position.X;
-                roomSlot.ListenerYCm = position.Y;
-                roomSlot.ListenerZCm = position.Z;
                 return slots.Select(slot =>
                 {
+                    RoomAdvancedPlacementConfig roomSlot = slot.Placement.Clone();
+                    roomSlot.ListenerXCm = position.X;
+                    roomSlot.ListenerYCm = position.Y;
+                    roomSlot.ListenerZCm = position.Z;
                     SimulationResult sim = SimulateDesignAtPosition(slot.Design, room, roomSlot, slot.Crossover, sweepPoints, token);
                     return (slot.Id, sim, slot.DelayMs, slot.Design, slot.Crossover, slot.Placement);
                 }).ToList();

@@ -59,15 +59,18 @@ public partial class Index
         }
     }
 
+    /// <summary>The Vas the simulation uses: the main driver's, times the drivers per box (1–4).</summary>
+    private double BoxVas => Driver.Vas * Math.Clamp(Enclosure.DriversPerBox, 1, 4);
+
     /// <summary>
-    /// Each vented suggestion is null when the engine gives none for the main driver's Qts, Vas and
-    /// Fs.
+    /// Each vented suggestion is null when the engine gives none for the main driver's Qts, the
+    /// box's Vas and Fs.
     /// </summary>
-    private (double, double, double)? VentKeele => AcousticsEngine.VentedSuggestionKeele(Driver.Qts, Driver.Vas, Driver.Fs);
+    private (double, double, double)? VentKeele => AcousticsEngine.VentedSuggestionKeele(Driver.Qts, BoxVas, Driver.Fs);
 
-    private (double, double, double)? VentMargolis => AcousticsEngine.VentedSuggestionSmallMargolis(Driver.Qts, Driver.Vas, Driver.Fs);
+    private (double, double, double)? VentMargolis => AcousticsEngine.VentedSuggestionSmallMargolis(Driver.Qts, BoxVas, Driver.Fs);
 
-    private (double, double)? VentOhman => AcousticsEngine.VentedSuggestionOhman(Driver.Qts, Driver.Vas, Driver.Fs);
+    private (double, double)? VentOhman => AcousticsEngine.VentedSuggestionOhman(Driver.Qts, BoxVas, Driver.Fs);
 
     private void ToggleCalculator()
     {
@@ -227,7 +230,7 @@ public partial class Index
 
     private void RunBoxCalculator()
     {
-        var ideal = AcousticsEngine.IdealSealedBoxVolume(Driver.Qts, Driver.Vas, Driver.Fs, BoxCalcTargetQtc);
+        var ideal = AcousticsEngine.IdealSealedBoxVolume(Driver.Qts, BoxVas, Driver.Fs, BoxCalcTargetQtc);
         if (!ideal.HasValue)
         {
             BoxCalcSuggestedVb = null;

@@ -517,10 +517,14 @@ namespace SpeakerBoxDesigner.Pages
                     target.ResultSmoothingFraction = smoothingForSimulation;
                     if (design == null)
                     {
-                        // The room-response sweeps named in the progress panel run next, without their debounce.
-                        if (roomResponseStep) { _roomResponseFollowsCalculation = true; _pendingRoomResponse = true; }
+                        // The room-response sweeps named in the progress panel run next, without their
+                        // debounce, and so does a shown response left out of date (one speaker reuses this result).
+                        if (roomResponseStep || (!SimplifiedMode && IsChartVisible("roomresponse") && RoomResponseIsStale))
+                        { _roomResponseFollowsCalculation = true; _pendingRoomResponse = true; }
                         _pendingChartsRender = true;
                     }
+                    // A background result is drawn when it belongs to the open design or a compared one.
+                    else if (target == CurrentProject || target.CompareInResults) _pendingChartsRender = true;
                     StateHasChanged();
                 });
 

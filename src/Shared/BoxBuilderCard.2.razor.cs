@@ -224,11 +224,14 @@ public partial class BoxBuilderCard
         MissingCutoutParamKinds.Clear();
         bool filledANewCutout = false;
 
-        void ApplyCutout(string kind, (double diameterCm, double depthCm, bool found) info,
+        void ApplyCutout(string kind, (double diameterCm, double depthCm, bool assumed) info,
             Func<double> getDepth, Action<double> setDepth,
             Func<double> getDiameter, Action<double> setDiameter)
         {
-            if (info.found)
+            // A size worked out from Sd, the nominal size or a stated cut-out is applied; an
+            // assumed one (or none at all) is listed as missing.
+            bool found = !info.assumed && info.diameterCm > 0;
+            if (found)
             {
                 // Depth is taken only when the lookup has a positive one; the diameter is always
                 // taken when found.
@@ -242,7 +245,7 @@ public partial class BoxBuilderCard
             // that had fallen back to the default) needs a home: park it on the
             // placement dots so the first calculation treats it as placed
             // instead of as a poorly positioned leftover that gets re-placed.
-            if (getDiameter() <= 0 || (info.found && (getDiameter() != info.diameterCm || getDepth() != info.depthCm)))
+            if (getDiameter() <= 0 || (found && (getDiameter() != info.diameterCm || getDepth() != info.depthCm)))
                 filledANewCutout = true;
         }
 

@@ -103,6 +103,9 @@ public class CardTests : IClassFixture<AppFactory>
         var cut = RenderTools(ctx);
 
         Assert.Contains(cut.FindAll("tr"), r => r.TextContent.Contains(Translations.Get("en", "tools_boxbuild_panel_front")));
+        // The woofer's cut-out is worked out from its Sd, not listed as unknown.
+        Assert.True(ctx.Services.GetRequiredService<DesignWorkspace>().Tools.ToolsScratchBoxGeometry.CutoutDiameterCm > 0);
+        Assert.DoesNotContain(cut.FindAll(".warning"), w => w.TextContent.Contains(Translations.Get("en", "tools_boxbuild_row_driver")));
 
         Button(cut, "boxbuild_export_cutlist").Click();
         Button(cut, "boxbuild_export_dxf").Click();

@@ -205,11 +205,15 @@ public class PageTests : IClassFixture<AppFactory>
         using var page = Open();
         page.Calculated();
         var card = page.Workspace.EnclosureCard;
+        var design = page.Workspace.CurrentProject;
+        design.Enclosure.DriversPerBox = 2;
         page.Section("enclosure");
         page.Until(() => card.ShowBoxCalculator, () => page.Button("boxcalc_toggle_show").Click());
         page.Until(() => card.BoxCalcSuggestedVb != null, () => page.Button("boxcalc_calculate_btn").Click());
         page.Until(() => !card.ShowBoxCalculator, () => page.Button("boxcalc_apply_btn").Click());
-        Assert.Equal(Math.Round(card.BoxCalcSuggestedVb!.Value, 1), page.Workspace.CurrentProject.Enclosure.BoxVolumeLiters);
+        Assert.Equal(Math.Round(card.BoxCalcSuggestedVb!.Value, 1), design.Enclosure.BoxVolumeLiters);
+        // The suggested box gives the target Qtc with both drivers in it.
+        page.Cut.WaitForAssertion(() => Assert.Equal(card.BoxCalcTargetQtc, design.Result!.Qtc, 2), Wait);
 
         var host = (SpeakerBoxDesigner.Shared.IEnclosureCardHost)page.Cut.Instance;
         page.Workspace.CurrentProject.Driver.Qts = 0.3;
@@ -275,16 +279,60 @@ public class PageTests : IClassFixture<AppFactory>
     }
 
     [Fact]
-    public void ListeningPositionVariationIsCalculated()
+    public void ListeningPositionVariationIsCalculatedForEachSpeakerWhereItStands()
     {
         using var page = Open();
         page.Calculated();
+        var placement = page.Workspace.CurrentRoom.Placement;
+        page.Workspace.CurrentRoom.RoomGain.Enabled = true;
+        (placement.SpeakerCount, placement.ListenerXCm) = (2, 180);
         var host = (SpeakerBoxDesigner.Shared.IRoomCardHost)page.Cut.Instance;
-        page.Cut.InvokeAsync(() => host.RunRoomSensitivityCalculator()).Wait();
         var results = (SpeakerBoxDesigner.Shared.IResultsCardHost)page.Cut.Instance;
-        var (frequencies, listener, _) = results.RoomSensitivityRawResult!.Value;
-        Assert.Equal(frequencies.Count, listener.Count);
-        Assert.False(results.RoomSensitivityIsStale);
+        List<double> Listener()
+        {
+            page.Cut.InvokeAsync(() => host.RunRoomSensitivityCalculator()).Wait();
+            var (frequencies, listener, _) = results.RoomSensitivityRawResult!.Value;
+            Assert.Equal(frequencies.Count, listener.Count);
+            Assert.False(results.RoomSensitivityIsStale);
+            return listener;
+        }
+        var before = Listener();
+        placement.SpeakerX2Cm += 80;
+        Assert.NotEqual(before, Listener());
+    }
+
+    [Fact]
+    public void ANewDesignsBackgroundResultIsDrawn()
+    {
+        using var page = Open();
+        page.Calculated();
+        // With the room response hidden, only the design's own result can redraw the charts.
+        var results = (SpeakerBoxDesigner.Shared.IResultsCardHost)page.Cut.Instance;
+        page.Until(() => !results.IsChartVisible("roomresponse"), () => results.ToggleChartVisibility("roomresponse"));
+        // The SPL chart's calls in the order made.
+        var spl = new List<string>();
+        page.Context.JSInterop.SetupVoid(i => { if (i.Arguments.Count > 0 && i.Arguments[0] as string == "splChart") lock (spl) spl.Add(i.Identifier); return false; });
+        page.InMenu(0, "design_add", () => page.Workspace.Projects.Count == 2);
+        page.Calculated();
+        // Adding clears the charts; the new design's result draws them again.
+        page.Cut.WaitForAssertion(() => { lock (spl) Assert.Equal(["chartInterop.destroyChart", "chartInterop.renderChart"], spl.TakeLast(2)); }, Wait);
+    }
+
+    [Fact]
+    public void CalculateBringsAStaleOneSpeakerRoomResponseUpToDate()
+    {
+        using var page = Open();
+        page.Calculated();
+        var room = page.Workspace.CurrentRoom;
+        var results = (SpeakerBoxDesigner.Shared.IResultsCardHost)page.Cut.Instance;
+        page.Section("room");
+        page.Until(() => room.RoomGain.Enabled, () => page.Cut.Find("#section-room input[name=roomMode][value=full]").Change(true));
+        page.Cut.WaitForAssertion(() => Assert.True(results.HasRoomResponseResults && !results.RoomResponseIsStale), Wait);
+        page.Workspace.Results.AutoUpdate = false;
+        room.Placement.ListenerXCm += 60;
+        Assert.True(results.RoomResponseIsStale);
+        page.Cut.InvokeAsync(() => page.Button("results_calc_btn").Click()).Wait();
+        page.Cut.WaitForAssertion(() => Assert.False(results.RoomResponseIsStale), Wait);
     }
 
     [Fact]
