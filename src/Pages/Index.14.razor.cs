@@ -59,8 +59,8 @@ public partial class Index
         }
     }
 
-    /// <summary>The Vas the simulation uses: the main driver's, times the drivers per box (1–4).</summary>
-    private double BoxVas => Driver.Vas * Math.Clamp(Enclosure.DriversPerBox, 1, 4);
+    /// <summary>The Vas the simulation uses: the main driver's, times the drivers per box (kept in 1–4 on every change).</summary>
+    private double BoxVas => Driver.Vas * Enclosure.DriversPerBox;
 
     /// <summary>
     /// Each vented suggestion is null when the engine gives none for the main driver's Qts, the
