@@ -223,30 +223,41 @@ public partial class BoxBuilderCard
         // Rebuilt on every adopt, so a way whose lookup now succeeds drops off the list.
         MissingCutoutParamKinds.Clear();
         bool filledANewCutout = false;
+        // The worked-out sizes are compared per geometry: the first reading for another design's
+        // geometry or a loaded session is no change.
+        if (!ReferenceEquals(_cutoutsSeenForGeometry, Geometry))
+        {
+            _cutoutsSeen.Clear();
+            _cutoutsSeenForGeometry = Geometry;
+        }
 
         void ApplyCutout(string kind, (double diameterCm, double depthCm, bool assumed) info,
             Func<double> getDepth, Action<double> setDepth,
             Func<double> getDiameter, Action<double> setDiameter)
         {
-            // A size worked out from Sd, the nominal size or a stated cut-out is applied; an
+            // A size worked out from Sd, the nominal size or a stated cut-out is used; an
             // assumed one (or none at all) is listed as missing.
             bool found = !info.assumed && info.diameterCm > 0;
-            if (found)
+            // Recorded after the comparison, as for the radiator's Sd, so the first reading never
+            // counts as a change.
+            bool changed = _cutoutsSeen.TryGetValue(kind, out var seen) && seen != (info.diameterCm, info.depthCm);
+            _cutoutsSeen[kind] = (info.diameterCm, info.depthCm);
+            if (!found)
+                MissingCutoutParamKinds.Add(kind);
+            // It fills a way without a cut-out, and again when the worked-out size itself changes
+            // (another driver, another Sd), so a size typed afterwards survives later adopts.
+            else if (getDiameter() <= 0 || changed)
             {
-                // Depth is taken only when the lookup has a positive one; the diameter is always
-                // taken when found.
+                // Depth is taken only when the lookup has a positive one.
                 if (info.depthCm > 0) setDepth(Math.Round(info.depthCm, 1));
                 setDiameter(info.diameterCm);
-            }
-            else
-                MissingCutoutParamKinds.Add(kind);
 
-            // A fresh cut-out (first arrival of a just-added way, or a cut-out
-            // that had fallen back to the default) needs a home: park it on the
-            // placement dots so the first calculation treats it as placed
-            // instead of as a poorly positioned leftover that gets re-placed.
-            if (getDiameter() <= 0 || (found && (getDiameter() != info.diameterCm || getDepth() != info.depthCm)))
+                // A fresh cut-out (first arrival of a just-added way, or a cut-out
+                // that had fallen back to the default) needs a home: park it on the
+                // placement dots so the first calculation treats it as placed
+                // instead of as a poorly positioned leftover that gets re-placed.
                 filledANewCutout = true;
+            }
         }
 
         ApplyCutout("driver", DriverCutout,

@@ -38,6 +38,10 @@ public partial class BoxBuilderCard : ComponentBase, IAsyncDisposable
 
     private double _radiatorSdSeenCm2;
 
+    // Each way's worked-out cut-out (diameter, depth) as last adopted, and the geometry it was for.
+    private readonly Dictionary<string, (double, double)> _cutoutsSeen = new();
+    private BoxGeometryConfig _cutoutsSeenForGeometry;
+
     private bool? _wasRadiator;
 
     // Override of the cut-list card's open/closed state: null while nothing forces it.

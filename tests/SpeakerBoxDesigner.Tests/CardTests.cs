@@ -122,6 +122,24 @@ public class CardTests : IClassFixture<AppFactory>
     }
 
     [Fact]
+    public void ATypedCutoutSurvivesTheNextRender()
+    {
+        var (ctx, cut, design) = Page();
+        using var _ = ctx;
+        GoTo(cut, "enclosure");
+        Until(cut, () => cut.FindAll("#section-enclosure .field").Count > 20,
+            () => cut.FindAll("#section-enclosure [aria-expanded]").First(h => h.TextContent.Contains(Translations.Get("en", "enclosure_box_title"))).Click());
+        IElement Input(string key) => cut.FindAll("#section-enclosure .field")
+            .First(f => f.QuerySelector("label")?.TextContent == Translations.Get("en", key)).QuerySelector("input")!;
+        Assert.NotEqual(19.0, design.BoxGeometry.CutoutDiameterCm);
+
+        cut.InvokeAsync(() => Input("tools_boxbuild_cutout").Change("19")).GetAwaiter().GetResult();
+        cut.InvokeAsync(() => Input("tools_boxbuild_driver_depth").Change("9")).GetAwaiter().GetResult();
+        cut.Render();
+        Assert.Equal((19.0, 9.0), (design.BoxGeometry.CutoutDiameterCm, design.BoxGeometry.DriverDepthCm));
+    }
+
+    [Fact]
     public void TsParametersFromAnImpedanceFileAreSavedAsAPreset()
     {
         // The impedance of a driver with Re 6 Ω, fs 40 Hz, Qms 4 and Qes 0.4.
