@@ -224,12 +224,8 @@ public partial class BoxBuilderCard
         MissingCutoutParamKinds.Clear();
         bool filledANewCutout = false;
         // The worked-out sizes are compared per geometry: the first reading for another design's
-        // geometry or a loaded session is no change.
-        if (!ReferenceEquals(_cutoutsSeenForGeometry, Geometry))
-        {
-            _cutoutsSeen.Clear();
-            _cutoutsSeenForGeometry = Geometry;
-        }
+        // geometry or a loaded session (not yet seeded by OnParametersSet) is no change.
+        if (!ReferenceEquals(_seededForGeometry, Geometry)) _cutoutsSeen.Clear();
 
         void ApplyCutout(string kind, (double diameterCm, double depthCm, bool assumed) info,
             Func<double> getDepth, Action<double> setDepth,

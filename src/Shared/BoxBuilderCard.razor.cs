@@ -38,9 +38,8 @@ public partial class BoxBuilderCard : ComponentBase, IAsyncDisposable
 
     private double _radiatorSdSeenCm2;
 
-    // Each way's worked-out cut-out (diameter, depth) as last adopted, and the geometry it was for.
+    // Each way's worked-out cut-out (diameter, depth) as last adopted for the seeded geometry.
     private readonly Dictionary<string, (double, double)> _cutoutsSeen = new();
-    private BoxGeometryConfig _cutoutsSeenForGeometry;
 
     private bool? _wasRadiator;
 
