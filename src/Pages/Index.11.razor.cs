@@ -39,6 +39,11 @@ public partial class Index : ComponentBase, IDriverCardHost, ICardHost, IEnclosu
 
     private void ClampListenerIntoFootprint()
     {
+        if (!RoomGain.Enabled)
+        {
+            return;
+        }
+
         var (ux, uy) = RoomGain.Polygon.ClampPointInsideCm(AdvancedPlacement.ListenerXCm, AdvancedPlacement.ListenerYCm);
         AdvancedPlacement.ListenerXCm = Math.Round(ux);
         AdvancedPlacement.ListenerYCm = Math.Round(uy);
