@@ -509,6 +509,7 @@ namespace SpeakerBoxDesigner.Pages
                             sweepPointsForSimulation, directivityProfileForSimulation, smoothingForSimulation, token),
                     token);
 
+                token.ThrowIfCancellationRequested();
                 if (roomResponseStep) { _progress.BeginStep(progressRun, 1); _roomResponseProgressRun = progressRun; }
                 else _progress.Finish(progressRun);
                 await InvokeAsync(() =>
