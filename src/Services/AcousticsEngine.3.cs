@@ -497,7 +497,7 @@ public partial class AcousticsEngine
                 {
                     // In the cascade's A/B result, a zero B term gives no line load instead of
                     // dividing by zero.
-                    var (chainA, chainBValue) = LineChainBD(lineSegmentFractions, gamma / IrOversampleFactor);
+                    var (chainA, chainBValue) = LineChainBD(lineSegmentFractions, gamma / LineTaperSegments);
                     Zb = chainBValue != Complex.Zero ? chainA / chainBValue : Complex.Zero;
                     chainB = chainBValue;
                 }
@@ -852,7 +852,7 @@ public partial class AcousticsEngine
             double excursion = Math.Max(res.ConeExcursionMm[i], PolygonGeometryEpsilon);
             // Voltage at which the cone just reaches Xmax, assuming excursion scales linearly with
             // voltage.
-            double xmaxVoltage = voltageRms * (driver.Xmax / excursion);
+            double xmaxVoltage = driver.Xmax > 0 ? voltageRms * (driver.Xmax / excursion) : double.PositiveInfinity;
             if (isPassiveRadiator && box.PassiveRadiatorXmax > 0)
             {
                 double prExcursion = Math.Max(res.PassiveRadiatorExcursionMm[i], PolygonGeometryEpsilon);

@@ -34,6 +34,11 @@ public class EngineTests : IClassFixture<AppFactory>
         Assert.InRange(result.F3, f3 * 0.95, f3 * 1.05);
         // The impedance peak of a closed box sits at Fc.
         Assert.InRange(result.FrequencyHz[ArgMax(result.ImpedanceOhms)], fc * 0.95, fc * 1.05);
+        // An unknown Xmax (0) sets no excursion limit, so the maximum SPL is the power-limited one.
+        driver.Xmax = 0;
+        var unlimited = _engine.Simulate(driver, new EnclosureConfig { Type = EnclosureType.Sealed, BoxVolumeLiters = 30, LeakageQl = 100 },
+            points: 400, fMin: 10, fMax: 1000);
+        Assert.Equal(unlimited.MolPowerLimitedDb, unlimited.MolMaxSplDb);
     }
 
     [Fact]
