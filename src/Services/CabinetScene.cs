@@ -59,11 +59,14 @@ public static class CabinetScene
 
         // With a line the back board leaves the last gap open; a chosen line-end layout sets the
         // back board's height and position instead.
-        var backPanelHeight = lined ? Math.Max(innerHeight - input.LineGapCm, 0) : innerHeight;
+        var lastRunGap = lined && input.LineRunGapsCm is { Count: var runCount } && runCount == input.LineSections
+            ? input.LineRunGapsCm[^1]
+            : input.LineGapCm;
+        var backPanelHeight = lined ? Math.Max(innerHeight - lastRunGap, 0) : innerHeight;
         // The open gap is at the bottom after an odd number of runs and at the top after an even
         // number, matching where the line path ends. Shifting by half the gap keeps the board
         // against the opposite wall.
-        var backPanelShift = lined ? (input.LineSections % 2 == 1 ? input.LineGapCm / 2 : -input.LineGapCm / 2) : 0;
+        var backPanelShift = lined ? (input.LineSections % 2 == 1 ? lastRunGap / 2 : -lastRunGap / 2) : 0;
         var layoutEnd = lined ? input.LineEnd : null;
         if (layoutEnd != null)
         {
