@@ -423,9 +423,10 @@ public partial class BoxBuilderCard : ComponentBase, IAsyncDisposable
             case "midrange": Geometry.MidrangeFrameThicknessCm = f; break;
             default: Geometry.DriverFrameThicknessCm = f; break;
         }
-        // Only a rebate that is already positive follows the new thickness. A thickness of 0 drops
-        // it to 0, so flush then stays shown only if OnFlushToggled remembered it.
-        if (RebateOf(kind) > 0) SetRebate(kind, f);
+        // A rebate that is already positive, or a flush choice remembered while the thickness was
+        // unset, follows the new thickness. A thickness of 0 drops it to 0, so flush then stays
+        // shown only if OnFlushToggled remembered it.
+        if (IsFlush(kind)) SetRebate(kind, f);
         await RunBoxBuildCalculatorIfCalculated();
         await OnGeometryChanged.InvokeAsync();
     }

@@ -137,6 +137,13 @@ public class CardTests : IClassFixture<AppFactory>
         cut.InvokeAsync(() => Input("tools_boxbuild_driver_depth").Change("9")).GetAwaiter().GetResult();
         cut.Render();
         Assert.Equal((19.0, 9.0), (design.BoxGeometry.CutoutDiameterCm, design.BoxGeometry.DriverDepthCm));
+
+        // Flush ticked while the frame thickness is unset rebates the driver by the thickness typed next.
+        IElement Field(string key) => cut.FindAll("#section-enclosure .field")
+            .First(f => f.QuerySelector("label")!.TextContent.Trim().StartsWith(Translations.Get("en", key))).QuerySelector("input")!;
+        cut.InvokeAsync(() => Field("tools_boxbuild_flush").Change(true)).GetAwaiter().GetResult();
+        cut.InvokeAsync(() => Field("tools_boxbuild_frame_thickness").Change("0.6")).GetAwaiter().GetResult();
+        Assert.Equal(0.6, design.BoxGeometry.DriverRebateCm);
     }
 
     [Fact]
