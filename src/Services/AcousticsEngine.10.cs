@@ -9,12 +9,6 @@ public partial class AcousticsEngine
     {
         /// <summary>Kinds of the other openings this one comes closer to than the margin.</summary>
         public IReadOnlyList<string> CollidingWith { get; init; } = [];
-
-        /// <summary>
-        /// The offset along the chamber depth, read as distance from the baffle: X on a side
-        /// wall, Y on the bottom (the axis the face shift is given for; Y when none is).
-        /// </summary>
-        public double OffsetChamberDepthCm { get; init; }
     }
 
     public sealed record TransmissionLineEndLayout(

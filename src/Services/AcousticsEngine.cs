@@ -776,8 +776,7 @@ public partial class AcousticsEngine
             results.Add(new BafflePlacementResult(opening.Kind, opening.OffsetXCm, opening.OffsetYCm, opening.DiameterCm,
                 opening.FlangeDiameterCm, fitsInside && fitsFront, overlaps, opening.Faceplate, opening.FlatsCm)
             {
-                CollidingWith = collidingWith,
-                OffsetChamberDepthCm = faceShiftXCm != 0.0 ? opening.OffsetXCm : opening.OffsetYCm
+                CollidingWith = collidingWith
             });
         }
 

@@ -109,6 +109,9 @@ public partial class BoxBuilderCard
             double hInt = extH - 2.0 * topBery;
             double dInt = extD - frontWall - backWall;
             double divider = DividerCm;
+            // An opening's centre on a bottom or side wall as its distance from the baffle's inner
+            // face: the wall's depth axis (Y on the bottom, X on a side) runs from the middle to the back.
+            double DepthFromBaffleCm(string wall, double xCm, double yCm) => dInt / 2.0 + (wall == "bottom" ? yCm : xCm);
             // The divider's thickness is taken out before the chambers are split. For example,
             // dInt 50, divider 1.8 and share 0.4 give 48.2, then 19.28 front and 28.92 rear.
             // Without a divider, both chambers get the full depth.
@@ -296,7 +299,7 @@ public partial class BoxBuilderCard
                 // back-wall rear port is not checked.
                 if (rearWall != "back")
                 {
-                    var borePositions = onWall.Select(i => i.OffsetChamberDepthCm);
+                    var borePositions = onWall.Select(i => DepthFromBaffleCm(rearWall, i.OffsetXCm, i.OffsetYCm));
                     switch (AcousticsEngine.BandpassPortOpensInto(rearWall, borePositions, rearBore, frontChamberDepth, divider))
                     {
                         case AcousticsEngine.BandpassPortChamber.Front:
@@ -316,9 +319,9 @@ public partial class BoxBuilderCard
             BandpassProblems = [];
             if (IsBandpassBox && hasPort)
             {
-                // Only the horizontal offsets of the port openings are used to decide which
-                // chamber the port opens into.
-                var openings = PortGroupOpenings().Select(o => o.OffsetX);
+                // The depth of the port openings on their wall decides which chamber the port opens
+                // into.
+                var openings = PortGroupOpenings().Select(o => DepthFromBaffleCm(Geometry.PortWall, o.OffsetX, o.OffsetY));
                 switch (AcousticsEngine.BandpassPortOpensInto(Geometry.PortWall, openings,
                     Geometry.PortDiameterCm, frontChamberDepth, divider))
                 {
@@ -338,7 +341,7 @@ public partial class BoxBuilderCard
             BoxBuildDriverPortCollisions = hasPort && !IsBandpassBox
                 ? driverItems.Where(d => portOpenings.Any(p => AcousticsEngine.OpeningsCollide(
                     d.CutoutDiameterCm, Geometry.DriverOffsetXCm, Geometry.DriverOffsetYCm,
-                    p.OffsetX, p.OffsetY, divider, frontWall, frontWall, FaceplateOf(d.Kind).Shape)))
+                    p.OffsetX, p.OffsetY, Geometry.PortDiameterCm, frontWall, frontWall, FaceplateOf(d.Kind).Shape)))
                     .Select(item => item.Kind).Distinct().ToList()
                 : [];
 
