@@ -289,11 +289,16 @@ public partial class ToolsCard : ComponentBase
         double dbMax = double.MinValue;
         void AddCurve(double deg, string color, bool dashed)
         {
-            // Every level, on-axis and off-axis, widens the range that all curves share.
+            // Every finite level, on-axis and off-axis, widens the range that all curves share.
             var (freqs, levels) = AcousticsEngine.LobingSplDbAtAngle(spacingCm, State.LobingFrequencyHz, State.LobingOrder, State.LobingAlignment, State.LobingCustomQ, deg, State.LobingTweeterDelayMs, State.LobingWooferInverted, State.LobingTweeterInverted);
             curves.Add((deg, color, dashed, freqs, levels));
             foreach (double level in levels)
             {
+                if (!double.IsFinite(level))
+                {
+                    continue;
+                }
+
                 if (level < dbMin)
                 {
                     dbMin = level;
@@ -326,7 +331,7 @@ public partial class ToolsCard : ComponentBase
             }
         }
 
-        // This fallback is used when no levels came back, or when an extreme is infinite.
+        // This fallback is used when no finite levels came back.
         if (dbMin > dbMax || !double.IsFinite(dbMin) || !double.IsFinite(dbMax))
         {
             dbMin = -20.0;
@@ -369,7 +374,7 @@ public partial class ToolsCard : ComponentBase
             for (int j = 0; j < freqs.Count; j++)
             {
                 double x = PixelX(ColFracForFreq(freqs[j]));
-                double y = PixelY(levels[j]);
+                double y = PixelY(double.IsNaN(levels[j]) ? dbMin : Math.Clamp(levels[j], dbMin, dbMax));
                 if (j > 0)
                 {
                     points.Append(' ');
@@ -490,10 +495,11 @@ public partial class ToolsCard : ComponentBase
             dbMax = dbMin + 10.0;
         }
 
-        // Radius is 0 at dbMin and 150 at dbMax. Clamping keeps every curve inside the fan.
+        // Radius is 0 at dbMin and 150 at dbMax. Clamping keeps every curve inside the fan; a NaN
+        // level sits at the centre.
         double RadiusForDb(double db)
         {
-            return 150.0 * (Math.Clamp(db, dbMin, dbMax) - dbMin) / (dbMax - dbMin);
+            return 150.0 * (Math.Clamp(double.IsNaN(db) ? dbMin : db, dbMin, dbMax) - dbMin) / (dbMax - dbMin);
         }
 
         StringBuilder svg = new StringBuilder();
