@@ -102,11 +102,11 @@ public partial class BoxBuilderCard
             }
 
             double sideW = Geometry.SideWallCm;
-            double topBery = Geometry.TopBottomWallCm;
+            double topBottomWall = Geometry.TopBottomWallCm;
             double frontWall = Geometry.FrontWallCm;
             double backWall = Geometry.BackWallCm;
             double wInt = extW - 2.0 * sideW;
-            double hInt = extH - 2.0 * topBery;
+            double hInt = extH - 2.0 * topBottomWall;
             double dInt = extD - frontWall - backWall;
             double divider = DividerCm;
             // An opening's centre on a bottom or side wall as its distance from the baffle's inner
@@ -126,7 +126,7 @@ public partial class BoxBuilderCard
             // port fits then measure against that gap.
             if (LineFold is { } line) frontChamberDepth = line.ChannelGapCm;
             // The partitionDepth test also rejects a divider as thick as the whole interior.
-            if (sideW <= 0 || topBery <= 0 || frontWall <= 0 || backWall <= 0 || wInt <= 0 || hInt <= 0 || dInt <= 0 || partitionDepth <= 0)
+            if (sideW <= 0 || topBottomWall <= 0 || frontWall <= 0 || backWall <= 0 || wInt <= 0 || hInt <= 0 || dInt <= 0 || partitionDepth <= 0)
             {
                 BoxBuildResult = null;
                 BoxBuildDepthFit = null;
@@ -166,7 +166,7 @@ public partial class BoxBuilderCard
                 LineRunGapsCm = LineFold?.RunGapsCm ?? Array.Empty<double>(),
                 LineDividerLengthsCm = LineFold?.DividerLengthsCm ?? Array.Empty<double>(),
                 LineEnd = LineFold is null ? null : AcousticsEngine.TransmissionLineEnd(
-                    Geometry.LineEnd, LineFold.Sections, LineFold.MouthGapCm, wInt, hInt, extD, backWall, topBery),
+                    Geometry.LineEnd, LineFold.Sections, LineFold.MouthGapCm, wInt, hInt, extD, backWall, topBottomWall),
             };
             if (allowGeometryWrites)
             {
@@ -191,7 +191,7 @@ public partial class BoxBuilderCard
             double portWallThickness = Geometry.PortWall switch
             {
                 "back" => backWall,
-                "bottom" => topBery,
+                "bottom" => topBottomWall,
                 "side" or "sides" => sideW,
                 _ => frontWall
             };
@@ -260,7 +260,7 @@ public partial class BoxBuilderCard
                 int perRear = BoxGeometryConfig.OpeningsPerWall(rearWall, RearPortCount);
                 var rearChamber = rearWall switch
                 {
-                    "bottom" => topBery,
+                    "bottom" => topBottomWall,
                     "side" or "sides" => sideW,
                     _ => backWall
                 };
