@@ -249,30 +249,32 @@ public partial class AcousticsEngine
             return 0.0;
         }
 
-        var localNormalXCm = baffleBXCm - baffleAXCm;
-        var localNormalYCm = -(baffleBYCm - baffleAYCm);
+        // The way's offset on the baffle face: across it (horizontal) and up it (vertical).
+        var acrossBaffleCm = baffleBXCm - baffleAXCm;
+        var upBaffleCm = -(baffleBYCm - baffleAYCm);
 
-        var normalDx = 1.0;
-        var normalDy = 0.0;
+        var acrossDx = 1.0;
+        var acrossDy = 0.0;
 
         if (baffleFacesListener)
         {
             var srcToListenerX = listenerXCm - speakerXCm;
             var srcToListenerY = listenerYCm - speakerYCm;
             var directLen = Math.Sqrt(srcToListenerX * srcToListenerX + srcToListenerY * srcToListenerY);
+            // The baffle faces the listener, so its horizontal runs square to the listening line.
             // If the listener is directly above or below the speaker in plan, the default +X
             // direction is kept.
             if (directLen > PolygonGeometryEpsilon)
             {
-                normalDx = srcToListenerY / directLen;
-                normalDy = -srcToListenerX / directLen;
+                acrossDx = srcToListenerY / directLen;
+                acrossDy = -srcToListenerX / directLen;
             }
         }
 
         // Acoustic center in world coordinates
-        var centerWorldXCm = speakerXCm + localNormalXCm * normalDx;
-        var centerWorldYCm = speakerYCm + localNormalXCm * normalDy;
-        var centerWorldZCm = speakerZCm + localNormalYCm;
+        var centerWorldXCm = speakerXCm + acrossBaffleCm * acrossDx;
+        var centerWorldYCm = speakerYCm + acrossBaffleCm * acrossDy;
+        var centerWorldZCm = speakerZCm + upBaffleCm;
 
         var pathViaCenter = Distance3D(listenerXCm, listenerYCm, listenerZCm, centerWorldXCm, centerWorldYCm, centerWorldZCm);
         var pathDirect = Distance3D(listenerXCm, listenerYCm, listenerZCm, speakerXCm, speakerYCm, speakerZCm);
