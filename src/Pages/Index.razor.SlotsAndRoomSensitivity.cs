@@ -447,13 +447,13 @@ public partial class Index : ComponentBase, IDriverCardHost, ICardHost, IEnclosu
         var notches = new List<CrossoverSchematic.Notch>();
         foreach (EqBand band in bands)
         {
-            (double inductanceHenries, double capacitanceFarads, double dampingFactor)? rlc
+            (double resistorOhms, double inductorMh, double capacitorUf)? rlc
                 = AcousticsEngine.EqNotchComponents(band, impedanceOhms);
             // The band order is kept, so the drawing lists notches in the same order as the EQ
             // bands.
-            if (rlc is var (inductanceHenries, capacitanceFarads, dampingFactor))
+            if (rlc is var (resistorOhms, inductorMh, capacitorUf))
                 notches.Add(new CrossoverSchematic.Notch(
-                    band.CenterFrequencyHz, band.DepthDb, inductanceHenries, capacitanceFarads, dampingFactor));
+                    band.CenterFrequencyHz, band.DepthDb, resistorOhms, inductorMh, capacitorUf));
         }
         return notches;
     }

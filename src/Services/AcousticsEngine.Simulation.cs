@@ -502,7 +502,7 @@ public partial class AcousticsEngine
     // Component values for one EQ band's notch network, built on the L-pad resistance for the band's depth.
     // Returns null when the band is disabled, has no positive depth, center frequency or Q, when the impedance is
     // not positive, or when the L-pad can't be sized.
-    public static (double LPadSeriesOhms, double CPadShuntMicroF, double LPadShuntMicroH)? EqNotchComponents(EqBand band, double impedanceOhms)
+    public static (double ResistorOhms, double InductorMh, double CapacitorUf)? EqNotchComponents(EqBand band, double impedanceOhms)
     {
         // Only positive depths (cuts) get components, whereas EqBandGainDb also applies negative
         // depths.
@@ -518,9 +518,9 @@ public partial class AcousticsEngine
         var lPadOhms = lpad.Value.Item2;
         var w0 = 2.0 * Math.PI * band.CenterFrequencyHz;
         var resistanceScaled = band.Q * lPadOhms;
-        var cPadFarads = resistanceScaled / w0;        // L and C resonate at the band's center frequency
-        var lPadHenries = 1.0 / (w0 * resistanceScaled);
-        return (lPadOhms, cPadFarads * 1000.0, lPadHenries * 1e6);
+        var inductorHenries = resistanceScaled / w0;        // L and C resonate at the band's center frequency
+        var capacitorFarads = 1.0 / (w0 * resistanceScaled);
+        return (lPadOhms, inductorHenries * 1000.0, capacitorFarads * 1e6);
     }
 
     public static double ShelfGainDb(ShelfFilterConfig shelf, double f, bool isLowShelf)
