@@ -379,11 +379,10 @@ public partial class Index : ComponentBase, IDriverCardHost, ICardHost, IEnclosu
                 .ToList();
         }
 
-        // An applied room speaker crossover filter is minimum-phase and is part of the
-        // user's export.
+        // An applied room speaker crossover filter is simulated as a minimum-phase pre-amp gain,
+        // so its phase is in the shaping phase. The exported level leaves its gain out
+        // (DesignFreeFieldSplForChartDb), so the phase takes it out too, after the way combination.
         SpeakerRoomCrossoverConfig? roomCrossover = RoomCrossoverForDesign(design);
-        // The room crossover phase is applied after the way combination, so it acts on the summed
-        // output of any crossover layout.
         if (roomCrossover != null)
         {
             List<double> roomPhase = AcousticsEngine.MinimumPhaseRad(
@@ -402,7 +401,7 @@ public partial class Index : ComponentBase, IDriverCardHost, ICardHost, IEnclosu
             {
                 double deg = value * 180d / Math.PI;
                 // Wraps to the nearest turn. For example 190° becomes 190 − 360·1 = −170°, and
-                // 530° becomes 530 − 720 = −190°… wait, Round(1.47) is 1, so it becomes 170°.
+                // 530° becomes 530 − 360·1 = 170°.
                 double wrapped = deg - 360d * Math.Round(deg / 360d);
                 return wrapped;
             })
