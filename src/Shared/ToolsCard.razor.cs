@@ -400,7 +400,7 @@ public partial class ToolsCard : ComponentBase
         for (int step = 0; step <= 5; step++)
         {
             // Six labels evenly spaced across the range. For -20 to 5 they fall every 5 dB.
-            double tickDb = dbMin + (dbMax - dbMin) * (double)step / 5.0;
+            double tickDb = dbMin + (dbMax - dbMin) * step / 5.0;
             double tickY = PixelY(tickDb);
             svg.Append(FormattableString.Invariant($"<line x1=\"{plotLeft - 4.0:0.##}\" y1=\"{tickY:0.##}\" x2=\"{plotLeft:0.##}\" y2=\"{tickY:0.##}\" class=\"isobaric-tick\" />"));
             svg.Append(FormattableString.Invariant($"<text x=\"{plotLeft - 7.0:0.##}\" y=\"{tickY:0.##}\" class=\"isobaric-axis-label isobaric-axis-label-y\">{tickDb:0}</text>"));
@@ -510,7 +510,7 @@ public partial class ToolsCard : ComponentBase
         // Rings start at j = 1 because j = 0 would have zero radius.
         for (int j = 1; j <= 5; j++)
         {
-            double ringDb = dbMin + (dbMax - dbMin) * (double)j / 5.0;
+            double ringDb = dbMin + (dbMax - dbMin) * j / 5.0;
             double r = RadiusForDb(ringDb);
             svg.Append("<polyline points=\"").Append(PolylinePoints((double _) => r, 5.0))
                 .Append("\" class=\"polar-grid-ring\" />");
