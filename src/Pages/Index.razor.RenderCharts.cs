@@ -359,9 +359,9 @@ public partial class Index : ComponentBase, IDriverCardHost, ICardHost, IEnclosu
                 .Where(double.IsFinite);
             // If no finite values remain, the peak defaults to 120 dB.
             double couplingPeakDb = couplingSeries.DefaultIfEmpty(120).Max();
-            // Adds 15 dB of headroom, then rounds up to a multiple of MinPolygonEdgeLengthCm. With
-            // a step of 5, a peak of 112 dB gives ceil(127 / 5) * 5 = 130.
-            double molMaxData = Math.Ceiling((couplingPeakDb + 15) / MinPolygonEdgeLengthCm) * MinPolygonEdgeLengthCm;
+            // Adds 15 dB of headroom, then rounds up to a multiple of 10 dB. A peak of 112 dB gives
+            // ceil(127 / 10) * 10 = 130.
+            double molMaxData = Math.Ceiling((couplingPeakDb + 15) / 10.0) * 10.0;
             var molConfig = ChartBuilder.LineConfigWithCeiling(T("chart_mol_title"), molMaxData, molSeries.ToArray());
 
             if (IsChartVisible("mol"))

@@ -151,7 +151,7 @@ public partial class Index : ComponentBase, IDriverCardHost, ICardHost, IEnclosu
             {
                 // The design's level as a linear magnitude, split into a diffuse share (summed as
                 // energy) and a coherent share (summed as a pressure vector).
-                double linearMagnitude = Math.Pow(MinPolygonEdgeLengthCm,
+                double linearMagnitude = Math.Pow(10.0,
                     designSplDb[i] / 20d);
                 // A diffuse-share list shorter than the sweep is allowed; missing points count as
                 // fully coherent. The pressure and SPL lists, by contrast, must cover the sweep or

@@ -79,15 +79,15 @@ public partial class Index : ComponentBase, IDisposable, IDriverCardHost, ICardH
         SweepFMaxHz = Math.Clamp(SweepFMaxHz, 0.0, 20000.0);
         // The gap check runs after clamping, so a range that collapsed only because of the clamp
         // is also widened.
-        if (SweepFMaxHz < SweepFMinHz + MinPolygonEdgeLengthCm) // keep at least 10 Hz of window so the knobs/chart stay usable
+        if (SweepFMaxHz < SweepFMinHz + 10.0) // keep at least 10 Hz of window so the knobs/chart stay usable
         {
             // The maximum moves first and is capped at 20000; the minimum is then taken from it,
             // so near the top the window grows downward. With a gap g, a minimum of 19995 and a
             // maximum of 19990 become 20000 - g and 20000.
-            SweepFMaxHz = Math.Min(20000.0, SweepFMinHz + MinPolygonEdgeLengthCm);
+            SweepFMaxHz = Math.Min(20000.0, SweepFMinHz + 10.0);
             // The minimum comes from the capped maximum and not the other way round, so both ends
             // stay within 20000 and the window is exactly g wide.
-            SweepFMinHz = SweepFMaxHz - MinPolygonEdgeLengthCm;
+            SweepFMinHz = SweepFMaxHz - 10.0;
         }
         // Smoothing is checked again because the allowed smoothing fractions depend on the sweep
         // range.
@@ -99,7 +99,7 @@ public partial class Index : ComponentBase, IDisposable, IDriverCardHost, ICardH
     /// The reset sets the lower bound to the same constant the gap check uses, and the upper bound
     /// to 500 Hz, then follows the same smoothing and recompute steps as OnFreqRangeChanged.
     /// </summary>
-    private void ResetFrequencyRange() { SweepFMinHz = MinPolygonEdgeLengthCm; SweepFMaxHz = 500.0; NormalizeSmoothingForSweepRange(); OnParameterChanged(); }
+    private void ResetFrequencyRange() { SweepFMinHz = 10.0; SweepFMaxHz = 500.0; NormalizeSmoothingForSweepRange(); OnParameterChanged(); }
 
     /// <summary>
     /// Recompute only when an input the model reads actually moved: the baffle-step correction is on, the driver
