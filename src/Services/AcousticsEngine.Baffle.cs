@@ -138,7 +138,7 @@ public partial class AcousticsEngine
 
         // Reversal must beat normal by more than the epsilon, so ties keep normal polarity. With
         // no frequencies, both worst values stay at MaxValue and the result is false.
-        return worstReversed > worstNormal + PolygonGeometryEpsilon;
+        return worstReversed > worstNormal + 1e-9;
     }
 
     /// <summary>Adds half a turn to every phase when the way is wired in reverse polarity.</summary>

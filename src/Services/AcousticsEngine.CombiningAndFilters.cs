@@ -164,7 +164,7 @@ public partial class AcousticsEngine
         var spl = 112.0 + 10.0 * Math.Log10(Math.Max(sd, 1e-12));
 
         var incidentW = voltageRms * voltageRms / reOhms;
-        var loaded = spl + 10.0 * Math.Log10(Math.Max(incidentW, PolygonGeometryEpsilon));
+        var loaded = spl + 10.0 * Math.Log10(Math.Max(incidentW, 1e-9));
 
         // Results outside 70 to 105 dB are treated as implausible and give null.
         if (!(loaded >= 70 && loaded <= 105))

@@ -167,7 +167,7 @@ public partial class AcousticsEngine
             xi,
             lowTail,
             highTail,
-            frequencyHz.Select(f => Math.Log(Math.Max(f, PolygonGeometryEpsilon))).ToList());
+            frequencyHz.Select(f => Math.Log(Math.Max(f, 1e-9))).ToList());
         lock (MinimumPhaseMemory)
         {
             // The memo is emptied wholesale at 64 entries to bound its size.

@@ -270,7 +270,7 @@ namespace SpeakerBoxDesigner.Services
             Complex cotKoD = Complex.Sin(tanTerm) / Complex.Cos(tanTerm);
             // When tan(k·d) is near zero the surface impedance diverges, so the layer is treated
             // as non-absorbing.
-            if (Complex.Abs(cotKoD) < PolygonGeometryEpsilon)
+            if (Complex.Abs(cotKoD) < 1e-9)
             {
                 return 0;
             }

@@ -719,7 +719,7 @@ public partial class AcousticsEngine
         // SPL reference at 1 m from the driver's efficiency and the reference power.
         double refSpl10 = 39.47841760435743 / Math.Pow(SpeedOfSound, 3.0) * Math.Pow(fs, 3.0) * Vas / Qes;
         double refSpl = 112 + 10 * Math.Log10(Math.Max(refSpl10, 1e-12));
-        double pref10 = 10.0 * Math.Log10(Math.Max(referencePowerW, PolygonGeometryEpsilon));
+        double pref10 = 10.0 * Math.Log10(Math.Max(referencePowerW, 1e-9));
         // With several placed speakers, freeFieldDb is already folded into roomDb in the sweep, so
         // the absolute room curves must not add it again. The free-field curves use the
         // per-frequency multiSpeakerAttenuationDb instead.
@@ -849,13 +849,13 @@ public partial class AcousticsEngine
             double powerVoltageRatio = (Re > 0 ? impedance * Math.Sqrt(Math.Max(Pe, 0.0) / Re) : 0.0) / (voltageRms * driveGains[i]);
             double operatingVoltageRatio = (Re > 0 ? impedance * Math.Sqrt(Math.Max(operatingPower, 0.0) / Re) : 0.0) / (voltageRms * driveGains[i]);
             // The floor keeps the Xmax ratios finite where the excursion is zero.
-            double excursion = Math.Max(res.ConeExcursionMm[i], PolygonGeometryEpsilon);
+            double excursion = Math.Max(res.ConeExcursionMm[i], 1e-9);
             // Voltage at which the cone just reaches Xmax, assuming excursion scales linearly with
             // voltage.
             double xmaxVoltage = driver.Xmax > 0 ? voltageRms * (driver.Xmax / excursion) : double.PositiveInfinity;
             if (isPassiveRadiator && box.PassiveRadiatorXmax > 0)
             {
-                double prExcursion = Math.Max(res.PassiveRadiatorExcursionMm[i], PolygonGeometryEpsilon);
+                double prExcursion = Math.Max(res.PassiveRadiatorExcursionMm[i], 1e-9);
                 xmaxVoltage = Math.Min(xmaxVoltage, voltageRms * (box.PassiveRadiatorXmax / prExcursion));
             }
             double displacementLimitedDb = res.SplDbAbsoluteFreeField[i] + 20.0 * Math.Log10(Math.Max(xmaxVoltage / voltageRms, 1e-12));
@@ -882,7 +882,7 @@ public partial class AcousticsEngine
             }
             if (crossover != null && crossover.Enabled)
             {
-                double excursionWithCrossover = Math.Max(res.ConeExcursionMmWithCrossover[i], PolygonGeometryEpsilon);
+                double excursionWithCrossover = Math.Max(res.ConeExcursionMmWithCrossover[i], 1e-9);
                 double xmaxRatioWithCrossover = driver.Xmax > 0 ? driver.Xmax / excursionWithCrossover : double.PositiveInfinity;
                 double scaleWithCrossover = Math.Min(operatingVoltageRatio, xmaxRatioWithCrossover);
                 res.ConeExcursionMmAtRatedPowerWithCrossover.Add(res.ConeExcursionMmWithCrossover[i] * scaleWithCrossover);

@@ -139,7 +139,7 @@ public partial class AcousticsEngine
       {
          if (!(freqs[i] > 0)) return null;
          // The negated comparison also rejects NaN. Tolerance is relative to the step.
-         if (!(Math.Abs(Math.Log2(freqs[i] / freqs[i - 1]) - step) <= PolygonGeometryEpsilon * step)) return null;
+         if (!(Math.Abs(Math.Log2(freqs[i] / freqs[i - 1]) - step) <= 1e-9 * step)) return null;
       }
       return step;
    }
