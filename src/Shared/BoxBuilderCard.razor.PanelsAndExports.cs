@@ -128,8 +128,8 @@ public partial class BoxBuilderCard : ComponentBase, IAsyncDisposable
                     {
                         // The conversion is keyed on the configured wall, not the row's side, so
                         // "sides" moves the left and right rows alike.
-                        var converted = FromPanelMiddle(Geometry.PortWall, opening.Item1, opening.Item2);
-                        rows.Add(new[] { IsRadiator ? "radiator" : "port", Xi(Geometry.PortDiameterCm, inv), Xi(converted.Item1, inv), Xi(converted.Item2, inv), side });
+                        var converted = FromPanelMiddle(Geometry.PortWall, opening.OffsetX, opening.OffsetY);
+                        rows.Add(new[] { IsRadiator ? "radiator" : "port", Xi(Geometry.PortDiameterCm, inv), Xi(converted.X, inv), Xi(converted.Y, inv), side });
                     }
             }
         }
@@ -145,8 +145,8 @@ public partial class BoxBuilderCard : ComponentBase, IAsyncDisposable
             foreach (var (side, count) in groups)
                 foreach (var opening in openings.Take(count))
                 {
-                    var converted = FromPanelMiddle(RearPortWall, opening.Item1, opening.Item2);
-                    rows.Add(new[] { "rear port", Xi(Enclosure.RearPortDiameterCm, inv), Xi(converted.Item1, inv), Xi(converted.Item2, inv), side });
+                    var converted = FromPanelMiddle(RearPortWall, opening.X, opening.Y);
+                    rows.Add(new[] { "rear port", Xi(Enclosure.RearPortDiameterCm, inv), Xi(converted.X, inv), Xi(converted.Y, inv), side });
                 }
         }
 
@@ -196,7 +196,7 @@ public partial class BoxBuilderCard : ComponentBase, IAsyncDisposable
     // An opening, taken from the engine's panel middle into this panel's own
     // space: on a side wall the first coordinate moves with the depth shift,
     // on the bottom the second; any other wall is unchanged.
-    private (double Item1, double Item2) FromPanelMiddle(string wall, double xCm, double yCm)
+    private (double X, double Y) FromPanelMiddle(string wall, double xCm, double yCm)
     {
         // Front, back and any unknown wall names pass through unchanged.
         return wall switch
