@@ -515,7 +515,7 @@ public partial class AcousticsEngine
         {
             return null;
         }
-        var lPadOhms = lpad.Value.Item2;
+        var lPadOhms = lpad.Value.Shunt;
         var w0 = 2.0 * Math.PI * band.CenterFrequencyHz;
         var resistanceScaled = band.Q * lPadOhms;
         var inductorHenries = resistanceScaled / w0;        // L and C resonate at the band's center frequency

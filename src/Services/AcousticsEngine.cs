@@ -443,7 +443,7 @@ public partial class AcousticsEngine
     }
 
     /// <summary>Slot port length (cm), total port area (cm²) and equivalent round diameter (cm).</summary>
-    public static (double, double, double)? SlotPortLength(double netVolumeLiters, double fbHz, double widthCm, double heightCm, int numberOfPorts = 1)
+    public static (double LengthCm, double AreaCm2, double EquivalentDiameterCm)? SlotPortLength(double netVolumeLiters, double fbHz, double widthCm, double heightCm, int numberOfPorts = 1)
     {
         if (netVolumeLiters <= 0 || fbHz <= 0 || widthCm <= 0 || heightCm <= 0 || numberOfPorts < 1)
             return null;

@@ -49,7 +49,7 @@ public class ToolsState
     public double SlotPortCalcWidthCm { get; set; } = 5.0;
     public double SlotPortCalcHeightCm { get; set; } = 20.0;
     public int SlotPortCalcNumberOfPorts { get; set; } = 1;
-    public (double lengthCm, double minDimensionCm, double crossSectionCm2)? SlotPortCalcResult { get; set; }
+    public (double LengthCm, double AreaCm2, double EquivalentDiameterCm)? SlotPortCalcResult { get; set; }
     public double? SlotPortCalcVelocityMs { get; set; }
     public string SlotPortCalcStatusKey { get; set; } = "";
 
@@ -86,9 +86,9 @@ public class ToolsState
         }
 
         SlotPortCalcResult = result;
-        // Item1 is the length in cm. A slot of 0.5 cm or less is flagged as too short, but the
-        // result is still kept and the air speed is still worked out.
-        SlotPortCalcStatusKey = result.Value.Item1 <= 0.5 ? "tools_slotport_status_too_short" : "";
+        // A slot of 0.5 cm or less is flagged as too short, but the result is still kept and the
+        // air speed is still worked out.
+        SlotPortCalcStatusKey = result.Value.LengthCm <= 0.5 ? "tools_slotport_status_too_short" : "";
 
         var probe = enclosure.Clone();
         // The probe is always vented and uses the calculator's own volume and tuning, whatever the
@@ -96,7 +96,7 @@ public class ToolsState
         probe.Type = EnclosureType.Vented;
         probe.BoxVolumeLiters = SlotPortCalcVolumeLiters;
         probe.TuningFrequencyHz = SlotPortCalcFbHz;
-        probe.PortDiameterCm = result.Value.Item3;
+        probe.PortDiameterCm = result.Value.EquivalentDiameterCm;
         probe.NumberOfPorts = 1;
         var probeResult = engine.Simulate(driver, probe, null, null);
         // Air speed is shown only when the series is non-empty and every value is finite.

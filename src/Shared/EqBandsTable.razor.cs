@@ -223,15 +223,15 @@ public class EqBandsTable : ComponentBase
                 if (Passive)
                 {
                     builder.OpenElement(77, "td");
-                    // Item1, Item2 and Item3 are R, L and C. They are formatted with the current
-                    // culture, unlike the inputs, which use the invariant culture.
-                    builder.AddContent(78, parts is { } r ? r.Item1.ToString("0.0") + " Ω" : "—");
+                    // R, L and C are formatted with the current culture, unlike the inputs, which
+                    // use the invariant culture.
+                    builder.AddContent(78, parts is { } r ? r.ResistorOhms.ToString("0.0") + " Ω" : "—");
                     builder.CloseElement();
                     builder.OpenElement(79, "td");
-                    builder.AddContent(80, parts is { } l ? l.Item2.ToString("0.00") + " mH" : "—");
+                    builder.AddContent(80, parts is { } l ? l.InductorMh.ToString("0.00") + " mH" : "—");
                     builder.CloseElement();
                     builder.OpenElement(81, "td");
-                    builder.AddContent(82, parts is { } c ? c.Item3.ToString("0.00") + " µF" : "—");
+                    builder.AddContent(82, parts is { } c ? c.CapacitorUf.ToString("0.00") + " µF" : "—");
                     builder.CloseElement();
                 }
 

@@ -84,8 +84,8 @@ public class CardTests : IClassFixture<AppFactory>
         // c²A/(4π²fb²V) is 83 cm before the end correction shortens it.
         Button(cut, "tools_slotport_calculate_btn", "#tool-slotport + .subgroup-body").Click();
         var slot = Assert.NotNull(tools.SlotPortCalcResult);
-        Assert.InRange(slot.lengthCm, 55, 83);
-        Assert.Contains(slot.lengthCm.ToString("0.0") + " cm", cut.Find("#tool-slotport + .subgroup-body").TextContent);
+        Assert.InRange(slot.LengthCm, 55, 83);
+        Assert.Contains(slot.LengthCm.ToString("0.0") + " cm", cut.Find("#tool-slotport + .subgroup-body").TextContent);
 
         // Baffle step on a 30 cm baffle: a shelf in the hundreds of hertz, an inductor and a
         // resistor, drawn as a schematic.
