@@ -154,7 +154,7 @@ public partial class AcousticsEngine
 
     /// <summary>Resistor (ohms) and inductor (mH) of a parallel R–L baffle-step compensation network for the
     /// given corner frequency, nominal driver impedance and desired attenuation; (0, 0) for degenerate input.</summary>
-    public static (double, double) BaffleStepCorrectionComponents(double frequencyHz, double nominalImpedanceOhms, double desiredAttenuationDb)
+    public static (double ResistorOhms, double InductorMh) BaffleStepCorrectionComponents(double frequencyHz, double nominalImpedanceOhms, double desiredAttenuationDb)
     {
         if (frequencyHz <= 0 || nominalImpedanceOhms <= 0 || desiredAttenuationDb <= 0)
             return (0, 0);

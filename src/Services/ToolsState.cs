@@ -120,7 +120,7 @@ public class ToolsState
     public double BaffleStepCalcDriverTaperDiameterIn { get; set; } = 6.5;
     public double BaffleStepCalcHeightCm { get; set; } = 30.0;
     public double BaffleStepCalcTargetFrequencyHz { get; set; } = 300.0;
-    public (double fHz, double lDb, double Lohms)? BaffleStepCalcResult { get; set; }
+    public (double FrequencyHz, double ResistorOhms, double InductorMh)? BaffleStepCalcResult { get; set; }
     public bool BaffleStepCalcDriverTaper { get; set; }
     public double BaffleStepCalcChamferCm { get; set; }
 
@@ -211,9 +211,9 @@ public class ToolsState
     public void RunBaffleStepCalculator()
     {
         var fHz = BaffleStepCalcTargetFrequencyHz;
-        var (lDb, lohms) = AcousticsEngine.BaffleStepCorrectionComponents(fHz, BaffleStepCalcImpedanceOhms, BaffleStepCalcAttenuationDb);
+        var (resistorOhms, inductorMh) = AcousticsEngine.BaffleStepCorrectionComponents(fHz, BaffleStepCalcImpedanceOhms, BaffleStepCalcAttenuationDb);
         // Unless the frequency and both component values are positive, the result is null.
-        BaffleStepCalcResult = (fHz > 0 && lDb > 0 && lohms > 0) ? (fHz, lDb, lohms) : null;
+        BaffleStepCalcResult = (fHz > 0 && resistorOhms > 0 && inductorMh > 0) ? (fHz, resistorOhms, inductorMh) : null;
     }
 
     /// <summary>
