@@ -64,16 +64,16 @@ public partial class Index : ComponentBase, IDriverCardHost, ICardHost, IEnclosu
             AddPart(tweeter, "tweeter_c", false, "C", tC, "0.0", "µF");
             AddPart(tweeter, "tweeter_l", true, "L", tLH, "0.00", "mH");
             AddLPad(tweeter, "tweeter", tPad == null ? null : (tPad.Value.Item1, tPad.Value.Item2));
-            (bool, bool) polarity = withPolarity ? AutoThreeWayPolarity() : (false, false);
+            (bool MidInverted, bool TweeterInverted) polarity = withPolarity ? AutoThreeWayPolarity() : (false, false);
             return
             [
                 SchematicWay("woofer", "schematic_woofer", false, woofer,
                              Notches(ThreeWayCrossover.WooferEqBands, ThreeWayCrossover.WooferImpedanceOhms)),
                 SchematicWay("mid", "schematic_midrange",
-                             withPolarity ? ThreeWayCrossover.MidInverted ?? polarity.Item1 : false, mid,
+                             withPolarity ? ThreeWayCrossover.MidInverted ?? polarity.MidInverted : false, mid,
                              Notches(ThreeWayCrossover.MidEqBands, Midrange.ImpedanceOhms)),
                 SchematicWay("tweeter", "schematic_tweeter",
-                             withPolarity ? ThreeWayCrossover.TweeterInverted ?? polarity.Item2 : false, tweeter,
+                             withPolarity ? ThreeWayCrossover.TweeterInverted ?? polarity.TweeterInverted : false, tweeter,
                              Notches(ThreeWayCrossover.TweeterEqBands, Tweeter.ImpedanceOhms)),
             ];
         }
@@ -148,12 +148,12 @@ public partial class Index : ComponentBase, IDriverCardHost, ICardHost, IEnclosu
         // Three-way is checked before two-way here, the reverse of the passive LC order.
         if (ThreeWayCrossover.Enabled && ThreeWayCrossover.Mode == CrossoverMode.Network)
         {
-            (bool, bool) polarity = AutoThreeWayPolarity();
+            (bool MidInverted, bool TweeterInverted) polarity = AutoThreeWayPolarity();
             ways =
             [
                 NetworkWay("woofer", "schematic_woofer", false, ThreeWayCrossover.WooferNetwork),
-                NetworkWay("mid", "schematic_midrange", ThreeWayCrossover.MidInverted ?? polarity.Item1, ThreeWayCrossover.MidNetwork),
-                NetworkWay("tweeter", "schematic_tweeter", ThreeWayCrossover.TweeterInverted ?? polarity.Item2, ThreeWayCrossover.TweeterNetwork),
+                NetworkWay("mid", "schematic_midrange", ThreeWayCrossover.MidInverted ?? polarity.MidInverted, ThreeWayCrossover.MidNetwork),
+                NetworkWay("tweeter", "schematic_tweeter", ThreeWayCrossover.TweeterInverted ?? polarity.TweeterInverted, ThreeWayCrossover.TweeterNetwork),
             ];
         }
         else if (TwoWayCrossover.Enabled && TwoWayCrossover.Mode == CrossoverMode.Network)
