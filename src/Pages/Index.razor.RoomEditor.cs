@@ -359,14 +359,14 @@ public partial class Index
     {
         // Width is the X extent of the bounding box, rounded to 2 decimals: X from 100 to 450
         // gives 350.
-        get => Math.Round(RoomGain.Polygon.BoundingBoxCm().Item2 - RoomGain.Polygon.BoundingBoxCm().Item1, 2);
+        get => Math.Round(RoomGain.Polygon.BoundingBoxCm().MaxX - RoomGain.Polygon.BoundingBoxCm().MinX, 2);
         // Setting one dimension keeps the other at its current value.
         set => ResizeRectangularFootprint(value, RoomRectangleLengthCm);
     }
 
     private double RoomRectangleLengthCm
     {
-        get => Math.Round(RoomGain.Polygon.BoundingBoxCm().Item4 - RoomGain.Polygon.BoundingBoxCm().Item3, 2);
+        get => Math.Round(RoomGain.Polygon.BoundingBoxCm().MaxY - RoomGain.Polygon.BoundingBoxCm().MinY, 2);
         set => ResizeRectangularFootprint(RoomRectangleWidthCm, value);
     }
 
