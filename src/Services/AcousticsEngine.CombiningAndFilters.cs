@@ -25,7 +25,7 @@ public partial class AcousticsEngine
             var twZ = TweeterImpedanceComplex(tweeter, frequencyHz);
             var wooferMag = new List<double>(frequencyHz.Count);
             var midMag = new List<double>(frequencyHz.Count);
-            var twitterMag = new List<double>(frequencyHz.Count);
+            var tweeterMag = new List<double>(frequencyHz.Count);
             var systemMag = new List<double>(frequencyHz.Count);
             // Stops at the shorter of the grid and the woofer impedance. ImpedancePhaseDeg and the
             // mid and tweeter lists must be at least that long.
@@ -34,17 +34,17 @@ public partial class AcousticsEngine
                 var wooferZ = Complex.FromPolarCoordinates(result.ImpedanceOhms[i], result.ImpedancePhaseDeg[i] * Math.PI / 180.0);
                 var wooferBranch = EvaluateNetwork(threeWay.WooferNetwork, frequencyHz[i], wooferZ).Item2;
                 var midBranch = EvaluateNetwork(threeWay.MidNetwork, frequencyHz[i], midZ[i]).Item2;
-                var twitterBranch = EvaluateNetwork(threeWay.TweeterNetwork, frequencyHz[i], twZ[i]).Item2;
+                var tweeterBranch = EvaluateNetwork(threeWay.TweeterNetwork, frequencyHz[i], twZ[i]).Item2;
 
                 wooferMag.Add(wooferBranch.Magnitude);
                 midMag.Add(midBranch.Magnitude);
-                twitterMag.Add(twitterBranch.Magnitude);
+                tweeterMag.Add(tweeterBranch.Magnitude);
                 // All three branches hang on the same amplifier terminals, so the system load is
                 // their parallel combination.
-                systemMag.Add(ParallelImpedance(ParallelImpedance(wooferBranch, midBranch), twitterBranch).Magnitude);
+                systemMag.Add(ParallelImpedance(ParallelImpedance(wooferBranch, midBranch), tweeterBranch).Magnitude);
             }
 
-            return (wooferMag, midMag, twitterMag, systemMag);
+            return (wooferMag, midMag, tweeterMag, systemMag);
         }
 
         // Modes other than Network and PassiveLc have no electrical load model and return null.
