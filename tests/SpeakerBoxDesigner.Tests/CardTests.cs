@@ -130,7 +130,7 @@ public class CardTests : IClassFixture<AppFactory>
         Until(cut, () => cut.FindAll("#section-enclosure .field").Count > 20,
             () => cut.FindAll("#section-enclosure [aria-expanded]").First(h => h.TextContent.Contains(Translations.Get("en", "enclosure_box_title"))).Click());
         IElement Input(string key) => cut.FindAll("#section-enclosure .field")
-            .First(f => f.QuerySelector("label")?.TextContent == Translations.Get("en", key)).QuerySelector("input")!;
+            .First(f => f.QuerySelector("label")?.TextContent.Trim().StartsWith(Translations.Get("en", key)) == true).QuerySelector("input")!;
         Assert.NotEqual(19.0, design.BoxGeometry.CutoutDiameterCm);
 
         cut.InvokeAsync(() => Input("tools_boxbuild_cutout").Change("19")).GetAwaiter().GetResult();
@@ -139,10 +139,8 @@ public class CardTests : IClassFixture<AppFactory>
         Assert.Equal((19.0, 9.0), (design.BoxGeometry.CutoutDiameterCm, design.BoxGeometry.DriverDepthCm));
 
         // Flush ticked while the frame thickness is unset rebates the driver by the thickness typed next.
-        IElement Field(string key) => cut.FindAll("#section-enclosure .field")
-            .First(f => f.QuerySelector("label")!.TextContent.Trim().StartsWith(Translations.Get("en", key))).QuerySelector("input")!;
-        cut.InvokeAsync(() => Field("tools_boxbuild_flush").Change(true)).GetAwaiter().GetResult();
-        cut.InvokeAsync(() => Field("tools_boxbuild_frame_thickness").Change("0.6")).GetAwaiter().GetResult();
+        cut.InvokeAsync(() => Input("tools_boxbuild_flush").Change(true)).GetAwaiter().GetResult();
+        cut.InvokeAsync(() => Input("tools_boxbuild_frame_thickness").Change("0.6")).GetAwaiter().GetResult();
         Assert.Equal(0.6, design.BoxGeometry.DriverRebateCm);
     }
 
