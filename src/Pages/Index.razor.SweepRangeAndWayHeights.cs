@@ -96,7 +96,7 @@ public partial class Index : ComponentBase, IDisposable, IDriverCardHost, ICardH
     }
 
     /// <summary>
-    /// The reset sets the lower bound to the same constant the gap check uses, and the upper bound
+    /// The reset sets the lower bound to 10 Hz, the window the gap check keeps, and the upper bound
     /// to 500 Hz, then follows the same smoothing and recompute steps as OnFreqRangeChanged.
     /// </summary>
     private void ResetFrequencyRange() { SweepFMinHz = 10.0; SweepFMaxHz = 500.0; NormalizeSmoothingForSweepRange(); OnParameterChanged(); }
