@@ -1455,6 +1455,7 @@ public partial class RoomCard : CardBase<IRoomCardHost>
             __builder.CloseElement();
             __builder.CloseElement();
             }
+        }
 
         
         // Calculation options are shown in every mode, including None.
@@ -1711,6 +1712,5 @@ public partial class RoomCard : CardBase<IRoomCardHost>
             }
         __builder.CloseElement();
             }
-        }
     }
 }

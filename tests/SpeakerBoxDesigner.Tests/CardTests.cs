@@ -214,6 +214,9 @@ public class CardTests : IClassFixture<AppFactory>
         using var _ = ctx;
         var room = ctx.Services.GetRequiredService<DesignWorkspace>().CurrentRoom;
         GoTo(cut, "room");
+        // The calculation options and the sensitivity check stand in every mode, None too.
+        Until(cut, () => cut.FindAll("#section-room .subgroup-header h2").Any(h => h.TextContent == Translations.Get("en", "room_group_sens")),
+            () => cut.Find("#section-room input[name=roomMode][value=none]").Change(true));
         Until(cut, () => room.RoomGain.Enabled, () => cut.Find("#section-room input[name=roomMode][value=full]").Change(true));
 
         // The room response goes to its chart as the series drawn.
